@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Drawing2D;
 
-namespace Gartatro {
+namespace Ls {
     // Vector emoji. Each glyph is drawn from rounded rectangles, circles,
     // ellipses and curves on a 100x100 grid scaled to the requested size,
     // so no emoji font or bundled artwork is needed.
