@@ -94,7 +94,13 @@ namespace Ls {
             cfg.NoTray = opt.ContainsKey("--no-tray");
             cfg.NoSound = opt.ContainsKey("--no-sound");
             Prefs.Load(cfg, cfg.DataDir, opt.ContainsKey("--iface"), opt.ContainsKey("--no-broadcast"));
-            if (opt.TryGetValue("--nick", out s)) cfg.Nick = NodeConfig.CleanNick(s);
+            if (opt.TryGetValue("--nick", out s)) {
+                cfg.Nick = NodeConfig.CleanNick(s);
+                NodeConfig saved = new NodeConfig();
+                Prefs.Load(saved, cfg.DataDir, false, false);
+                saved.Nick = cfg.Nick;
+                Prefs.Save(saved, cfg.DataDir);
+            }
 
             if (opt.ContainsKey("--list-ifaces")) {
                 List<NicInfo> nics = NetIf.Enumerate();
@@ -105,7 +111,45 @@ namespace Ls {
                 Console.WriteLine("提示: [Wi-Fi] 为无线网卡；AP 开启客户端隔离时请关闭隔离或用 --join。");
                 return 0;
             }
+            if (cfg.Cli) {
+                try { if (Console.InputEncoding.CodePage != 65001) Console.InputEncoding = new UTF8Encoding(false); } catch { }
+                return RunCli(cfg, Console.In);
+            }
             for (int i = 0; i < Usage.Length; i++) Console.WriteLine(Usage[i]);
+            return 0;
+        }
+
+        /// <summary>终端模式：无窗口运行节点，按行读取命令。</summary>
+        internal static int RunCli(NodeConfig cfg, System.IO.TextReader input) {
+            PeerNode node = new PeerNode(cfg);
+            node.Log += delegate(string s) { Console.WriteLine(s); };
+            node.Chat += delegate(string from, string name, string text, long ts, bool priv, string to, string imgB64, string imgFile, string fname, long fsize, string fid, string mid) {
+                if (from == node.Id) return;
+                Console.WriteLine("[" + name + "] " + text + (priv ? " (私聊)" : string.Empty));
+            };
+            if (!node.Start()) {
+                Console.WriteLine("节点启动失败：TCP 端口 " + cfg.TcpPort + " 可能被占用。");
+                return 1;
+            }
+            Console.WriteLine("CowoCowo  ·  终端模式  ·  " + node.Name + (node.BroadcastOn ? " · 组播+广播" : " · 组播"));
+            Console.WriteLine("命令: /peers  /files  /put <路径>  /get <序号>  /getfile <fid>  /to <ID> <文本>  /rd <ID>  /quit");
+            Console.WriteLine("直接输入文本即广播消息。");
+            string line;
+            while ((line = input.ReadLine()) != null) {
+                line = line.Trim();
+                if (line.Length == 0) continue;
+                if (line == "/quit") break;
+                if (line == "/peers") {
+                    List<PeerInfo> ps = node.Peers();
+                    for (int i = 0; i < ps.Count; i++)
+                        Console.WriteLine("  " + ps[i].Id + "  " + ps[i].Name + "  " + ps[i].Host + ":" + ps[i].Tcp + (ps[i].Id == node.Id ? "  [本机]" : string.Empty));
+                } else if (line.StartsWith("/to ")) {
+                    string rest = line.Substring(4).Trim();
+                    int sp = rest.IndexOf(' ');
+                    if (sp > 0) node.SendChat(rest.Substring(sp + 1).Trim(), rest.Substring(0, sp));
+                } else node.SendChat(line, string.Empty);
+            }
+            node.Stop();
             return 0;
         }
     }
