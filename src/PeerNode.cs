@@ -622,20 +622,12 @@ namespace Ls {
         }
 
         // ---------------- 其余部分（文件 / 共享 / 远程桌面）挂接点 ----------------
-        public FileStore Files { get { return files_; } }
-        FileStore files_;
-
-        void InitStores() {
-            files_ = new FileStore(cfg_.DataDir);
-            files_.Changed += delegate { FireChanged(); };
-        }
-
-        void AddHello(Dictionary<string, object> hello) { }
-        void OnHelloExtra(Link l, PeerInfo p, Dictionary<string, object> m) { }
-        void OnChatExtra(string from, Dictionary<string, object> m) { }
-        void HandleMore(Link l, string t, Dictionary<string, object> m) { }
-        void PeerGone(string id) { }
-        void Periodic() { }
+        void AddHello(Dictionary<string, object> hello) { FilesHello(hello); }
+        void OnHelloExtra(Link l, PeerInfo p, Dictionary<string, object> m) { FilesOnHello(p, m); }
+        void OnChatExtra(string from, Dictionary<string, object> m) { FilesOnChat(from, m); }
+        void HandleMore(Link l, string t, Dictionary<string, object> m) { FilesHandle(l.PeerId, t, m); }
+        void PeerGone(string id) { DownloadsOf(id); }
+        void Periodic() { CheckDownloads(); }
 
         public bool AllowRd { get { return cfg_.AllowRd; } }
         public void SetAllowRd(bool on) {

@@ -123,9 +123,22 @@ namespace Ls {
         internal static int RunCli(NodeConfig cfg, System.IO.TextReader input) {
             PeerNode node = new PeerNode(cfg);
             node.Log += delegate(string s) { Console.WriteLine(s); };
+            Dictionary<string, string[]> got = new Dictionary<string, string[]>();   // 收到的聊天附件：fid → 发送方, 文件名, 大小
             node.Chat += delegate(string from, string name, string text, long ts, bool priv, string to, string imgB64, string imgFile, string fname, long fsize, string fid, string mid) {
                 if (from == node.Id) return;
-                Console.WriteLine("[" + name + "] " + text + (priv ? " (私聊)" : string.Empty));
+                string body = text;
+                if (fid.Length > 0) {
+                    lock (got) got[fid] = new string[] { from, fname, fsize.ToString() };
+                    body = "[文件 " + fname + " · " + Cry.Size(fsize) + " · " + fid + "]";
+                } else if (imgFile.Length > 0) body = "[图片 " + fname + " · " + Cry.Size(fsize) + "]";
+                Console.WriteLine("[" + name + "] " + body + (priv ? " (私聊)" : string.Empty));
+            };
+            node.Progress += delegate(string key, long done, long total) {
+                if (done < total) return;
+                FileMeta f = node.Files.Get(key);
+                string[] g;
+                lock (got) if (key.StartsWith("cf:") && got.TryGetValue(key.Substring(3), out g)) key = g[1];
+                Console.WriteLine("  [下载] " + (f != null ? f.Name : key) + " · " + Cry.Size(total));
             };
             if (!node.Start()) {
                 Console.WriteLine("节点启动失败：TCP 端口 " + cfg.TcpPort + " 可能被占用。");
@@ -134,6 +147,14 @@ namespace Ls {
             Console.WriteLine("CowoCowo  ·  终端模式  ·  " + node.Name + (node.BroadcastOn ? " · 组播+广播" : " · 组播"));
             Console.WriteLine("命令: /peers  /files  /put <路径>  /get <序号>  /getfile <fid>  /to <ID> <文本>  /rd <ID>  /quit");
             Console.WriteLine("直接输入文本即广播消息。");
+            if (cfg.Say.Length > 0 || cfg.File.Length > 0) {
+                // --say / --file：等到有直连后广播一次
+                System.Threading.ThreadPool.QueueUserWorkItem(delegate {
+                    for (int i = 0; i < 40 && node.LiveLinkCount == 0; i++) System.Threading.Thread.Sleep(400);
+                    if (cfg.Say.Length > 0) node.SendChat(cfg.Say, string.Empty);
+                    if (cfg.File.Length > 0) node.SendChatFile(cfg.File, string.Empty);
+                });
+            }
             string line;
             while ((line = input.ReadLine()) != null) {
                 line = line.Trim();
@@ -143,6 +164,26 @@ namespace Ls {
                     List<PeerInfo> ps = node.Peers();
                     for (int i = 0; i < ps.Count; i++)
                         Console.WriteLine("  " + ps[i].Id + "  " + ps[i].Name + "  " + ps[i].Host + ":" + ps[i].Tcp + (ps[i].Id == node.Id ? "  [本机]" : string.Empty));
+                } else if (line == "/files") {
+                    List<FileMeta> fs = node.Files.List();
+                    if (fs.Count == 0) Console.WriteLine("  （暂无共享文件）");
+                    for (int i = 0; i < fs.Count; i++)
+                        Console.WriteLine("  " + (i + 1) + ". " + fs[i].Name + "  " + Cry.Size(fs[i].Size) + (fs[i].OwnerId == node.Id ? "  [本机]" : string.Empty));
+                } else if (line.StartsWith("/put ")) {
+                    FileMeta m = node.ShareFile(line.Substring(5).Trim().Trim('"'));
+                    if (m != null) Console.WriteLine("  已共享: " + m.Name);
+                } else if (line.StartsWith("/get ")) {
+                    List<FileMeta> fs = node.Files.List();
+                    int n;
+                    if (int.TryParse(line.Substring(5).Trim(), out n) && n >= 1 && n <= fs.Count) node.RequestDownload(fs[n - 1].Fid);
+                } else if (line.StartsWith("/getfile ")) {
+                    string fid = line.Substring(9).Trim();
+                    string[] g;
+                    bool known;
+                    lock (got) known = got.TryGetValue(fid, out g);
+                    if (!known) Console.WriteLine("  未找到该附件（fid 不存在）");
+                    else if (node.DownloadChatFile(g[0], fid, g[1], long.Parse(g[2]))) Console.WriteLine("  开始下载聊天文件: " + g[1]);
+                    else Console.WriteLine("  已在下载中或无法下载");
                 } else if (line.StartsWith("/to ")) {
                     string rest = line.Substring(4).Trim();
                     int sp = rest.IndexOf(' ');

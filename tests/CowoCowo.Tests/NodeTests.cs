@@ -21,7 +21,7 @@ namespace Ls.Tests {
                 a.Chat += delegate(string from, string name, string text, long ts, bool priv, string to, string img, string imgf, string fn, long fs, string fid, string mid) {
                     lock (atA) atA.Add(from + "|" + text + "|" + priv + "|" + to + "|" + mid);
                 };
-                a.Seen += delegate(string mid, string reader) { seenMid = mid; seenBy = reader; };
+                b.Seen += delegate(string mid, string reader) { seenMid = mid; seenBy = reader; };
                 Assert.Equal(2, a.Peers().Count);
                 Assert.Equal(a.Id, a.Peers()[0].Id);
 
@@ -36,7 +36,6 @@ namespace Ls.Tests {
                 string mid2 = atA[1].Substring(atA[1].LastIndexOf('|') + 1);
 
                 a.SendSeen(b.Id, new List<string> { atB[0].Substring(atB[0].LastIndexOf('|') + 1) });
-                b.Seen += delegate(string mid, string reader) { seenMid = mid; seenBy = reader; };
                 Assert.True(Util.Wait(delegate { return seenBy == a.Id; }, 4000));
                 Assert.Equal(atB[0].Substring(atB[0].LastIndexOf('|') + 1), seenMid);
                 Assert.NotEqual(mid2, seenMid);
