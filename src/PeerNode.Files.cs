@@ -21,6 +21,7 @@ namespace Ls {
             files_.Changed += delegate { FireChanged(); };
             outbox_ = new OutboxStore(cfg_.DataDir);
             parts_ = new PartStore(cfg_.DataDir);
+            shares_ = new ShareStore(cfg_.DataDir);
         }
 
         string Dir(string sub) {

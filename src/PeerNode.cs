@@ -622,12 +622,12 @@ namespace Ls {
         }
 
         // ---------------- 其余部分（文件 / 共享 / 远程桌面）挂接点 ----------------
-        void AddHello(Dictionary<string, object> hello) { FilesHello(hello); }
-        void OnHelloExtra(Link l, PeerInfo p, Dictionary<string, object> m) { FilesOnHello(p, m); }
+        void AddHello(Dictionary<string, object> hello) { FilesHello(hello); hello["shares"] = ShareList()["list"]; }
+        void OnHelloExtra(Link l, PeerInfo p, Dictionary<string, object> m) { FilesOnHello(p, m); OnShareList(p.Id, J.A(J.Get(m, "shares"))); }
         void OnChatExtra(string from, Dictionary<string, object> m) { FilesOnChat(from, m); }
-        void HandleMore(Link l, string t, Dictionary<string, object> m) { FilesHandle(l.PeerId, t, m); }
-        void PeerGone(string id) { DownloadsOf(id); }
-        void Periodic() { CheckDownloads(); }
+        void HandleMore(Link l, string t, Dictionary<string, object> m) { FilesHandle(l.PeerId, t, m); SharesHandle(l.PeerId, t, m); }
+        void PeerGone(string id) { DownloadsOf(id); SharesGone(id); }
+        void Periodic() { CheckDownloads(); SharesPeriodic(); }
 
         public bool AllowRd { get { return cfg_.AllowRd; } }
         public void SetAllowRd(bool on) {
