@@ -44,7 +44,7 @@ namespace Ls {
             try { if (File.Exists(idFile)) id = File.ReadAllText(idFile, Encoding.UTF8).Trim(); } catch { }
             if (id.Length == 0) {
                 id = Guid.NewGuid().ToString("N").Substring(0, 16);
-                try { File.WriteAllText(idFile, id, Encoding.UTF8); } catch { }
+                try { File.WriteAllText(idFile, id); } catch { }
             }
             id_ = id;
             try { string av = Path.Combine(cfg.DataDir, "avatar.jpg"); if (File.Exists(av)) avatarData_ = Cry.B64(File.ReadAllBytes(av)); } catch { }
@@ -625,15 +625,8 @@ namespace Ls {
         void AddHello(Dictionary<string, object> hello) { FilesHello(hello); hello["shares"] = ShareList()["list"]; }
         void OnHelloExtra(Link l, PeerInfo p, Dictionary<string, object> m) { FilesOnHello(p, m); OnShareList(p.Id, J.A(J.Get(m, "shares"))); }
         void OnChatExtra(string from, Dictionary<string, object> m) { FilesOnChat(from, m); }
-        void HandleMore(Link l, string t, Dictionary<string, object> m) { FilesHandle(l.PeerId, t, m); SharesHandle(l.PeerId, t, m); }
+        void HandleMore(Link l, string t, Dictionary<string, object> m) { FilesHandle(l.PeerId, t, m); SharesHandle(l.PeerId, t, m); RdHandle(l.PeerId, t, m); }
         void PeerGone(string id) { DownloadsOf(id); SharesGone(id); }
         void Periodic() { CheckDownloads(); SharesPeriodic(); }
-
-        public bool AllowRd { get { return cfg_.AllowRd; } }
-        public void SetAllowRd(bool on) {
-            cfg_.AllowRd = on;
-            SavePrefs();
-            Emit(on ? "远程桌面许可已开启：其他节点可观看并控制本机" : "远程桌面许可已关闭：拒绝所有远程桌面请求");
-        }
     }
 }

@@ -140,6 +140,9 @@ namespace Ls {
                 lock (got) if (key.StartsWith("cf:") && got.TryGetValue(key.Substring(3), out g)) key = g[1];
                 Console.WriteLine("  [下载] " + (f != null ? f.Name : key) + " · " + Cry.Size(total));
             };
+            node.Frame += delegate(string from, byte[] jpeg, int fw, int fh, int sw, int sh) {
+                Console.WriteLine("  [桌面帧] " + fw + "×" + fh + " · " + Cry.Size(jpeg.Length));
+            };
             if (!node.Start()) {
                 Console.WriteLine("节点启动失败：TCP 端口 " + cfg.TcpPort + " 可能被占用。");
                 return 1;
@@ -184,6 +187,9 @@ namespace Ls {
                     if (!known) Console.WriteLine("  未找到该附件（fid 不存在）");
                     else if (node.DownloadChatFile(g[0], fid, g[1], long.Parse(g[2]))) Console.WriteLine("  开始下载聊天文件: " + g[1]);
                     else Console.WriteLine("  已在下载中或无法下载");
+                } else if (line.StartsWith("/rd ")) {
+                    node.RequestFrame(line.Substring(4).Trim());
+                    Console.WriteLine("  已请求远程桌面: " + line.Substring(4).Trim());
                 } else if (line.StartsWith("/to ")) {
                     string rest = line.Substring(4).Trim();
                     int sp = rest.IndexOf(' ');
