@@ -8,8 +8,6 @@ namespace Ls
 {
     public partial class MainForm : Form
     {
-        readonly PeerNode node_;
-
         //已读/未读文字
         internal static string ReadStatus(bool priv, int readers)
         {
@@ -262,11 +260,6 @@ namespace Ls
             catch (Exception ex) { lastLog_ = "移动到保存位置失败（成品保留在 downloads）: " + ex.Message; }
         }
 
-        // 下载文件的另存路径（持久化到 savedest.json）
-        readonly Dictionary<string, string> saveDest_ = new Dictionary<string, string>();
-        // key -> 另存用的文件名
-        readonly Dictionary<string, string> saveName_ = new Dictionary<string, string>();
-        string lastSaveDir_ = string.Empty;
 
         void LoadSaveDests()
         {

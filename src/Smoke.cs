@@ -1766,10 +1766,10 @@ namespace Ls
                 && ShotOverlay.HitBtn(bbs, new Point(70, 10)) == -1;
             Check(barOk, "截图工具条：下方优先 / 贴底翻上方 / 右缘钳制 / 按钮命中",
                 "y=210 · 贴底翻上方 · x=872 · 命中 0/1/-1");
-            Check(ShotOverlay.ShotNames.Length == 13 && ShotOverlay.ShotNames[0] == "发送"
+            Check(ShotOverlay.ShotNames.Length == 15 && ShotOverlay.ShotNames[0] == "发送"
                 && ShotOverlay.ShotNames[6] == "文字" && ShotOverlay.ShotNames[7] == "序号"
                 && ShotOverlay.ShotNames[8] == "马赛克" && ShotOverlay.ShotNames[9] == "颜色" && ShotOverlay.ShotNames[12] == "保存",
-                "截图工具条 13 颗按钮：矩形 椭圆 箭头 画笔 文字 序号 马赛克 颜色 + 撤销 复制 保存",
+                "截图工具条 15 颗按钮：矩形 椭圆 箭头 画笔 文字 序号 马赛克 颜色 + 撤销 复制 保存 + 钉屏 长截图",
                 "完成 / … / 文字 / 序号 / 马赛克 / 颜色 / 撤销 / 复制 / 保存");
             Check(ShotOverlay.SeqDia.Length == 4 && ShotOverlay.SeqDia[1] == 22,
                 "截图序号二级选项：圆大小 4 档（18/22/28/36），起始数字输入框直填", "小 18 · 中 22 · 大 28 · 特大 36 · 起始任意数字");

@@ -13,7 +13,7 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using System.Drawing;
 
-namespace Gartatro
+namespace Ls
 {
     public partial class MainForm : Form
     {
