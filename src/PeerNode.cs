@@ -589,8 +589,8 @@ namespace Ls {
         void Post(Dictionary<string, object> m) {
             string to = J.S(J.Get(m, "to"));
             FirstSight(J.S(J.Get(m, "mid")));
+            RaiseChat(id_, m);      // 先回显：发送方先知道自己的 fid，对端的回执才对得上
             if (to.Length == 0) Broadcast(m); else SendTo(to, m);
-            RaiseChat(id_, m);
         }
 
         public void SendChat(string text, string to) { Post(ChatMsg(text, to)); }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text;
+using System.Windows.Forms;
 
 namespace Ls {
     /// <summary>入口：解析命令行到 NodeConfig，合并 prefs.json，再按模式启动。</summary>
@@ -66,7 +67,7 @@ namespace Ls {
             if (opt.ContainsKey("--version")) {
                 Version v = typeof(Program).Assembly.GetName().Version;
                 Console.WriteLine("CowoCowo  ·  .NET Framework 3.5 / C# 3.0 原生窗口");
-                Console.WriteLine("程序集版本 " + v + "  ·  发行文件 CowoCowo-v" + v.Major + "." + v.Minor + "." + v.Build);
+                Console.WriteLine("程序集版本 " + v + "  ·  发行文件 CowoCowo-v" + MainForm.AppVersion());
                 return 0;
             }
             NodeConfig cfg = new NodeConfig();
@@ -111,11 +112,41 @@ namespace Ls {
                 Console.WriteLine("提示: [Wi-Fi] 为无线网卡；AP 开启客户端隔离时请关闭隔离或用 --join。");
                 return 0;
             }
+            if (opt.ContainsKey("--smoke")) return Smoke.Run();
             if (cfg.Cli) {
                 try { if (Console.InputEncoding.CodePage != 65001) Console.InputEncoding = new UTF8Encoding(false); } catch { }
                 return RunCli(cfg, Console.In);
             }
-            for (int i = 0; i < Usage.Length; i++) Console.WriteLine(Usage[i]);
+            return RunWindow(cfg, opt.ContainsKey("--collapsed"));
+        }
+
+        /// <summary>窗口模式：启动节点，打开主窗口，把启动选项交给窗口。</summary>
+        static int RunWindow(NodeConfig cfg, bool collapsed) {
+            PeerNode node = new PeerNode(cfg);
+            if (!node.Start()) {
+                Console.WriteLine("节点启动失败：TCP 端口 " + cfg.TcpPort + " 可能被占用。");
+                return 1;
+            }
+            MainForm form;
+            try {
+                Application.EnableVisualStyles();
+                form = new MainForm(node);
+            } catch (Exception ex) {
+                node.Stop();
+                Console.WriteLine("图形界面启动失败： " + ex.Message);
+                Console.WriteLine("无图形环境时可加 --cli 使用终端模式。");
+                return 1;
+            }
+            if (cfg.Say.Length > 0) form.SayLater(cfg.Say, 3000);
+            if (cfg.SayPeer.Length > 0) form.SayPeerLater(cfg.SayPeer, 3000);
+            if (cfg.Image.Length > 0) form.ImageLater(cfg.Image, 3000);
+            if (cfg.Viewer.Length > 0) form.ViewerLater(cfg.Viewer, 500);
+            if (cfg.File.Length > 0) form.FileLater(cfg.File, 1000);
+            if (cfg.GetFile) form.GetFileLater(1000);
+            if (cfg.Drive.Length > 0) form.Drive(cfg.Drive);
+            if (collapsed) form.SetSideCollapsed(true);
+            Application.Run(form);
+            node.Stop();
             return 0;
         }
 

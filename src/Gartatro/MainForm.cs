@@ -646,10 +646,14 @@ namespace Ls
 
         protected override void WndProc(ref Message m)
         {
-            // Message 0x0312 carrying id 0xC050 takes a screenshot and is not passed on. Messages
+            // Message 0x0312 carrying id 0xC050 takes a screenshot and is not passed on; the long-shot
+            // ids finish or cancel the running long screenshot. Messages
             // 0x010D and 0x010F re-place the IME window and then go to the base handler.
             if (m.Msg == 0x0312 && m.WParam.ToInt32() == 0xC050)
             { PickScreenShot(); m.Result = IntPtr.Zero; return; }
+            // 长截图期间的全局 Enter / Esc：完成或取消拼接
+            if (m.Msg == 0x0312 && shotOverlay_ != null && m.WParam.ToInt32() == WinHotkey.LongEnterId) { shotOverlay_.FinishLongShot(); return; }
+            if (m.Msg == 0x0312 && shotOverlay_ != null && m.WParam.ToInt32() == WinHotkey.LongEscId) { shotOverlay_.CancelLongShot(); return; }
             if (m.Msg == 0x010D || m.Msg == 0x010F) PositionIme();
             base.WndProc(ref m);
         }
