@@ -130,13 +130,22 @@ namespace Ls {
             MainForm form;
             try {
                 Application.EnableVisualStyles();
-                form = new MainForm(node);
+                form = Window(node, collapsed);
             } catch (Exception ex) {
                 node.Stop();
                 Console.WriteLine("图形界面启动失败： " + ex.Message);
                 Console.WriteLine("无图形环境时可加 --cli 使用终端模式。");
                 return 1;
             }
+            Application.Run(form);
+            node.Stop();
+            return 0;
+        }
+
+        /// <summary>建主窗口并交给它启动选项。</summary>
+        internal static MainForm Window(PeerNode node, bool collapsed) {
+            NodeConfig cfg = node.Config;
+            MainForm form = new MainForm(node);
             if (cfg.Say.Length > 0) form.SayLater(cfg.Say, 3000);
             if (cfg.SayPeer.Length > 0) form.SayPeerLater(cfg.SayPeer, 3000);
             if (cfg.Image.Length > 0) form.ImageLater(cfg.Image, 3000);
@@ -145,9 +154,7 @@ namespace Ls {
             if (cfg.GetFile) form.GetFileLater(1000);
             if (cfg.Drive.Length > 0) form.Drive(cfg.Drive);
             if (collapsed) form.SetSideCollapsed(true);
-            Application.Run(form);
-            node.Stop();
-            return 0;
+            return form;
         }
 
         /// <summary>终端模式：无窗口运行节点，按行读取命令。</summary>
