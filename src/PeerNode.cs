@@ -274,7 +274,7 @@ namespace Ls {
                     if (kv.Value.Host == host && kv.Value.Tcp == port && linkOf_[kv.Key].Alive) return;
                 string k = host + ":" + port;
                 long last;
-                if (dialed_.TryGetValue(k, out last) && Cry.Now() - last < 3000) return;
+                if (dialed_.TryGetValue(k, out last) && Cry.Now() - last < 10000) return;
                 dialed_[k] = Cry.Now();
             }
             Spawn(delegate {
