@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Media;
-using System.Threading;
 
 namespace Ls {
     /// <summary>提示音：内存合成的 PCM16 单声道 22050 Hz WAV；可换成用户自选的 WAV 文件。</summary>
@@ -39,14 +38,15 @@ namespace Ls {
         public static void PlayDone() { PlayDone(string.Empty); }
         public static void PlayDone(string file) { Start(file, WavDone()); }
 
-        /// <summary>后台播放：文件存在则播文件，否则播内置音；没有声卡等一切失败都静默。</summary>
+        static SoundPlayer last_;   // 播放中的那一个，防止被回收
+
+        /// <summary>异步播放：文件存在则播文件，否则播内置音；没有声卡等一切失败都静默，不占用调用线程。</summary>
         static void Start(string file, byte[] builtin) {
-            ThreadPool.QueueUserWorkItem(delegate {
-                try {
-                    using (SoundPlayer p = !string.IsNullOrEmpty(file) && File.Exists(file) ? new SoundPlayer(file) : new SoundPlayer(new MemoryStream(builtin)))
-                        p.PlaySync();
-                } catch { }
-            });
+            try {
+                SoundPlayer p = !string.IsNullOrEmpty(file) && File.Exists(file) ? new SoundPlayer(file) : new SoundPlayer(new MemoryStream(builtin));
+                p.Play();
+                last_ = p;
+            } catch { }
         }
     }
 }
