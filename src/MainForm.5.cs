@@ -484,8 +484,10 @@ namespace Ls
             try
             {
                 using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read))
+                {
                     src = Image.FromStream(fs);
-                return EncodeJpeg(src, maxW, maxH, quality);
+                    return EncodeJpeg(src, maxW, maxH, quality);
+                }
             }
             catch { return null; }
             finally { if (src != null) src.Dispose(); }

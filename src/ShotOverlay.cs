@@ -865,10 +865,10 @@ namespace Ls
 
         /// <summary>
         /// Returns -1 when the menu is closed or the point falls outside it, before asking
-        /// HitChips.
+        /// HitChips. Row 1 holds a chip for each of the TextSizes, row 0 one for each font.
         /// </summary>
         int HitTextMenu(Point p)
-        { if (textMenu_ == Rectangle.Empty || !textMenu_.Contains(p)) return -1; int[] mcl = ChipLayout(Localizer.Lang, 0); return HitChips(textMenu_, p, textMenu_.X + mcl[0], mcl[1], 4); }
+        { if (textMenu_ == Rectangle.Empty || !textMenu_.Contains(p)) return -1; int[] mcl = ChipLayout(Localizer.Lang, 0); int hit = HitChips(textMenu_, p, textMenu_.X + mcl[0], mcl[1], TextSizes.Length); return hit >= TextFontNames.Length && hit < 16 ? -1 : hit; }
 
         /// <summary>
         /// Only row-0 hits (sizes) count, because row 1 holds the start box, not chips.

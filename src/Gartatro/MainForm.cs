@@ -605,9 +605,9 @@ namespace Ls
             // Each event scrolls 40 pixels whatever the Delta size. The file scroll is clamped at
             // 0 here, while the chat scroll is not.
             int step = e.Delta > 0 ? 40 : -40;
-            if (tab_ == 0) scrollChat_ -= step;
+            if (searchR_.Contains(e.Location) || e.X < sideW_) scrollPeers_ = Math.Max(0, scrollPeers_ - step);
+            else if (tab_ == 0) scrollChat_ -= step;
             else if (tab_ == 1) scrollFiles_ = Math.Max(0, scrollFiles_ - step);
-            else if (searchR_.Contains(e.Location) || e.X < sideW_) scrollPeers_ = Math.Max(0, scrollPeers_ - step);
             Invalidate();
             base.OnMouseWheel(e);
         }

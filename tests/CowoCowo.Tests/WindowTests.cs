@@ -9,8 +9,8 @@ using Xunit;
 
 namespace Ls.Tests {
     public class WindowTests {
-        static object Field(MainForm f, string name) {
-            return typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(f);
+        static object Field(object o, string name) {
+            return o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
         }
 
         static void Click(MainForm f, Point p) {
@@ -86,6 +86,52 @@ namespace Ls.Tests {
                 Assert.Empty(a.Shares.List());
                 Assert.True(Pump(delegate { return !b.AllShares().Exists(delegate(ShareItem x) { return x.Id == s.Id; }); }, 6000));
             } finally { f.Close(); f.Dispose(); b.Stop(); }
+        }
+
+        [Fact]
+        public void WheelOverPeerListScrollsItOnChatTab() {
+            NodeConfig c = Util.Cfg("滚轮");
+            c.NoTray = true;
+            PeerNode n = Util.Started(c);
+            MainForm f = Program.Window(n, false);
+            try {
+                f.Show();
+                Pump(delegate { return false; }, 200);
+                MethodInfo wheel = typeof(MainForm).GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic);
+                wheel.Invoke(f, new object[] { new MouseEventArgs(MouseButtons.None, 0, 5, 200, -120) });
+                Assert.Equal(40, (int)Field(f, "scrollPeers_"));
+                Assert.Equal(0, (int)Field(f, "scrollChat_"));
+            } finally { f.Close(); f.Dispose(); n.Stop(); }
+        }
+
+        static object Call(object o, string name, params object[] args) {
+            return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
+        }
+
+        static MouseEventArgs Left(int x, int y) { return new MouseEventArgs(MouseButtons.Left, 1, x, y, 0); }
+
+        [Fact]
+        public void ShotTextMenuPicksTheLargestSize() {
+            NodeConfig c = Util.Cfg("截图");
+            c.NoTray = true;
+            PeerNode n = Util.Started(c);
+            MainForm f = Program.Window(n, false);
+            try {
+                f.Show();
+                Pump(delegate { return false; }, 200);
+                Call(f, "StartShot");
+                ShotOverlay ov = (ShotOverlay)Field(f, "shotOverlay_");
+                Call(ov, "OnMouseDown", Left(100, 100));
+                Call(ov, "OnMouseMove", Left(500, 300));
+                Call(ov, "OnMouseUp", Left(500, 300));
+                Rectangle btn = ((List<Rectangle>)Field(ov, "btns_"))[6];
+                Call(ov, "OnMouseDown", Left(btn.X + btn.Width / 2, btn.Y + btn.Height / 2));
+                Rectangle menu = (Rectangle)Field(ov, "textMenu_");
+                int[] mcl = ShotOverlay.ChipLayout(Localizer.Lang, 0);
+                Call(ov, "OnMouseDown", Left(menu.X + mcl[0] + 4 * (mcl[1] + 4) + 5, menu.Y + 6 + 27 + 4 + 10));
+                Assert.Equal(4, (int)Field(ov, "textSizeIdx_"));
+                Assert.Equal(Rectangle.Empty, (Rectangle)Field(ov, "textMenu_"));
+            } finally { f.Close(); f.Dispose(); n.Stop(); }
         }
 
         [Fact]
