@@ -145,7 +145,7 @@ namespace Ls {
       if (!Conv.IsBroadcast(chatTarget_) && chatTarget_ != node_.Id) {
         bool has = false;
         for (int i = 0; i < peers_.Count; i++) if (peers_[i].Id == chatTarget_) { has = true; break; }
-        if (!has) chatTarget_ = "##broadcast##";
+        if (!has) { chatTarget_ = "##broadcast##"; selPeer_ = 0; }
       }
       if (chatTarget_ == node_.Id) { chatTarget_ = "##broadcast##"; selPeer_ = 0; }
       List<string> alive = new List<string>();

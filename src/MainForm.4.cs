@@ -482,7 +482,7 @@ namespace Ls
                 }
             }
             catch { im = null; }
-            if (chatImgCache_.Count > 80) chatImgCache_.Clear();
+            if (chatImgCache_.Count > 80) { foreach (Image old in chatImgCache_.Values) if (old != null) old.Dispose(); chatImgCache_.Clear(); }
             chatImgCache_[key] = im;
             return im;
         }

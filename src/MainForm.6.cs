@@ -33,7 +33,7 @@ public partial class MainForm : Form {
                             ep.Param[0] = new EncoderParameter(System.Drawing.Imaging.Encoder.Quality, quality);
                             bmp.Save(ms, jpg, ep);
                         } else { bmp.Save(ms, ImageFormat.Png); }
-                    } catch { bmp.Save(ms, ImageFormat.Png); }
+                    } catch { ms.SetLength(0); bmp.Save(ms, ImageFormat.Png); }
                     return ms.ToArray();
                 }
             }

@@ -474,7 +474,7 @@ namespace Ls
             node_.RdDenied += pid => Ui(() =>
             {
                 bool current = rdTarget_ == pid;
-                if (rdTarget_.Length > 0) node_.StopFrame(pid);
+                if (rdTarget_.Length > 0) node_.StopFrame(rdTarget_);
                 if (current && rdFs_) ToggleRdFs();
                 rdConnected_ = false;
                 rdTarget_ = string.Empty;

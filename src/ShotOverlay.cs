@@ -621,6 +621,7 @@ namespace Ls
                 }
                 // A press outside the selection throws away all strokes and any open text box,
                 // drops the tool, and starts a new selection drag from this point.
+                foreach (var s in strokes_) if (s.Mos != null) { try { s.Mos.Dispose(); } catch {} }
                 strokes_.Clear(); stroke_ = null; CloseTextBox(false);
                 tool_ = 0; fixed_ = false;
                 start_ = new Point(e.X, e.Y); cur_ = start_; Invalidate();
@@ -960,7 +961,7 @@ namespace Ls
                     // added.
                     int ov = LongOverlap(longBmp_, frame, Math.Min(longSelH_ - 8, longBmp_.Height), 8, 7);
                     int add = LongNewRows(ov, frame.Height, 24);
-                    if (add <= 0) longIdle_++; else longIdle_ = 0;
+                    if (add <= 0 || longBmp_.Height + add > LongMaxH) longIdle_++; else longIdle_ = 0;
                     // A frame is stitched only within LongMaxH. Stitching builds a new bitmap, and
                     // only then is the old one disposed.
                     if (add > 0 && longBmp_.Height + add <= LongMaxH)
@@ -1568,8 +1569,8 @@ namespace Ls
         public void CloseSelf()
         {
             // Unregisters the long-capture keys and stops both timers before closing, so no tick
-            // runs on a closed form. The long image is freed, and base_ is disposed only after
-            // Close.
+            // runs on a closed form. The long image is freed, and the mosaic bitmaps and base_ are
+            // disposed only after Close.
             if (Environment.OSVersion.Platform == PlatformID.Win32NT)
             { try { WinHotkey.UnregisterLongKeys(owner_.Handle); } catch {} }
             if (longTimer_ != null) { longTimer_.Stop(); longTimer_.Dispose(); longTimer_ = null; }
@@ -1577,6 +1578,7 @@ namespace Ls
             if (longBmp_ != null) { try { longBmp_.Dispose(); } catch {} longBmp_ = null; }
             if (topTimer_ != null) { topTimer_.Stop(); topTimer_.Dispose(); topTimer_ = null; }
             Close();
+            foreach (var s in strokes_) if (s.Mos != null) { try { s.Mos.Dispose(); } catch {} }
             base_.Dispose();
         }
 

@@ -63,8 +63,9 @@ namespace Ls {
             while (i < s.Length) {
                 int len;
                 if (MatchAt(s, i, out len) >= 0) { w += emSize; i += len; continue; }
-                w += g.MeasureString(s[i].ToString(), f).Width;
-                i++;
+                string ch = char.IsSurrogatePair(s, i) ? s.Substring(i, 2) : s[i].ToString();
+                w += g.MeasureString(ch, f).Width;
+                i += ch.Length;
             }
             return w;
         }
@@ -81,10 +82,10 @@ namespace Ls {
                         Draw(g, idx, new RectangleF(x, ey, emSize, emSize));
                         x += emSize; i += len; continue;
                     }
-                    string ch = s[i].ToString();
+                    string ch = char.IsSurrogatePair(s, i) ? s.Substring(i, 2) : s[i].ToString();
                     g.DrawString(ch, f, br, x, y);
                     x += g.MeasureString(ch, f).Width;
-                    i++;
+                    i += ch.Length;
                 }
             }
             return x - x0;
@@ -103,7 +104,7 @@ namespace Ls {
                     int len;
                     int idx = MatchAt(block, p, out len);
                     if (idx >= 0) { units.Add(block.Substring(p, len)); p += len; }
-                    else { units.Add(block[p].ToString()); p++; }
+                    else { string ch = char.IsSurrogatePair(block, p) ? block.Substring(p, 2) : block[p].ToString(); units.Add(ch); p += ch.Length; }
                 }
                 string cur = string.Empty;
                 for (int u = 0; u < units.Count; u++) {
