@@ -88,37 +88,39 @@ namespace Ls.Tests {
             } finally { f.Close(); f.Dispose(); b.Stop(); }
         }
 
-        [Fact]
-        public void WheelOverPeerListScrollsItOnChatTab() {
-            NodeConfig c = Util.Cfg("滚轮");
-            c.NoTray = true;
-            PeerNode n = Util.Started(c);
-            MainForm f = Program.Window(n, false);
-            try {
-                f.Show();
-                Pump(delegate { return false; }, 200);
-                MethodInfo wheel = typeof(MainForm).GetMethod("OnMouseWheel", BindingFlags.Instance | BindingFlags.NonPublic);
-                wheel.Invoke(f, new object[] { new MouseEventArgs(MouseButtons.None, 0, 5, 200, -120) });
-                Assert.Equal(40, (int)Field(f, "scrollPeers_"));
-                Assert.Equal(0, (int)Field(f, "scrollChat_"));
-            } finally { f.Close(); f.Dispose(); n.Stop(); }
-        }
-
         static object Call(object o, string name, params object[] args) {
             return o.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
         }
 
         static MouseEventArgs Left(int x, int y) { return new MouseEventArgs(MouseButtons.Left, 1, x, y, 0); }
 
+        // 无托盘的窗口，已显示
+        static MainForm Shown(string name, out PeerNode n) {
+            NodeConfig c = Util.Cfg(name);
+            c.NoTray = true;
+            n = Util.Started(c);
+            MainForm f = Program.Window(n, false);
+            f.Show();
+            Pump(delegate { return false; }, 200);
+            return f;
+        }
+
+        [Fact]
+        public void WheelOverPeerListScrollsItOnChatTab() {
+            PeerNode n;
+            MainForm f = Shown("滚轮", out n);
+            try {
+                Call(f, "OnMouseWheel", new MouseEventArgs(MouseButtons.None, 0, 5, 200, -120));
+                Assert.Equal(40, (int)Field(f, "scrollPeers_"));
+                Assert.Equal(0, (int)Field(f, "scrollChat_"));
+            } finally { f.Close(); f.Dispose(); n.Stop(); }
+        }
+
         [Fact]
         public void ShotTextMenuPicksTheLargestSize() {
-            NodeConfig c = Util.Cfg("截图");
-            c.NoTray = true;
-            PeerNode n = Util.Started(c);
-            MainForm f = Program.Window(n, false);
+            PeerNode n;
+            MainForm f = Shown("截图", out n);
             try {
-                f.Show();
-                Pump(delegate { return false; }, 200);
                 Call(f, "StartShot");
                 ShotOverlay ov = (ShotOverlay)Field(f, "shotOverlay_");
                 Call(ov, "OnMouseDown", Left(100, 100));
