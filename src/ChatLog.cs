@@ -20,7 +20,7 @@ namespace Ls {
         public ChatRecord() {}
 
         public Dictionary<string,object> ToJson() {
-            Dictionary<string,object> o=J.Obj();
+            Dictionary<string,object> o=Json.Obj();
             o["k"]=Key;o["f"]=From;o["n"]=Name;o["x"]=Text;
             if (ImgFile.Length>0) {
                 o["imgf"]=ImgFile;o["fnm"]=ImgName;o["fsz"]=ImgSize;
@@ -34,15 +34,15 @@ namespace Ls {
         public static ChatRecord Parse(Dictionary<string,object> d) {
             if (d==null) return null;
             return new ChatRecord{
-                Key=J.S(J.Get(d,"k")),From=J.S(J.Get(d,"f")),
-                Name=J.S(J.Get(d,"n")),Text=J.S(J.Get(d,"x")),
-                ImgFile=J.S(J.Get(d,"imgf")),
-                FileId=J.S(J.Get(d,"fid")),
-                ImgName=J.S(J.Get(d,"fnm")),
-                ImgSize=J.L(J.Get(d,"fsz")),
-                Mid=J.S(J.Get(d,"mid")),
-                Ts=J.L(J.Get(d,"t")),
-                Self=J.B(J.Get(d,"s")),Priv=J.B(J.Get(d,"p"))};
+                Key=Json.S(Json.Get(d,"k")),From=Json.S(Json.Get(d,"f")),
+                Name=Json.S(Json.Get(d,"n")),Text=Json.S(Json.Get(d,"x")),
+                ImgFile=Json.S(Json.Get(d,"imgf")),
+                FileId=Json.S(Json.Get(d,"fid")),
+                ImgName=Json.S(Json.Get(d,"fnm")),
+                ImgSize=Json.L(Json.Get(d,"fsz")),
+                Mid=Json.S(Json.Get(d,"mid")),
+                Ts=Json.L(Json.Get(d,"t")),
+                Self=Json.B(Json.Get(d,"s")),Priv=Json.B(Json.Get(d,"p"))};
         }
     }
 
@@ -73,7 +73,7 @@ namespace Ls {
             lock (sync_) {
                 try {
                     File.AppendAllText(path_,
-                        J.Stringify(r.ToJson())+"\n",
+                        Json.Stringify(r.ToJson())+"\n",
                         Encoding.UTF8);
                 } catch {}
             }
@@ -124,7 +124,7 @@ namespace Ls {
                         string ln=lines[i];
                         if (ln==null || ln.Length==0) continue;
                         Dictionary<string,object> d=null;
-                        try { d=J.Parse(ln); } catch {}
+                        try { d=Json.Parse(ln); } catch {}
                         ChatRecord r=ChatRecord.Parse(d);
                         if (r!=null
                             && (r.Text.Length>0

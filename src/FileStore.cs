@@ -19,7 +19,7 @@ namespace Ls
 
         public Dictionary<string, object> Public()     // 外发字段（无 LocalPath）
         {
-            Dictionary<string, object> o = J.Obj();
+            Dictionary<string, object> o = Json.Obj();
             o["fid"] = Fid; o["name"] = Name; o["size"] = Size; o["sha1"] = Sha1;
             o["owner_id"] = OwnerId; o["owner_host"] = OwnerHost; o["owner_tcp"] = (long)OwnerTcp; o["ts"] = Ts;
             return o;
@@ -27,9 +27,9 @@ namespace Ls
         public static FileMeta From(Dictionary<string, object> d)
         {
             if (d == null) return null;
-            return new FileMeta { Fid = J.S(J.Get(d, "fid")), Name = J.S(J.Get(d, "name")), Size = J.L(J.Get(d, "size")),
-                Sha1 = J.S(J.Get(d, "sha1")), OwnerId = J.S(J.Get(d, "owner_id")), OwnerHost = J.S(J.Get(d, "owner_host")),
-                OwnerTcp = J.I(J.Get(d, "owner_tcp")), Ts = J.L(J.Get(d, "ts")) };
+            return new FileMeta { Fid = Json.S(Json.Get(d, "fid")), Name = Json.S(Json.Get(d, "name")), Size = Json.L(Json.Get(d, "size")),
+                Sha1 = Json.S(Json.Get(d, "sha1")), OwnerId = Json.S(Json.Get(d, "owner_id")), OwnerHost = Json.S(Json.Get(d, "owner_host")),
+                OwnerTcp = Json.I(Json.Get(d, "owner_tcp")), Ts = Json.L(Json.Get(d, "ts")) };
         }
     }
 
@@ -56,14 +56,14 @@ namespace Ls
             string sha, fid, dest;
             try
             {
-                sha = Cry.Sha1File(path);
+                sha = Crypto.Sha1File(path);
                 fid = sha.Substring(0, 16) + "-" + fi.Length.ToString("x");
                 dest = Path.Combine(shared_, fid);
                 if (!File.Exists(dest)) File.Copy(path, dest);
             }
             catch { return null; }
             FileMeta m = new FileMeta { Fid = fid, Name = Path.GetFileName(path), Size = fi.Length, Sha1 = sha,
-                OwnerId = ownerId, OwnerHost = ownerHost, OwnerTcp = ownerTcp, Ts = Cry.Now(), LocalPath = dest };
+                OwnerId = ownerId, OwnerHost = ownerHost, OwnerTcp = ownerTcp, Ts = Crypto.Now(), LocalPath = dest };
             lock (sync_) { map_[fid] = m; Save(); }
             Fire();
             return m;
@@ -164,20 +164,20 @@ namespace Ls
         {
             string dd = Path.Combine(dir_, "downloads");
             Directory.CreateDirectory(dd);
-            return Path.Combine(dd, Cry.SafeName(name));
+            return Path.Combine(dd, Crypto.SafeName(name));
         }
         void Save()
         {
             try
             {
-                List<object> arr = J.Arr();
+                List<object> arr = Json.Arr();
                 foreach (KeyValuePair<string, FileMeta> kv in map_)
                 {
                     Dictionary<string, object> o = kv.Value.Public();
                     o["local_path"] = kv.Value.LocalPath;
                     arr.Add(o);
                 }
-                File.WriteAllText(index_, J.Stringify(arr), Encoding.UTF8);
+                File.WriteAllText(index_, Json.Stringify(arr), Encoding.UTF8);
             }
             catch { }
         }
@@ -187,15 +187,15 @@ namespace Ls
             {
                 if (!File.Exists(index_)) return;
                 string t = File.ReadAllText(index_, Encoding.UTF8);
-                Dictionary<string, object> root = J.Parse("{\"a\":" + t + "}");
-                List<object> arr = J.A(J.Get(root, "a"));
+                Dictionary<string, object> root = Json.Parse("{\"a\":" + t + "}");
+                List<object> arr = Json.A(Json.Get(root, "a"));
                 if (arr == null) return;
                 for (int i = 0; i < arr.Count; i++)
                 {
-                    Dictionary<string, object> d = J.O(arr[i]);
+                    Dictionary<string, object> d = Json.O(arr[i]);
                     if (d == null) continue;
                     FileMeta m = FileMeta.From(d);
-                    m.LocalPath = J.S(J.Get(d, "local_path"));
+                    m.LocalPath = Json.S(Json.Get(d, "local_path"));
                     if (m.Fid.Length > 0) map_[m.Fid] = m;
                 }
             }

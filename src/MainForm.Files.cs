@@ -60,15 +60,15 @@ public partial class MainForm : Form {
     }
     private void DrawEmojiPanel(Graphics g) {
         using (SolidBrush sh = new SolidBrush(Color.FromArgb(45, 0, 0, 0))) {
-            T.FillRound(g, sh, new Rectangle(emojiR_.X + 2, emojiR_.Y + 3, emojiR_.Width, emojiR_.Height), 8);
+            PaintHelpers.FillRound(g, sh, new Rectangle(emojiR_.X + 2, emojiR_.Y + 3, emojiR_.Width, emojiR_.Height), 8);
         }
-        using (SolidBrush wb = new SolidBrush(C.White)) { T.FillRound(g, wb, emojiR_, 8); }
-        using (Pen bd = new Pen(C.Line)) { T.DrawRound(g, bd, emojiR_, 8); }
-        T.Txt(g, "常用表情", T.F(10f, true), C.Sub, emojiR_.X + 12, emojiR_.Y + 9);
-        using (Pen ln = new Pen(C.LineSoft)) { g.DrawLine(ln, emojiR_.X + 8, emojiR_.Y + 28, emojiR_.Right - 8, emojiR_.Y + 28); }
+        using (SolidBrush wb = new SolidBrush(Palette.White)) { PaintHelpers.FillRound(g, wb, emojiR_, 8); }
+        using (Pen bd = new Pen(Palette.Line)) { PaintHelpers.DrawRound(g, bd, emojiR_, 8); }
+        PaintHelpers.Txt(g, "常用表情", PaintHelpers.F(10f, true), Palette.Sub, emojiR_.X + 12, emojiR_.Y + 9);
+        using (Pen ln = new Pen(Palette.LineSoft)) { g.DrawLine(ln, emojiR_.X + 8, emojiR_.Y + 28, emojiR_.Right - 8, emojiR_.Y + 28); }
         for (int i = 0; i < emojiCells_.Count; i++) {
             Rectangle r = emojiCells_[i];
-            if (hoverEmoji_ == i) { using (SolidBrush hb = new SolidBrush(C.Hover)) { T.FillRound(g, hb, r, 6); } }
+            if (hoverEmoji_ == i) { using (SolidBrush hb = new SolidBrush(Palette.Hover)) { PaintHelpers.FillRound(g, hb, r, 6); } }
             // 用矢量绘制表情
             EmojiArt.Draw(g, i, new RectangleF(r.X + 3, r.Y + 3, r.Width - 6, r.Height - 6));
         }
@@ -96,7 +96,7 @@ public partial class MainForm : Form {
 
         int y = bodyR_.Top + WinR - scrollFiles_;
         // ---------- 共享文件夹区 ----------
-        T.Txt(g, "共享文件夹  ·  " + shares_.Count, T.F(10f, true), C.Text, lx, y + 2);
+        PaintHelpers.Txt(g, "共享文件夹  ·  " + shares_.Count, PaintHelpers.F(10f, true), Palette.Text, lx, y + 2);
         btnAddFolder_ = new Rectangle(lx + cw - 24, y, 22, 20);
         DrawPlusBtn(g, btnAddFolder_, hoverBtn_ == 13);
         y += 24;
@@ -113,12 +113,12 @@ public partial class MainForm : Form {
             if (ry + 44 < clipB.Top || ry > clipB.Bottom) { continue; }
             bool owner = s.OwnerId == node_.Id;
             if (hoverRow_ == i || (i % 2 == 1)) {
-                using (SolidBrush rb = new SolidBrush(hoverRow_ == i ? C.Hover : C.Card)) {
+                using (SolidBrush rb = new SolidBrush(hoverRow_ == i ? Palette.Hover : Palette.Card)) {
                     g.FillRectangle(rb, lx, ry, cw, 44);
                 }
             }
             // 文件夹小图标
-            using (SolidBrush fb = new SolidBrush(C.Accent)) { T.FillRound(g, fb, new Rectangle(lx + 12, ry + 6, 32, 32), 4); }
+            using (SolidBrush fb = new SolidBrush(Palette.Accent)) { PaintHelpers.FillRound(g, fb, new Rectangle(lx + 12, ry + 6, 32, 32), 4); }
             using (Pen fp = new Pen(Color.White, 1.3f)) {
                 int fx = lx + 28, fy = ry + 23;
                 g.DrawLine(fp, fx - 8, fy - 3, fx - 4, fy - 7);
@@ -128,31 +128,31 @@ public partial class MainForm : Form {
             }
             // 名称列宽度，至少 90
             float nw2 = fc[1] - SideMini - 8; if (nw2 < 90) { nw2 = 90; }
-            T.Txt(g, T.Ellipsize(g, s.Name, T.F(10.5f, true), nw2), T.F(10.5f, true), C.Text, lx + SideMini, ry + 6);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, s.Name, PaintHelpers.F(10.5f, true), nw2), PaintHelpers.F(10.5f, true), Palette.Text, lx + SideMini, ry + 6);
             string sub = owner ? s.Path : "来自 " + s.OwnerName;
-            T.Txt(g, T.Ellipsize(g, sub, T.F(8.5f), nw2), T.F(8.5f), C.Sub, lx + SideMini, ry + 25);
-            T.Txt(g, owner ? "本机" : T.Ellipsize(g, s.OwnerName, T.F(9.5f), fc[2] - fc[1] - 8), T.F(9.5f), owner ? C.Green : C.Text, lx + fc[1], ry + 14);
-            Color pb = s.Perm == 0 ? C.Green : (s.Perm == 1 ? C.AccentText : C.Orange);
-            T.Txt(g, SharePerm.Name(s.Perm), T.F(9.5f, true), pb, lx + fc[2], ry + 14);
-            T.Txt(g, T.Ellipsize(g, T.Date(s.Ts), T.F(9f), fc[4] - fc[3] - 8), T.F(9f), C.Sub, lx + fc[3], ry + 14);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, sub, PaintHelpers.F(8.5f), nw2), PaintHelpers.F(8.5f), Palette.Sub, lx + SideMini, ry + 25);
+            PaintHelpers.Txt(g, owner ? "本机" : PaintHelpers.Ellipsize(g, s.OwnerName, PaintHelpers.F(9.5f), fc[2] - fc[1] - 8), PaintHelpers.F(9.5f), owner ? Palette.Green : Palette.Text, lx + fc[1], ry + 14);
+            Color pb = s.Perm == 0 ? Palette.Green : (s.Perm == 1 ? Palette.AccentText : Palette.Orange);
+            PaintHelpers.Txt(g, SharePerm.Name(s.Perm), PaintHelpers.F(9.5f, true), pb, lx + fc[2], ry + 14);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, PaintHelpers.Date(s.Ts), PaintHelpers.F(9f), fc[4] - fc[3] - 8), PaintHelpers.F(9f), Palette.Sub, lx + fc[3], ry + 14);
             Rectangle b0, b1; string t0, t1; ShareRowOps(ry, owner, s.Perm, out b0, out t0, out b1, out t1);
             if (owner) {
-                T.Btn(g, b0, t0, T.F(9f), hoverRow_ == i, false, C.Text);
-                T.Btn(g, b1, t1, T.F(9f), hoverRow_ == i, false, C.Red);
+                PaintHelpers.Btn(g, b0, t0, PaintHelpers.F(9f), hoverRow_ == i, false, Palette.Text);
+                PaintHelpers.Btn(g, b1, t1, PaintHelpers.F(9f), hoverRow_ == i, false, Palette.Red);
             } else {
-                if (t0.Length > 0) { T.Btn(g, b0, t0, T.F(9f, true), hoverRow_ == i, false, C.Blue); }
-                if (t1.Length > 0) { T.Btn(g, b1, t1, T.F(9f, true), hoverRow_ == i, false, C.Blue); }
+                if (t0.Length > 0) { PaintHelpers.Btn(g, b0, t0, PaintHelpers.F(9f, true), hoverRow_ == i, false, Palette.Blue); }
+                if (t1.Length > 0) { PaintHelpers.Btn(g, b1, t1, PaintHelpers.F(9f, true), hoverRow_ == i, false, Palette.Blue); }
             }
         }
         g.Restore(tableClip);
         if (shares_.Count == 0) {
-            T.Txt(g, "还没有共享文件夹，点右上角 ＋ 添加，对端将实时看到。", T.F(9.5f), C.Sub, lx + SideMini, y + WinR);
+            PaintHelpers.Txt(g, "还没有共享文件夹，点右上角 ＋ 添加，对端将实时看到。", PaintHelpers.F(9.5f), Palette.Sub, lx + SideMini, y + WinR);
         }
         y += System.Math.Max(hsrows, 40);
 
         // ---------- 共享文件区 ----------
         y += 12;
-        T.Txt(g, "共享文件  ·  " + files_.Count, T.F(10f, true), C.Text, lx, y + 2);
+        PaintHelpers.Txt(g, "共享文件  ·  " + files_.Count, PaintHelpers.F(10f, true), Palette.Text, lx, y + 2);
         btnAddFile_ = new Rectangle(lx + cw - 24, y, 22, 20);
         DrawPlusBtn(g, btnAddFile_, hoverBtn_ == 14);
         y += 24;
@@ -164,7 +164,7 @@ public partial class MainForm : Form {
             int ry = y + i * SideMini;
             if (ry + SideMini < clipB.Top || ry > clipB.Bottom) { continue; }
             if (hoverRow_ == 1000 + i || (i % 2 == 1)) {
-                using (SolidBrush rb = new SolidBrush(hoverRow_ == 1000 + i ? C.Hover : C.Card)) {
+                using (SolidBrush rb = new SolidBrush(hoverRow_ == 1000 + i ? Palette.Hover : Palette.Card)) {
                     g.FillRectangle(rb, lx, ry, cw, SideMini);
                 }
             }
@@ -172,57 +172,57 @@ public partial class MainForm : Form {
             int dp = f.Name.LastIndexOf('.');
             if (dp > 0 && dp < f.Name.Length - 1) { ext = f.Name.Substring(dp + 1).ToUpperInvariant(); }
             if (ext.Length > 4) { ext = ext.Substring(0, 4); }
-            using (SolidBrush fb = new SolidBrush(C.Accent)) { T.FillRound(g, fb, new Rectangle(lx + 12, ry + 12, 32, 32), 4); }
-            T.Txt(g, ext, T.F(8f, true), Color.White, lx + 16, ry + 21);
+            using (SolidBrush fb = new SolidBrush(Palette.Accent)) { PaintHelpers.FillRound(g, fb, new Rectangle(lx + 12, ry + 12, 32, 32), 4); }
+            PaintHelpers.Txt(g, ext, PaintHelpers.F(8f, true), Color.White, lx + 16, ry + 21);
             float fnw = ec[1] - SideMini - 8; if (fnw < 90) { fnw = 90; }
-            T.Txt(g, T.Ellipsize(g, f.Name, T.F(10.5f, true), fnw), T.F(10.5f, true), C.Text, lx + SideMini, ry + 9);
-            T.Txt(g, f.Sha1.Length > 16 ? f.Sha1.Substring(0, 16) + "…" : f.Sha1, T.F(8.5f), C.Sub, lx + SideMini, ry + 30);
-            T.Txt(g, T.Ellipsize(g, Cry.Size(f.Size), T.F(9.5f), ec[2] - ec[1] - 8), T.F(9.5f), C.Sub, lx + ec[1], ry + 19);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, f.Name, PaintHelpers.F(10.5f, true), fnw), PaintHelpers.F(10.5f, true), Palette.Text, lx + SideMini, ry + 9);
+            PaintHelpers.Txt(g, f.Sha1.Length > 16 ? f.Sha1.Substring(0, 16) + "…" : f.Sha1, PaintHelpers.F(8.5f), Palette.Sub, lx + SideMini, ry + 30);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, Crypto.Size(f.Size), PaintHelpers.F(9.5f), ec[2] - ec[1] - 8), PaintHelpers.F(9.5f), Palette.Sub, lx + ec[1], ry + 19);
             bool owner = f.OwnerId == node_.Id;
-            T.Txt(g, T.Ellipsize(g, owner ? "本机" : PeerName(f.OwnerId), T.F(9.5f), ec[3] - ec[2] - 8), T.F(9.5f), owner ? C.Green : C.Text, lx + ec[2], ry + 19);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, owner ? "本机" : PeerName(f.OwnerId), PaintHelpers.F(9.5f), ec[3] - ec[2] - 8), PaintHelpers.F(9.5f), owner ? Palette.Green : Palette.Text, lx + ec[2], ry + 19);
             if (owner) {
-                T.Txt(g, "● 已共享", T.F(9f), C.Green, lx + cw - 136, ry + 19);
-                T.Btn(g, FileRowRemove(ry), "移除", T.F(9.5f, true), hoverRow_ == 1000 + i, false, C.Red);
+                PaintHelpers.Txt(g, "● 已共享", PaintHelpers.F(9f), Palette.Green, lx + cw - 136, ry + 19);
+                PaintHelpers.Btn(g, FileRowRemove(ry), "移除", PaintHelpers.F(9.5f, true), hoverRow_ == 1000 + i, false, Palette.Red);
             } else {
                 Rectangle dlb = new Rectangle(lx + cw - 88, ry + 12, 72, 30);
-                T.Btn(g, dlb, "下载", T.F(9.5f, true), hoverRow_ == 1000 + i, false, C.Blue);
+                PaintHelpers.Btn(g, dlb, "下载", PaintHelpers.F(9.5f, true), hoverRow_ == 1000 + i, false, Palette.Blue);
                 double dp2; bool dpResume = progress_.TryGetValue(f.Fid, out dp2);
                 if (!dpResume) { long have = node_.PartialOffset(f.Fid); if (have > 0 && f.Size > have) { dp2 = (double)have / f.Size; } }
                 if (dp2 > 0 && dp2 < 1) {
-                    using (SolidBrush tr = new SolidBrush(C.Line)) { g.FillRectangle(tr, lx + SideMini, ry + BgGroupH, cw - 160, 4); }
-                    using (SolidBrush pgb = new SolidBrush(C.Blue)) { g.FillRectangle(pgb, lx + SideMini, ry + BgGroupH, (int)((cw - 160) * dp2), 4); }
+                    using (SolidBrush tr = new SolidBrush(Palette.Line)) { g.FillRectangle(tr, lx + SideMini, ry + BgGroupH, cw - 160, 4); }
+                    using (SolidBrush pgb = new SolidBrush(Palette.Blue)) { g.FillRectangle(pgb, lx + SideMini, ry + BgGroupH, (int)((cw - 160) * dp2), 4); }
                 }
             }
         }
-        if (files_.Count == 0) { T.Txt(g, "暂无共享文件，点右上角 ＋ 添加。", T.F(10f), C.Sub, lx + SideMini, y + 20); }
+        if (files_.Count == 0) { PaintHelpers.Txt(g, "暂无共享文件，点右上角 ＋ 添加。", PaintHelpers.F(10f), Palette.Sub, lx + SideMini, y + 20); }
         // 顶部淡出遮罩
-        T.TopFade(g, clipB, C.White, WinR);
+        PaintHelpers.TopFade(g, clipB, Palette.White, WinR);
         g.Restore(clipSt);
         if (browseOpen_) { DrawBrowsePanel(g); }
     }
 
     // —— 可拖边框 + 可点击排序 的表头 ——
     private void DrawTableHead(Graphics g, int x, int y, int w, int h, int[] xs, string[] names, int sortKey, bool desc, int hoverKey, List<Rectangle> hits) {
-        using (SolidBrush hb = new SolidBrush(C.Card)) { g.FillRectangle(hb, x, y, w, h); }
+        using (SolidBrush hb = new SolidBrush(Palette.Card)) { g.FillRectangle(hb, x, y, w, h); }
         for (int i = 0; i < names.Length; i++) {
             int tx = i == 0 ? x + 48 : x + xs[i] + 2;
             int tw = (i == 0 ? xs[1] - 48 : (i + 1 < xs.Length ? xs[i + 1] - xs[i] : w - xs[i])) - 6; if (i == 0 && tw < 40) { tw = 40; }
             Rectangle cell = new Rectangle(x + (i == 0 ? 0 : xs[i]), y, i == 0 ? xs[1] : (i + 1 < xs.Length ? xs[i + 1] - xs[i] : w - xs[i]), h);
             if (i == names.Length - 1) { cell.Width = x + w - cell.X; }
             hits.Add(cell);
-            if (hoverKey == i) { using (SolidBrush cb = new SolidBrush(C.Hover)) { T.FillRound(g, cb, cell, 3); } }
+            if (hoverKey == i) { using (SolidBrush cb = new SolidBrush(Palette.Hover)) { PaintHelpers.FillRound(g, cb, cell, 3); } }
             string txt = names[i];
             bool active = sortKey == i;
             if (active) { txt += desc ? " ▼" : " ▲"; }
-            using (SolidBrush sb = new SolidBrush(active ? C.Text : C.Sub)) {
-                g.DrawString(T.Ellipsize(g, txt, T.F(9f, true), tw - 8), T.F(9f, true), sb, tx, y + h / 2 - 8);
+            using (SolidBrush sb = new SolidBrush(active ? Palette.Text : Palette.Sub)) {
+                g.DrawString(PaintHelpers.Ellipsize(g, txt, PaintHelpers.F(9f, true), tw - 8), PaintHelpers.F(9f, true), sb, tx, y + h / 2 - 8);
             }
         }
     }
     private void DrawPlusBtn(Graphics g, Rectangle r, bool hover) {
-        using (SolidBrush b = new SolidBrush(hover ? C.Hover : C.White)) { T.FillRound(g, b, r, 4); }
-        using (Pen p = new Pen(C.Line)) { T.DrawRound(g, p, r, 4); }
-        using (Pen pk = new Pen(hover ? C.AccentText : C.Sub, 1.6f)) {
+        using (SolidBrush b = new SolidBrush(hover ? Palette.Hover : Palette.White)) { PaintHelpers.FillRound(g, b, r, 4); }
+        using (Pen p = new Pen(Palette.Line)) { PaintHelpers.DrawRound(g, p, r, 4); }
+        using (Pen pk = new Pen(hover ? Palette.AccentText : Palette.Sub, 1.6f)) {
             pk.StartCap = LineCap.Round; pk.EndCap = LineCap.Round;
             int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
             g.DrawLine(pk, cx - 5, cy, cx + 5, cy);
@@ -365,53 +365,53 @@ public partial class MainForm : Form {
     }
     private void DrawBrowsePanel(Graphics g) {
         Rectangle p = browseRect_;
-        using (SolidBrush sh = new SolidBrush(Color.FromArgb(45, 0, 0, 0))) { T.FillRound(g, sh, new Rectangle(p.X + 2, p.Y + 3, p.Width, p.Height), 8); }
-        using (SolidBrush wb = new SolidBrush(C.White)) { T.FillRound(g, wb, p, 8); }
-        using (Pen bd = new Pen(C.Line)) { T.DrawRound(g, bd, p, 8); }
+        using (SolidBrush sh = new SolidBrush(Color.FromArgb(45, 0, 0, 0))) { PaintHelpers.FillRound(g, sh, new Rectangle(p.X + 2, p.Y + 3, p.Width, p.Height), 8); }
+        using (SolidBrush wb = new SolidBrush(Palette.White)) { PaintHelpers.FillRound(g, wb, p, 8); }
+        using (Pen bd = new Pen(Palette.Line)) { PaintHelpers.DrawRound(g, bd, p, 8); }
         string host = browseShare_ != null ? (browseShare_.OwnerId == node_.Id ? "本机" : browseShare_.OwnerName) : string.Empty;
-        T.Txt(g, T.Ellipsize(g, browseShare_ != null ? browseShare_.Name : string.Empty, T.F(10f, true), p.Width - 60), T.F(10f, true), C.Text, p.X + 14, p.Y + 8);
+        PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, browseShare_ != null ? browseShare_.Name : string.Empty, PaintHelpers.F(10f, true), p.Width - 60), PaintHelpers.F(10f, true), Palette.Text, p.X + 14, p.Y + 8);
         string sub = "来自 " + host + "   ·   " + (browsePath_.Length == 0 ? "根目录" : "/" + browsePath_);
-        T.Txt(g, T.Ellipsize(g, sub, T.F(8.5f), p.Width - 28), T.F(8.5f), C.Sub, p.X + 14, p.Y + 26);
-        using (Pen ln = new Pen(C.LineSoft)) { g.DrawLine(ln, p.X + 8, p.Y + 44, p.Right - 8, p.Y + 44); }
+        PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, sub, PaintHelpers.F(8.5f), p.Width - 28), PaintHelpers.F(8.5f), Palette.Sub, p.X + 14, p.Y + 26);
+        using (Pen ln = new Pen(Palette.LineSoft)) { g.DrawLine(ln, p.X + 8, p.Y + 44, p.Right - 8, p.Y + 44); }
         // 列表区（裁剪，滚动不画出面板）
         Rectangle li = new Rectangle(p.X + 12, p.Y + BgGroupH, p.Width - 24, p.Height - BgGroupH - 26);
         GraphicsState gs = g.Save();
         g.SetClip(li, CombineMode.Intersect);
         int iy = li.Top;
-        if (browseLoading_) { T.Txt(g, "正在读取目录…", T.F(9.5f), C.Sub, li.X + 8, iy + WinR); }
-        else if (browseErr_) { T.Txt(g, "读取失败（共享不存在或无读取权限）", T.F(9.5f), C.Red, li.X + 8, iy + WinR); }
+        if (browseLoading_) { PaintHelpers.Txt(g, "正在读取目录…", PaintHelpers.F(9.5f), Palette.Sub, li.X + 8, iy + WinR); }
+        else if (browseErr_) { PaintHelpers.Txt(g, "读取失败（共享不存在或无读取权限）", PaintHelpers.F(9.5f), Palette.Red, li.X + 8, iy + WinR); }
         else {
             if (browsePath_.Length > 0) {
                 Rectangle up = new Rectangle(li.X, iy + 1, li.Width, 28);
-                if (hoverBrowse_ == -2) { using (SolidBrush hb = new SolidBrush(C.Hover)) { T.FillRound(g, hb, up, 4); } }
-                T.Txt(g, "← 返回上级", T.F(9.5f, true), C.AccentText, li.X + 8, iy + 6);
+                if (hoverBrowse_ == -2) { using (SolidBrush hb = new SolidBrush(Palette.Hover)) { PaintHelpers.FillRound(g, hb, up, 4); } }
+                PaintHelpers.Txt(g, "← 返回上级", PaintHelpers.F(9.5f, true), Palette.AccentText, li.X + 8, iy + 6);
                 iy += 30;
             }
             for (int i = 0; i < browseItems_.Count; i++) {
                 ShareEntry e = browseItems_[i];
                 Rectangle r = new Rectangle(li.X, iy, li.Width, 30);
                 if (iy + 30 > li.Bottom) { break; }
-                if (hoverBrowse_ == i) { using (SolidBrush hb = new SolidBrush(C.Hover)) { T.FillRound(g, hb, r, 4); } }
-                using (SolidBrush ib = new SolidBrush(e.Dir ? C.Accent : C.Sub)) { T.FillRound(g, ib, new Rectangle(li.X + 4, iy + 6, 18, 18), 3); }
+                if (hoverBrowse_ == i) { using (SolidBrush hb = new SolidBrush(Palette.Hover)) { PaintHelpers.FillRound(g, hb, r, 4); } }
+                using (SolidBrush ib = new SolidBrush(e.Dir ? Palette.Accent : Palette.Sub)) { PaintHelpers.FillRound(g, ib, new Rectangle(li.X + 4, iy + 6, 18, 18), 3); }
                 if (e.Dir) { using (Pen fp = new Pen(Color.White, 1.2f)) { g.DrawRectangle(fp, li.X + 8, iy + 12, WinR, 7); } }
-                else { T.Txt(g, "F", T.F(8f, true), Color.White, li.X + WinR, iy + 8); }
-                T.Txt(g, T.Ellipsize(g, e.Name, T.F(9.5f), li.Width - 190), T.F(9.5f), e.Dir ? C.Text : C.Text, li.X + 30, iy + 7);
+                else { PaintHelpers.Txt(g, "F", PaintHelpers.F(8f, true), Color.White, li.X + WinR, iy + 8); }
+                PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, e.Name, PaintHelpers.F(9.5f), li.Width - 190), PaintHelpers.F(9.5f), e.Dir ? Palette.Text : Palette.Text, li.X + 30, iy + 7);
                 if (!e.Dir) {
-                    T.Txt(g, Cry.Size(e.Size), T.F(8.5f), C.Sub, r.Right - 158, iy + 9);
+                    PaintHelpers.Txt(g, Crypto.Size(e.Size), PaintHelpers.F(8.5f), Palette.Sub, r.Right - 158, iy + 9);
                     Rectangle drl = new Rectangle(r.Right - 66, iy + 4, 62, 22);
-                    T.Btn(g, drl, "下载", T.F(8.5f, true), hoverBrowse_ == i, false, C.Blue);
+                    PaintHelpers.Btn(g, drl, "下载", PaintHelpers.F(8.5f, true), hoverBrowse_ == i, false, Palette.Blue);
                     // 该文件正在下载 → 在行下方画一条标记线
                     string k = PeerNode.ShareKey(browseShare_.Id, browsePath_.Length == 0 ? e.Name : browsePath_ + "/" + e.Name);
                     double pv; if (progress_.TryGetValue(k, out pv) && pv < 1) {
-                        using (SolidBrush tb = new SolidBrush(C.Blue)) { g.FillRectangle(tb, li.X + 30, iy + 27, li.Width - 110, 2); }
+                        using (SolidBrush tb = new SolidBrush(Palette.Blue)) { g.FillRectangle(tb, li.X + 30, iy + 27, li.Width - 110, 2); }
                     }
                 }
                 iy += 30;
             }
-            if (browseItems_.Count == 0 && browsePath_.Length == 0) { T.Txt(g, "（空目录）", T.F(9.5f), C.Sub, li.X + 8, iy + 8); }
+            if (browseItems_.Count == 0 && browsePath_.Length == 0) { PaintHelpers.Txt(g, "（空目录）", PaintHelpers.F(9.5f), Palette.Sub, li.X + 8, iy + 8); }
         }
         g.Restore(gs);
-        T.Txt(g, "目录点击进入 · 文件点「下载」先选保存位置", T.F(8f), C.Sub, p.X + 14, p.Bottom - 20);
+        PaintHelpers.Txt(g, "目录点击进入 · 文件点「下载」先选保存位置", PaintHelpers.F(8f), Palette.Sub, p.X + 14, p.Bottom - 20);
     }
     private void ClickBrowse(Point p) {
         Rectangle li = new Rectangle(browseRect_.X + 12, browseRect_.Y + BgGroupH, browseRect_.Width - 24, browseRect_.Height - BgGroupH - 26);

@@ -780,7 +780,7 @@ namespace Ls
         {
             // lastPasteMs_ is updated only when a paste is accepted, so repeats keep being dropped
             // until 300 ms after the last accepted one.
-            long now = Cry.Now();
+            long now = Crypto.Now();
             // ignore repeats arriving within 300ms
             if (now - lastPasteMs_ < 300) return;
             lastPasteMs_ = now;
@@ -841,7 +841,7 @@ namespace Ls
                 // An empty id from SendImage means the send failed, and the failure is reported in
                 // lastLog_.
                 string id = node_.SendImage(data, name, thumb, fname, Conv.SendTarget(chatTarget_, node_.Id));
-                lastLog_ = id.Length > 0 ? "已发送剪贴板图片（" + Cry.Size(data.Length) + "）" : "图片发送失败（超过 4 MB 或格式不支持）";
+                lastLog_ = id.Length > 0 ? "已发送剪贴板图片（" + Crypto.Size(data.Length) + "）" : "图片发送失败（超过 4 MB 或格式不支持）";
                 selPeer_ = 0;
                 Invalidate();
                 // This returns true even after a failed send, so no text paste is tried for the

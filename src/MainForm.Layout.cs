@@ -124,7 +124,7 @@ namespace Ls {
       }
       Rectangle full = new Rectangle(0, 0, ClientSize.Width, ClientSize.Height);
       bool round = !IsMaximized() && !rdFs_ && full.Width >= 20 && full.Height >= 20;
-      Region next = round ? T.RoundRegion(full, WinR) : null;
+      Region next = round ? PaintHelpers.RoundRegion(full, WinR) : null;
       Region old = winRegion_;
       winRegion_ = next;
       Region = next;
@@ -186,7 +186,7 @@ namespace Ls {
       nickField_ = new Rectangle(avatarPanel_.X + 14, avatarPanel_.Y + 62, avatarPanel_.Width - 28, 26);
       avatarSw_.Clear();
       int aox = avatarPanel_.X + 14, aoy = avatarPanel_.Y + 100;
-      for (int i = 0; i < T.Palette.Length; i++)
+      for (int i = 0; i < PaintHelpers.AvatarColors.Length; i++)
         avatarSw_.Add(new Rectangle(aox + (i % 6) * BgSwatches, aoy + (i / 6) * BgSwatches, 28, 28));
       avatarShape_.Clear();
       int shop = aoy + 72 + 14;
@@ -247,9 +247,9 @@ namespace Ls {
     private void InitImeHosts() {
       inputHost_ = new ImeTextBox();
       inputHost_.BorderStyle = BorderStyle.None;
-      inputHost_.BackColor = C.Field;
-      inputHost_.ForeColor = C.Text;
-      inputHost_.Font = T.F(10.5f);
+      inputHost_.BackColor = Palette.Field;
+      inputHost_.ForeColor = Palette.Text;
+      inputHost_.Font = PaintHelpers.F(10.5f);
       inputHost_.Multiline = true;
       inputHost_.WordWrap = true;
       inputHost_.AcceptsReturn = false;
@@ -272,9 +272,9 @@ namespace Ls {
 
       searchHost_ = new ImeTextBox();
       searchHost_.BorderStyle = BorderStyle.None;
-      searchHost_.BackColor = C.Field;
-      searchHost_.ForeColor = C.Text;
-      searchHost_.Font = T.F(9.5f);
+      searchHost_.BackColor = Palette.Field;
+      searchHost_.ForeColor = Palette.Text;
+      searchHost_.Font = PaintHelpers.F(9.5f);
       searchHost_.Multiline = false;
       searchHost_.TabStop = false;
       searchHost_.TextChanged += delegate { HostTextChanged(true); };
@@ -293,9 +293,9 @@ namespace Ls {
 
       nickHost_ = new ImeTextBox();
       nickHost_.BorderStyle = BorderStyle.None;
-      nickHost_.BackColor = C.Field;
-      nickHost_.ForeColor = C.Text;
-      nickHost_.Font = T.F(9.5f);
+      nickHost_.BackColor = Palette.Field;
+      nickHost_.ForeColor = Palette.Text;
+      nickHost_.Font = PaintHelpers.F(9.5f);
       nickHost_.Multiline = false;
       nickHost_.TabStop = false;
       nickHost_.TextChanged += delegate { if (!syncingHost_) Invalidate(); };

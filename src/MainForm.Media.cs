@@ -32,34 +32,34 @@ namespace Ls
             }
             viewerRect_ = card;
             using (SolidBrush sh = new SolidBrush(Color.FromArgb(60, 0, 0, 0)))
-                T.FillRound(g, sh, new Rectangle(card.X + 4, card.Y + 6, card.Width, card.Height), 14);
+                PaintHelpers.FillRound(g, sh, new Rectangle(card.X + 4, card.Y + 6, card.Width, card.Height), 14);
             using (SolidBrush sh = new SolidBrush(Color.FromArgb(28, 0, 0, 0)))
-                T.FillRound(g, sh, new Rectangle(card.X + 1, card.Y + 2, card.Width, card.Height), 14);
-            using (SolidBrush card_b = new SolidBrush(C.White))
-                T.FillRound(g, card_b, card, 12);
-            using (Pen border = new Pen(Color.FromArgb(225, 225, 228))) T.DrawRound(g, border, card, 12);
+                PaintHelpers.FillRound(g, sh, new Rectangle(card.X + 1, card.Y + 2, card.Width, card.Height), 14);
+            using (SolidBrush card_b = new SolidBrush(Palette.White))
+                PaintHelpers.FillRound(g, card_b, card, 12);
+            using (Pen border = new Pen(Color.FromArgb(225, 225, 228))) PaintHelpers.DrawRound(g, border, card, 12);
 
             int bottomReserve = viewerFull_ ? 66 : 14;
             viewerCanvas_ = new Rectangle(card.X + 14, card.Y + 80, card.Width - 28, card.Height - 80 - bottomReserve);
             string dimension = im != null ? im.Width + " × " + im.Height : "—";
             double fit = ViewerFitScale(im);
             double cur = viewerZoom_ > 0 ? viewerZoom_ : fit;
-            string info = dimension + (viewerSize_ > 0 ? "  ·  " + Cry.Size(viewerSize_) : "") + "  ·  " + (int)Math.Round(cur * 100) + "%";
-            T.Txt(g, T.Ellipsize(g, viewerName_, T.F(11f, true), card.Width - 110), T.F(11f, true), C.Text, card.X + 20, card.Y + 14);
-            if (viewerSaved_.Length > 0) T.Txt(g, T.Ellipsize(g, viewerSaved_, T.F(8.5f), card.Width - 110), T.F(8.5f), viewerSaved_.StartsWith("已保存") || viewerSaved_.StartsWith("已复制") ? C.Green : C.Sub, card.X + 20, card.Y + 37);
-            else T.Txt(g, info, T.F(8.5f), C.Sub, card.X + 20, card.Y + 37);
+            string info = dimension + (viewerSize_ > 0 ? "  ·  " + Crypto.Size(viewerSize_) : "") + "  ·  " + (int)Math.Round(cur * 100) + "%";
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, viewerName_, PaintHelpers.F(11f, true), card.Width - 110), PaintHelpers.F(11f, true), Palette.Text, card.X + 20, card.Y + 14);
+            if (viewerSaved_.Length > 0) PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, viewerSaved_, PaintHelpers.F(8.5f), card.Width - 110), PaintHelpers.F(8.5f), viewerSaved_.StartsWith("已保存") || viewerSaved_.StartsWith("已复制") ? Palette.Green : Palette.Sub, card.X + 20, card.Y + 37);
+            else PaintHelpers.Txt(g, info, PaintHelpers.F(8.5f), Palette.Sub, card.X + 20, card.Y + 37);
 
             viewerCloseR_ = new Rectangle(card.Right - 46, card.Y + 12, 30, 30);
-            if (hoverViewer_ == 100) using (SolidBrush hv = new SolidBrush(C.Hover)) T.FillRound(g, hv, viewerCloseR_, 8);
-            using (Pen xp = new Pen(C.Sub, 1.5f))
+            if (hoverViewer_ == 100) using (SolidBrush hv = new SolidBrush(Palette.Hover)) PaintHelpers.FillRound(g, hv, viewerCloseR_, 8);
+            using (Pen xp = new Pen(Palette.Sub, 1.5f))
             {
                 int x1 = viewerCloseR_.X + WinR, y1 = viewerCloseR_.Y + WinR;
                 g.DrawLine(xp, x1, y1, x1 + WinR, y1 + WinR); g.DrawLine(xp, x1 + WinR, y1, x1, y1 + WinR);
             }
 
-            using (Pen lp = new Pen(C.LineSoft)) g.DrawLine(lp, card.X + 1, card.Y + 66, card.Right - 1, card.Y + 66);
+            using (Pen lp = new Pen(Palette.LineSoft)) g.DrawLine(lp, card.X + 1, card.Y + 66, card.Right - 1, card.Y + 66);
             using (SolidBrush sb = new SolidBrush(Color.FromArgb(246, 247, 249)))
-                T.FillRound(g, sb, viewerCanvas_, WinR);
+                PaintHelpers.FillRound(g, sb, viewerCanvas_, WinR);
 
             if (im != null)
             {
@@ -67,7 +67,7 @@ namespace Ls
                 int dh = Math.Max(1, (int)Math.Round(im.Height * cur));
                 viewerImgR_ = new Rectangle(viewerCanvas_.X + (viewerCanvas_.Width - dw) / 2 + (int)viewerPanX_, viewerCanvas_.Y + (viewerCanvas_.Height - dh) / 2 + (int)viewerPanY_, dw, dh);
                 GraphicsState gs = g.Save();
-                using (GraphicsPath cip = T.Round(viewerCanvas_, WinR)) g.SetClip(cip, CombineMode.Intersect);
+                using (GraphicsPath cip = PaintHelpers.Round(viewerCanvas_, WinR)) g.SetClip(cip, CombineMode.Intersect);
                 g.InterpolationMode = dw < im.Width ? InterpolationMode.HighQualityBicubic : InterpolationMode.NearestNeighbor;
                 g.PixelOffsetMode = PixelOffsetMode.HighQuality;
                 g.DrawImage(im, viewerImgR_);
@@ -75,7 +75,7 @@ namespace Ls
                     g.DrawRectangle(edge, viewerImgR_.X, viewerImgR_.Y, Math.Max(0, viewerImgR_.Width - 1), Math.Max(0, viewerImgR_.Height - 1));
                 g.Restore(gs);
             }
-            else { viewerImgR_ = Rectangle.Empty; T.Txt(g, "原图不可用（文件已被清理）", T.F(10f), C.Sub, viewerCanvas_.X + 16, viewerCanvas_.Y + 16); }
+            else { viewerImgR_ = Rectangle.Empty; PaintHelpers.Txt(g, "原图不可用（文件已被清理）", PaintHelpers.F(10f), Palette.Sub, viewerCanvas_.X + 16, viewerCanvas_.Y + 16); }
 
             // floating tool pill
             int ts = 38, tp = 48, pp = 8, gg = 2;
@@ -85,26 +85,26 @@ namespace Ls
             if (py + tp > contentR_.Bottom - WinR) py = card.Bottom - tp - 14;   // no room below - place inside
             viewerPill_ = new Rectangle(px, py, pw, tp);
             using (SolidBrush sh = new SolidBrush(Color.FromArgb(48, 0, 0, 0)))
-                T.FillRound(g, sh, new Rectangle(px + 2, py + 3, pw, tp), tp / 2);
-            using (SolidBrush pb = new SolidBrush(C.White)) T.FillRound(g, pb, viewerPill_, tp / 2);
-            using (Pen pbord = new Pen(Color.FromArgb(226, 226, 229))) T.DrawRound(g, pbord, viewerPill_, tp / 2);
+                PaintHelpers.FillRound(g, sh, new Rectangle(px + 2, py + 3, pw, tp), tp / 2);
+            using (SolidBrush pb = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, pb, viewerPill_, tp / 2);
+            using (Pen pbord = new Pen(Color.FromArgb(226, 226, 229))) PaintHelpers.DrawRound(g, pbord, viewerPill_, tp / 2);
             viewerToolR_.Clear();
             for (int i = 0; i < 7; i++)
             {
                 Rectangle br = new Rectangle(px + pp + i * (ts + gg), py + (tp - 34) / 2, ts, 34);
                 viewerToolR_.Add(br);
                 if (hoverViewer_ == i + 1 || (i == 6 && viewerMore_))
-                    using (SolidBrush hv = new SolidBrush(C.Hover)) T.FillRound(g, hv, br, 8);
-                Color icoC = (i == 6 && viewerMore_) ? C.Accent : C.Text;
+                    using (SolidBrush hv = new SolidBrush(Palette.Hover)) PaintHelpers.FillRound(g, hv, br, 8);
+                Color icoC = (i == 6 && viewerMore_) ? Palette.Accent : Palette.Text;
                 DrawViewerIcon(g, i, br, icoC);
             }
             if (hoverViewer_ >= 1 && hoverViewer_ <= 7 && !viewerMore_)
             {
                 string tip = ViewerToolTip(hoverViewer_ - 1);
-                Font ht = T.F(8.5f); SizeF sz2 = g.MeasureString(tip, ht);
+                Font ht = PaintHelpers.F(8.5f); SizeF sz2 = g.MeasureString(tip, ht);
                 Rectangle tb = new Rectangle(viewerToolR_[hoverViewer_ - 1].X + viewerToolR_[hoverViewer_ - 1].Width / 2 - (int)sz2.Width / 2 - 9, py - 30, (int)sz2.Width + 18, 24);
-                using (SolidBrush dk = new SolidBrush(Color.FromArgb(45, 45, 48))) T.FillRound(g, dk, tb, 6);
-                T.Txt(g, tip, ht, Color.White, tb.X + 9, tb.Y + 4);
+                using (SolidBrush dk = new SolidBrush(Color.FromArgb(45, 45, 48))) PaintHelpers.FillRound(g, dk, tb, 6);
+                PaintHelpers.Txt(g, tip, ht, Color.White, tb.X + 9, tb.Y + 4);
             }
             if (viewerMore_)
             {
@@ -114,15 +114,15 @@ namespace Ls
                 if (mr.Y < contentR_.Top + 8) mr.Y = viewerPill_.Bottom + 8;
                 viewerMenuR_ = mr;
                 viewerMenuItemR_.Clear();
-                using (SolidBrush sh = new SolidBrush(Color.FromArgb(52, 0, 0, 0))) T.FillRound(g, sh, new Rectangle(mr.X + 2, mr.Y + 3, mw, mh), 8);
-                using (SolidBrush mb = new SolidBrush(C.White)) T.FillRound(g, mb, mr, 8);
-                using (Pen mp = new Pen(Color.FromArgb(226, 226, 229))) T.DrawRound(g, mp, mr, 8);
+                using (SolidBrush sh = new SolidBrush(Color.FromArgb(52, 0, 0, 0))) PaintHelpers.FillRound(g, sh, new Rectangle(mr.X + 2, mr.Y + 3, mw, mh), 8);
+                using (SolidBrush mb = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, mb, mr, 8);
+                using (Pen mp = new Pen(Color.FromArgb(226, 226, 229))) PaintHelpers.DrawRound(g, mp, mr, 8);
                 for (int k = 0; k < mu.Length; k++)
                 {
                     Rectangle ir = new Rectangle(mr.X + mpad, mr.Y + mpad + k * mih, mw - mpad * 2, mih);
                     viewerMenuItemR_.Add(ir);
-                    if (viewerMenuHover_ == k) using (SolidBrush hv = new SolidBrush(C.Hover)) T.FillRound(g, hv, ir, 6);
-                    T.Txt(g, mu[k], T.F(9.5f), k == 2 ? C.Sub : C.Text, ir.X + WinR, ir.Y + 8);
+                    if (viewerMenuHover_ == k) using (SolidBrush hv = new SolidBrush(Palette.Hover)) PaintHelpers.FillRound(g, hv, ir, 6);
+                    PaintHelpers.Txt(g, mu[k], PaintHelpers.F(9.5f), k == 2 ? Palette.Sub : Palette.Text, ir.X + WinR, ir.Y + 8);
                 }
             }
             else { viewerMenuR_ = Rectangle.Empty; viewerMenuItemR_.Clear(); }
@@ -252,7 +252,7 @@ namespace Ls
                         else
                         {
                             string r = node_.SendImage(payload, ext, thumb, Path.GetFileName(ofd.FileName), Conv.SendTarget(chatTarget_, node_.Id));
-                            lastLog_ = r.Length > 0 ? "已发送图片: " + Path.GetFileName(ofd.FileName) + "（" + Cry.Size(payload.Length) + "）" : "图片发送失败（超过 4 MB 或格式不支持）";
+                            lastLog_ = r.Length > 0 ? "已发送图片: " + Path.GetFileName(ofd.FileName) + "（" + Crypto.Size(payload.Length) + "）" : "图片发送失败（超过 4 MB 或格式不支持）";
                         }
                     }
                 }
@@ -353,7 +353,7 @@ namespace Ls
                 if (payload == null || thumb == null) { lastLog_ = "截图无法编码"; return; }
                 string name = "截图-" + DateTime.Now.ToString("yyyyMMdd-HHmmss") + ext;
                 string r = node_.SendImage(payload, ext, thumb, name, Conv.SendTarget(chatTarget_, node_.Id));
-                lastLog_ = r.Length > 0 ? "已发送截图（" + Cry.Size(payload.Length) + "）" : "图片发送失败（超过 4 MB 或格式不支持）";
+                lastLog_ = r.Length > 0 ? "已发送截图（" + Crypto.Size(payload.Length) + "）" : "图片发送失败（超过 4 MB 或格式不支持）";
             }
             finally { shot.Dispose(); }
             Invalidate();

@@ -22,12 +22,12 @@ namespace Ls
             int n = c.Readers == null ? 0 : c.Readers.Count;
             string st = ReadStatus(c.Priv, n);
             if (st.Length == 0) return;
-            Font f = T.F(9);
+            Font f = PaintHelpers.F(9);
             SizeF sz = g.MeasureString(st, f);
             int sx = bx - WinR - (int)sz.Width;
             if (sx < msgR_.Left + 8) return;     //气泡太宽时让位，避免盖住消息体
             int sy = by + (bh - (int)sz.Height) / 2;
-            T.Txt(g, st, f, n > 0 ? C.Accent : C.Sub, sx, sy);
+            PaintHelpers.Txt(g, st, f, n > 0 ? Palette.Accent : Palette.Sub, sx, sy);
         }
         //消息体里的截图与文字
         void DrawBubbleBody(Graphics g, ChatItem c, Image im, int tw, int th,
@@ -37,11 +37,11 @@ namespace Ls
             if (im != null && tw > 0 && th > 0)
             {
                 Rectangle ir = new Rectangle(bx + 12, ty, tw, th);
-                GraphicsState sv = T.ClipRound(g, ir, 6);
+                GraphicsState sv = PaintHelpers.ClipRound(g, ir, 6);
                 g.InterpolationMode = InterpolationMode.HighQualityBicubic;
                 g.DrawImage(im, ir);
                 g.Restore(sv);
-                using (Pen p = new Pen(Color.FromArgb(70, 0, 0, 0))) T.DrawRound(g, p, ir, 6);
+                using (Pen p = new Pen(Color.FromArgb(70, 0, 0, 0))) PaintHelpers.DrawRound(g, p, ir, 6);
                 ty = ir.Bottom + 6;
                 chatImgHits_.Add(ir);
                 chatImgItems_.Add(c);
@@ -53,21 +53,21 @@ namespace Ls
             for (int k = 0; k < ln.Count; k++)
             {
                 if (EmojiArt.Contains(ln[k]))
-                    EmojiArt.DrawLine(g, ln[k], T.F(9), txtColor, bx + 12, ty + k * lh, em, lh);
+                    EmojiArt.DrawLine(g, ln[k], PaintHelpers.F(9), txtColor, bx + 12, ty + k * lh, em, lh);
                 else
-                    T.Txt(g, ln[k], T.F(9), txtColor, bx + 12, ty + k * lh);
+                    PaintHelpers.Txt(g, ln[k], PaintHelpers.F(9), txtColor, bx + 12, ty + k * lh);
             }
         }
         //聊天文件卡片
         Rectangle DrawFileChip(Graphics g, ChatItem c, int x, int y, int w, int h)
         {
             Rectangle r = new Rectangle(x, y, w, h);
-            using (SolidBrush b = new SolidBrush(c.Self ? Color.FromArgb(45, 255, 255, 255) : C.Field))
-                T.FillRound(g, b, r, 6);
-            using (Pen p = new Pen(c.Self ? Color.FromArgb(80, 255, 255, 255) : C.Line))
-                T.DrawRound(g, p, r, 6);
+            using (SolidBrush b = new SolidBrush(c.Self ? Color.FromArgb(45, 255, 255, 255) : Palette.Field))
+                PaintHelpers.FillRound(g, b, r, 6);
+            using (Pen p = new Pen(c.Self ? Color.FromArgb(80, 255, 255, 255) : Palette.Line))
+                PaintHelpers.DrawRound(g, p, r, 6);
             int px = r.X + 11, py = r.Y + 11;
-            Color fgc = c.Self ? Color.White : C.Blue;
+            Color fgc = c.Self ? Color.White : Palette.Blue;
             using (Pen p = new Pen(fgc, 1.3f))
             {
                 p.StartCap = LineCap.Round; p.EndCap = LineCap.Round;
@@ -105,13 +105,13 @@ namespace Ls
                 else if (dl >= 1) st = "已下载";
                 else if (off > 0 && c.ImgSize > off) st = "继续下载 " + pct + "%";
             }
-            string meta = (c.ImgSize > 0 ? Cry.Size(c.ImgSize) + " · " : string.Empty) + st;
-            Font metaFont = T.F(8);
+            string meta = (c.ImgSize > 0 ? Crypto.Size(c.ImgSize) + " · " : string.Empty) + st;
+            Font metaFont = PaintHelpers.F(8);
             int maxm = w - 42; if (spd.Length > 0) { if (g.MeasureString(meta, metaFont).Width > maxm) meta = meta.Replace(spd, string.Empty); }
-            T.Txt(g, T.Ellipsize(g, c.ImgName.Length > 0 ? c.ImgName : "文件", T.F(9, true), w - 62),
-                  T.F(9, true), c.Self ? Color.White : C.Text, r.X + 34, r.Y + 8);
-            T.Txt(g, T.Ellipsize(g, meta, metaFont, maxm), metaFont,
-                  c.Self ? Color.FromArgb(210, 255, 255, 255) : C.Sub, r.X + 34, r.Y + 25);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, c.ImgName.Length > 0 ? c.ImgName : "文件", PaintHelpers.F(9, true), w - 62),
+                  PaintHelpers.F(9, true), c.Self ? Color.White : Palette.Text, r.X + 34, r.Y + 8);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, meta, metaFont, maxm), metaFont,
+                  c.Self ? Color.FromArgb(210, 255, 255, 255) : Palette.Sub, r.X + 34, r.Y + 25);
             chatFileHits_.Add(r);
             chatFileItems_.Add(c);
             return r;
@@ -140,7 +140,7 @@ namespace Ls
                 string chat = string.Empty;
                 if (c.ImgName.Length > 0)
                 {
-                    string cp = System.IO.Path.Combine(System.IO.Path.Combine(node_.Config.DataDir, "downloads"), Cry.SafeName(c.ImgName));
+                    string cp = System.IO.Path.Combine(System.IO.Path.Combine(node_.Config.DataDir, "downloads"), Crypto.SafeName(c.ImgName));
                     try
                     {
                         if (System.IO.File.Exists(cp)
@@ -180,7 +180,7 @@ namespace Ls
                     string dir = PromptSaveChatFile(c);
                     if (dir == null) { lastLog_ = "已取消，未开始下载: " + c.ImgName; return; }
                     saveDest_[sk] = dir;
-                    saveName_[sk] = Cry.SafeName(c.ImgName.Length > 0 ? c.ImgName : "文件");
+                    saveName_[sk] = Crypto.SafeName(c.ImgName.Length > 0 ? c.ImgName : "文件");
                     SaveSaveDests();
                     // 续传进度要在开始下载前取
                     long off0 = node_.PartialOffset(PeerNode.ChatFileKey(c.FileId));
@@ -204,7 +204,7 @@ namespace Ls
             using (SaveFileDialog dlg = new SaveFileDialog())
             {
                 dlg.Title = "保存文件";
-                dlg.FileName = Cry.SafeName(name.Length > 0 ? name : "文件");
+                dlg.FileName = Crypto.SafeName(name.Length > 0 ? name : "文件");
                 if (lastSaveDir_.Length > 0 && System.IO.Directory.Exists(lastSaveDir_)) dlg.InitialDirectory = lastSaveDir_;
                 if (dlg.ShowDialog(this) != DialogResult.OK || dlg.FileName.Length == 0) return null;
                 try { lastSaveDir_ = System.IO.Path.GetDirectoryName(System.IO.Path.GetFullPath(dlg.FileName)); }
@@ -235,7 +235,7 @@ namespace Ls
                     if (fid.Length > 0)
                     {
                         string alt = System.IO.Path.Combine(
-                            dlDir, Cry.SafeName(fid));
+                            dlDir, Crypto.SafeName(fid));
                         if (System.IO.File.Exists(alt)) src = alt;
                     }
                 }
@@ -267,11 +267,11 @@ namespace Ls
             {
                 string p = System.IO.Path.Combine(node_.Config.DataDir, "savedest.json");
                 if (!System.IO.File.Exists(p)) return;
-                Dictionary<string, object> m = J.Parse(System.IO.File.ReadAllText(p));
+                Dictionary<string, object> m = Json.Parse(System.IO.File.ReadAllText(p));
                 if (m == null) return;
                 foreach (KeyValuePair<string, object> kv in m)
                 {
-                    string v = J.S(kv.Value);
+                    string v = Json.S(kv.Value);
                     if (kv.Key.Length > 0 && v.Length > 0) saveDest_[kv.Key] = v;
                 }
             }
@@ -282,9 +282,9 @@ namespace Ls
         {
             try
             {
-                Dictionary<string, object> m = J.Obj();
+                Dictionary<string, object> m = Json.Obj();
                 foreach (KeyValuePair<string, string> kv in saveDest_) m[kv.Key] = kv.Value;
-                System.IO.File.WriteAllText(System.IO.Path.Combine(node_.Config.DataDir, "savedest.json"), J.Stringify(m));
+                System.IO.File.WriteAllText(System.IO.Path.Combine(node_.Config.DataDir, "savedest.json"), Json.Stringify(m));
             }
             catch { }
         }
@@ -325,7 +325,7 @@ namespace Ls
                 }
                 else
                 {
-                    byte[] bytes = Cry.UnB64(viewerB64_);
+                    byte[] bytes = Crypto.UnB64(viewerB64_);
                     if (bytes != null && bytes.Length > 0) viewerCacheImg_ = Image.FromStream(new System.IO.MemoryStream(bytes));
                 }
             }
@@ -363,7 +363,7 @@ namespace Ls
             int[] imH = new int[cs.Count];
             for (int i = 0; i < cs.Count; i++)
             {
-                cws[i] = cs[i].Text.Length > 0 ? EmojiArt.WrapRich(g, cs[i].Text, T.F(9), 400, 15f) : new List<string>();
+                cws[i] = cs[i].Text.Length > 0 ? EmojiArt.WrapRich(g, cs[i].Text, PaintHelpers.F(9), 400, 15f) : new List<string>();
                 if (cs[i].Img.Length > 0 || cs[i].ImgFile.Length > 0)
                 {
                     Image im = ChatImage(cs[i]);
@@ -387,7 +387,7 @@ namespace Ls
                     Image im = imH[i] > 0 ? ChatImage(c) : null;
                     float maxl = 0;
                     for (int j = 0; j < cw.Count; j++)
-                        maxl = Math.Max(maxl, EmojiArt.Contains(cw[j]) ? EmojiArt.MeasureLine(g, cw[j], T.F(9), 15f) : g.MeasureString(cw[j], T.F(9)).Width);
+                        maxl = Math.Max(maxl, EmojiArt.Contains(cw[j]) ? EmojiArt.MeasureLine(g, cw[j], PaintHelpers.F(9), 15f) : g.MeasureString(cw[j], PaintHelpers.F(9)).Width);
                     bool file = c.FileId.Length > 0;
                     int bw = Math.Max(imW[i] > 0 ? imW[i] + 24 : 0, (int)maxl + 24);
                     if (file) bw = Math.Max(bw, 324);
@@ -399,45 +399,45 @@ namespace Ls
                     if (c.Self)
                     {
                         DrawSelfStatus(g, c, x, by, box.Height);
-                        using (SolidBrush b = new SolidBrush(C.Accent)) T.FillRound(g, b, box, 8);
-                        T.Avatar(g, new Rectangle(msgR_.Right - 32, y + 20, 28, 28), node_.Id, First(node_.Name), node_.Avatar, node_.Photo());
-                        T.Txt(g, c.Name + "  " + T.Clock(c.Ts), T.F(9), C.Sub, x + bw - 110, y + 4);
+                        using (SolidBrush b = new SolidBrush(Palette.Accent)) PaintHelpers.FillRound(g, b, box, 8);
+                        PaintHelpers.Avatar(g, new Rectangle(msgR_.Right - 32, y + 20, 28, 28), node_.Id, First(node_.Name), node_.Avatar, node_.Photo());
+                        PaintHelpers.Txt(g, c.Name + "  " + PaintHelpers.Clock(c.Ts), PaintHelpers.F(9), Palette.Sub, x + bw - 110, y + 4);
                         DrawBubbleBody(g, c, im, tw, th, file ? 44 : 0, cw, 15f, 16f, x, by, Color.White);
                     }
                     else
                     {
-                        using (SolidBrush b = new SolidBrush(C.White)) T.FillRound(g, b, box, 8);
-                        using (Pen p = new Pen(C.Line)) T.DrawRound(g, p, box, 8);
-                        T.Avatar(g, new Rectangle(msgR_.Left, y + 20, 28, 28), c.From, First(c.Name), AvatarOf(c.From), PhotoOf(c.From));
-                        T.Txt(g, (c.Priv ? "[私聊] " : string.Empty) + c.Name + "  " + T.Clock(c.Ts), T.F(9), C.Sub, x, y + 4);
-                        DrawBubbleBody(g, c, im, tw, th, file ? 44 : 0, cw, 15f, 16f, x, by, C.Text);
+                        using (SolidBrush b = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, b, box, 8);
+                        using (Pen p = new Pen(Palette.Line)) PaintHelpers.DrawRound(g, p, box, 8);
+                        PaintHelpers.Avatar(g, new Rectangle(msgR_.Left, y + 20, 28, 28), c.From, First(c.Name), AvatarOf(c.From), PhotoOf(c.From));
+                        PaintHelpers.Txt(g, (c.Priv ? "[私聊] " : string.Empty) + c.Name + "  " + PaintHelpers.Clock(c.Ts), PaintHelpers.F(9), Palette.Sub, x, y + 4);
+                        DrawBubbleBody(g, c, im, tw, th, file ? 44 : 0, cw, 15f, 16f, x, by, Palette.Text);
                     }
                 }
                 y += bh + 8;
             }
             g.Restore(sv);
             // 消息区顶部渐变：滚动内容渐隐到纯白（跟随圆角内容区）
-            T.TopFade(g, msgR_, C.White, WinR);
+            PaintHelpers.TopFade(g, msgR_, Palette.White, WinR);
             if (cs.Count == 0 && InPrivate())
             {
-                string em = "与 " + T.Ellipsize(g, SessionName(), T.F(11), 170) + " 的单独会话  ·  消息仅对方可见";
-                SizeF ms = g.MeasureString(em, T.F(11));
-                T.Txt(g, em, T.F(11), C.Sub, msgR_.Left + (msgR_.Width - ms.Width) / 2, msgR_.Top + msgR_.Height / 2 - WinR);
+                string em = "与 " + PaintHelpers.Ellipsize(g, SessionName(), PaintHelpers.F(11), 170) + " 的单独会话  ·  消息仅对方可见";
+                SizeF ms = g.MeasureString(em, PaintHelpers.F(11));
+                PaintHelpers.Txt(g, em, PaintHelpers.F(11), Palette.Sub, msgR_.Left + (msgR_.Width - ms.Width) / 2, msgR_.Top + msgR_.Height / 2 - WinR);
             }
-            using (SolidBrush b = new SolidBrush(C.Field)) T.FillRound(g, b, inputR_, 6);
-            using (Pen p = new Pen(inputFocus_ ? C.Accent : C.Line, inputFocus_ ? 1.5f : 1f)) T.DrawRound(g, p, inputR_, 6);
+            using (SolidBrush b = new SolidBrush(Palette.Field)) PaintHelpers.FillRound(g, b, inputR_, 6);
+            using (Pen p = new Pen(inputFocus_ ? Palette.Accent : Palette.Line, inputFocus_ ? 1.5f : 1f)) PaintHelpers.DrawRound(g, p, inputR_, 6);
             // 原生 TextBox 负责显示文字/中文IME/退格选区/光标，避免自绘抢占文本层
             bool hostFocused = inputHost_ != null && inputHost_.Focused;
             // 宿主获得焦点时由系统绘制文本/composition/caret，避免自绘盖住预编辑
             if (!hostFocused)
             {
-                if (input_.Length == 0) T.Txt(g, "输入消息…  Enter 发送 · Shift+Enter 换行" + (InPrivate() ? "（私聊 " + T.Ellipsize(g, SessionName(), T.F(10), 90f) + "）" : "（广播给所有节点）"), T.F(10), C.Sub, inputR_.X + WinR + 2, inputR_.Y + WinR);
+                if (input_.Length == 0) PaintHelpers.Txt(g, "输入消息…  Enter 发送 · Shift+Enter 换行" + (InPrivate() ? "（私聊 " + PaintHelpers.Ellipsize(g, SessionName(), PaintHelpers.F(10), 90f) + "）" : "（广播给所有节点）"), PaintHelpers.F(10), Palette.Sub, inputR_.X + WinR + 2, inputR_.Y + WinR);
                 else
                 {
-                    List<string> lns = EmojiArt.WrapRich(g, input_, T.F(10.5f), inputR_.Width - WinR * 2 - 4, 17f);
+                    List<string> lns = EmojiArt.WrapRich(g, input_, PaintHelpers.F(10.5f), inputR_.Width - WinR * 2 - 4, 17f);
                     int skip = Math.Max(0, lns.Count - 3);
                     for (int i = skip; i < lns.Count; i++)
-                        EmojiArt.DrawLine(g, lns[i], T.F(10.5f), C.Text, inputR_.X + WinR + 2, inputR_.Y + WinR + (i - skip) * 19, 17f, 19f);
+                        EmojiArt.DrawLine(g, lns[i], PaintHelpers.F(10.5f), Palette.Text, inputR_.X + WinR + 2, inputR_.Y + WinR + (i - skip) * 19, 17f, 19f);
                 }
                 // 闪烁光标（原生输入时由宿主绘制，这里不交叠）
                 if (inputFocus_ && caretOn_)
@@ -446,18 +446,18 @@ namespace Ls
                     if (input_.Length == 0){cx2 = inputR_.X + WinR + 2;cy2 = inputR_.Y + WinR;}
                     else
                     {
-                        List<string> lns = EmojiArt.WrapRich(g, input_, T.F(10.5f), inputR_.Width - WinR * 2 - 4, 17f);
+                        List<string> lns = EmojiArt.WrapRich(g, input_, PaintHelpers.F(10.5f), inputR_.Width - WinR * 2 - 4, 17f);
                         int li = lns.Count - 1; if (li < 0) li = 0;
                         int shown = Math.Min(lns.Count, 3) - 1; if (shown < 0) shown = 0;
-                        cx2 = inputR_.X + WinR + 2 + EmojiArt.MeasureLine(g, lns[li], T.F(10.5f), 17f);
+                        cx2 = inputR_.X + WinR + 2 + EmojiArt.MeasureLine(g, lns[li], PaintHelpers.F(10.5f), 17f);
                         cy2 = inputR_.Y + WinR + shown * 19;
                     }
-                    using (Pen pc = new Pen(C.Text, 1.3f)) g.DrawLine(pc, cx2, cy2, cx2, cy2 + 16);
+                    using (Pen pc = new Pen(Palette.Text, 1.3f)) g.DrawLine(pc, cx2, cy2, cx2, cy2 + 16);
                 }
             }
-            for (int i = 0; i < iconBtns_.Count; i++) T.ToolIcon(g, iconBtns_[i], i, hoverBtn_ == i);
+            for (int i = 0; i < iconBtns_.Count; i++) PaintHelpers.ToolIcon(g, iconBtns_[i], i, hoverBtn_ == i);
             bool send = input_.Trim().Length > 0;
-            T.Btn(g, btnSend_, "发送 (S)", T.F(10, true), hoverSend_, true, C.Text, send);
+            PaintHelpers.Btn(g, btnSend_, "发送 (S)", PaintHelpers.F(10, true), hoverSend_, true, Palette.Text, send);
             if (emojiOpen_) DrawEmojiPanel(g);
         }
 
@@ -477,7 +477,7 @@ namespace Ls
                 }
                 else
                 {
-                    byte[] bytes = Cry.UnB64(c.Img);
+                    byte[] bytes = Crypto.UnB64(c.Img);
                     if (bytes != null && bytes.Length > 0) im = Image.FromStream(new System.IO.MemoryStream(bytes));
                 }
             }

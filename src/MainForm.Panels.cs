@@ -16,7 +16,7 @@ namespace Ls
 
         private static Color RowSwatch(int i)
         {
-            Color p = T.Palette[i % T.Palette.Length];
+            Color p = PaintHelpers.AvatarColors[i % PaintHelpers.AvatarColors.Length];
             return Color.FromArgb(255 - (255 - p.R) * 22 / 100, 255 - (255 - p.G) * 22 / 100, 255 - (255 - p.B) * 22 / 100);
         }
 
@@ -84,20 +84,20 @@ namespace Ls
         private void RowColors(bool sel, bool hover, out Color c)
         {
             int k = sel ? node_.RowSelBg : hover ? node_.RowHoverBg : node_.RowBg;
-            if (k >= 0 && k < T.Palette.Length) c = RowSwatch(k);
-            else c = sel ? C.Sel : hover ? C.Hover : Color.Empty;
+            if (k >= 0 && k < PaintHelpers.AvatarColors.Length) c = RowSwatch(k);
+            else c = sel ? Palette.Sel : hover ? Palette.Hover : Color.Empty;
         }
 
         private void DrawUnreadBadge(Graphics g, int right, int cy, int n)
         {
             if (n <= 0) return;
             string s = UnreadBook.Badge(n);
-            Font f = T.F(8f, true);
+            Font f = PaintHelpers.F(8f, true);
             SizeF sz = g.MeasureString(s, f);
             int w = Math.Max(18, (int)sz.Width + 8);
             Rectangle r = new Rectangle(right - w, cy - 9, w, 18);
-            using (SolidBrush b = new SolidBrush(C.Red)) T.FillRound(g, b, r, 9);
-            T.Txt(g, s, f, Color.White, r.X + (r.Width - sz.Width) / 2f, r.Y + (r.Height - sz.Height) / 2f);
+            using (SolidBrush b = new SolidBrush(Palette.Red)) PaintHelpers.FillRound(g, b, r, 9);
+            PaintHelpers.Txt(g, s, f, Color.White, r.X + (r.Width - sz.Width) / 2f, r.Y + (r.Height - sz.Height) / 2f);
         }
 
         // ======================================================================
@@ -139,10 +139,10 @@ namespace Ls
             {
                 Rectangle r = rs[i];
                 if (on[i] || hoverTool_ == i)
-                    using (SolidBrush b = new SolidBrush(on[i] ? C.AccentLight : C.Hover)) T.FillRound(g, b, r, 5);
-                Color c = on[i] ? C.Accent : C.Sub;
+                    using (SolidBrush b = new SolidBrush(on[i] ? Palette.AccentLight : Palette.Hover)) PaintHelpers.FillRound(g, b, r, 5);
+                Color c = on[i] ? Palette.Accent : Palette.Sub;
                 int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
-                if (i == 2) { T.IconInfo(g, r, c); continue; }
+                if (i == 2) { PaintHelpers.IconInfo(g, r, c); continue; }
                 using (Pen p = new Pen(c, 1.4f))
                 {
                     if (i == 0)
@@ -165,54 +165,54 @@ namespace Ls
 
         private static void PanelBox(Graphics g, Rectangle r)
         {
-            using (SolidBrush sh = new SolidBrush(Color.FromArgb(40, 0, 0, 0))) T.FillRound(g, sh, new Rectangle(r.X + 2, r.Y + 3, r.Width, r.Height), 8);
-            using (SolidBrush wb = new SolidBrush(C.White)) T.FillRound(g, wb, r, 8);
-            using (Pen bd = new Pen(C.Line)) T.DrawRound(g, bd, r, 8);
+            using (SolidBrush sh = new SolidBrush(Color.FromArgb(40, 0, 0, 0))) PaintHelpers.FillRound(g, sh, new Rectangle(r.X + 2, r.Y + 3, r.Width, r.Height), 8);
+            using (SolidBrush wb = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, wb, r, 8);
+            using (Pen bd = new Pen(Palette.Line)) PaintHelpers.DrawRound(g, bd, r, 8);
         }
 
         private void DrawAvatarPanel(Graphics g)
         {
             Rectangle pr = avatarPanel_;
             PanelBox(g, pr);
-            T.Txt(g, "个人资料", T.F(10f, true), C.Text, pr.X + 14, pr.Y + 12);
+            PaintHelpers.Txt(g, "个人资料", PaintHelpers.F(10f, true), Palette.Text, pr.X + 14, pr.Y + 12);
             string spec = node_.Avatar;
-            if (spec.Length == 0) T.Txt(g, "按节点 Id 取色", T.F(8.5f), C.Sub, pr.X + 14, pr.Y + 36);
-            T.Avatar(g, new Rectangle(pr.Right - 50, pr.Y + 10, BgSwatches, BgSwatches), node_.Id, First(node_.Name), spec, node_.Photo());
+            if (spec.Length == 0) PaintHelpers.Txt(g, "按节点 Id 取色", PaintHelpers.F(8.5f), Palette.Sub, pr.X + 14, pr.Y + 36);
+            PaintHelpers.Avatar(g, new Rectangle(pr.Right - 50, pr.Y + 10, BgSwatches, BgSwatches), node_.Id, First(node_.Name), spec, node_.Photo());
 
-            using (SolidBrush b = new SolidBrush(C.Field)) T.FillRound(g, b, nickField_, 5);
-            using (Pen p = new Pen(nickHost_ != null && nickHost_.Focused ? C.Accent : C.Line)) T.DrawRound(g, p, nickField_, 5);
-            T.Txt(g, "昵称", T.F(9f), C.Sub, nickField_.X + 10, nickField_.Y + 5);
+            using (SolidBrush b = new SolidBrush(Palette.Field)) PaintHelpers.FillRound(g, b, nickField_, 5);
+            using (Pen p = new Pen(nickHost_ != null && nickHost_.Focused ? Palette.Accent : Palette.Line)) PaintHelpers.DrawRound(g, p, nickField_, 5);
+            PaintHelpers.Txt(g, "昵称", PaintHelpers.F(9f), Palette.Sub, nickField_.X + 10, nickField_.Y + 5);
 
-            int color = T.SpecColor(spec), shape = T.SpecShape(spec);
+            int color = PaintHelpers.SpecColor(spec), shape = PaintHelpers.SpecShape(spec);
             for (int i = 0; i < avatarSw_.Count; i++)
             {
                 Rectangle r = avatarSw_[i];
-                using (SolidBrush b = new SolidBrush(T.Palette[i]))
+                using (SolidBrush b = new SolidBrush(PaintHelpers.AvatarColors[i]))
                 {
-                    if (shape == 1) T.FillRound(g, b, r, 6); else g.FillEllipse(b, r);
+                    if (shape == 1) PaintHelpers.FillRound(g, b, r, 6); else g.FillEllipse(b, r);
                 }
                 if (color == i || hoverAvatar_ == i)
-                    using (Pen p = new Pen(color == i ? C.Text : C.DimText, 1.5f))
+                    using (Pen p = new Pen(color == i ? Palette.Text : Palette.DimText, 1.5f))
                         g.DrawEllipse(p, r.X - 3, r.Y - 3, r.Width + 6, r.Height + 6);
             }
             if (hoverAvatar_ >= 0 && hoverAvatar_ < SwatchNames.Length)
-                T.Txt(g, SwatchNames[hoverAvatar_], T.F(8.5f), C.Sub, pr.X + 14 + 6 * BgSwatches - 6, avatarSw_[0].Y + 6);
+                PaintHelpers.Txt(g, SwatchNames[hoverAvatar_], PaintHelpers.F(8.5f), Palette.Sub, pr.X + 14 + 6 * BgSwatches - 6, avatarSw_[0].Y + 6);
             string[] shapes = { "圆形", "圆角" };
             for (int i = 0; i < avatarShape_.Count; i++)
-                T.Btn(g, avatarShape_[i], shapes[i], T.F(9f), false, shape == i, C.Text);
-            T.Btn(g, avatarPick_, T.SpecIsImg(spec) ? "换图片…" : "选图片…", T.F(9f), false, false, C.Text);
-            T.Btn(g, avatarReset_, "恢复默认", T.F(9f), false, false, C.Text);
+                PaintHelpers.Btn(g, avatarShape_[i], shapes[i], PaintHelpers.F(9f), false, shape == i, Palette.Text);
+            PaintHelpers.Btn(g, avatarPick_, PaintHelpers.SpecIsImg(spec) ? "换图片…" : "选图片…", PaintHelpers.F(9f), false, false, Palette.Text);
+            PaintHelpers.Btn(g, avatarReset_, "恢复默认", PaintHelpers.F(9f), false, false, Palette.Text);
         }
 
         private void ClickAvatarPanel(Point p)
         {
             string spec = node_.Avatar;
             for (int i = 0; i < avatarSw_.Count; i++)
-                if (avatarSw_[i].Contains(p)) { node_.SetAvatar(T.MakeSpec(i, T.SpecShape(spec))); Invalidate(); return; }
+                if (avatarSw_[i].Contains(p)) { node_.SetAvatar(PaintHelpers.MakeSpec(i, PaintHelpers.SpecShape(spec))); Invalidate(); return; }
             for (int s = 0; s < avatarShape_.Count; s++)
                 if (avatarShape_[s].Contains(p))
                 {
-                    node_.SetAvatar(T.SpecIsImg(spec) ? "img," + s : T.MakeSpec(T.SpecColor(spec), s));
+                    node_.SetAvatar(PaintHelpers.SpecIsImg(spec) ? "img," + s : PaintHelpers.MakeSpec(PaintHelpers.SpecColor(spec), s));
                     Invalidate();
                     return;
                 }
@@ -238,7 +238,7 @@ namespace Ls
 
         private static void DrawSwitch(Graphics g, Rectangle r, bool on, bool hover)
         {
-            using (SolidBrush b = new SolidBrush(on ? (hover ? C.AccentHover : C.Accent) : (hover ? C.DimText : C.Dim))) T.FillRound(g, b, r, r.Height / 2);
+            using (SolidBrush b = new SolidBrush(on ? (hover ? Palette.AccentHover : Palette.Accent) : (hover ? Palette.DimText : Palette.Dim))) PaintHelpers.FillRound(g, b, r, r.Height / 2);
             int d = r.Height - 6;
             using (SolidBrush k = new SolidBrush(Color.White)) g.FillEllipse(k, on ? r.Right - d - 3 : r.X + 3, r.Y + 3, d, d);
         }
@@ -247,49 +247,49 @@ namespace Ls
         {
             Rectangle pr = bgPanel_;
             PanelBox(g, pr);
-            T.Txt(g, "设置", T.F(10f, true), C.Text, pr.X + 14, pr.Y + 12);
-            T.Txt(g, "节点背景色", T.F(8.5f), C.Sub, pr.X + 14, pr.Y + 32);
+            PaintHelpers.Txt(g, "设置", PaintHelpers.F(10f, true), Palette.Text, pr.X + 14, pr.Y + 12);
+            PaintHelpers.Txt(g, "节点背景色", PaintHelpers.F(8.5f), Palette.Sub, pr.X + 14, pr.Y + 32);
             string[] groups = { "行背景", "悬停背景", "选中背景" };
             int[] cur = { node_.RowBg, node_.RowHoverBg, node_.RowSelBg };
-            for (int k = 0; k < 3; k++) T.Txt(g, groups[k], T.F(9f), C.Text, pr.X + 14, pr.Y + 52 + k * BgGroupH - 2);
+            for (int k = 0; k < 3; k++) PaintHelpers.Txt(g, groups[k], PaintHelpers.F(9f), Palette.Text, pr.X + 14, pr.Y + 52 + k * BgGroupH - 2);
             for (int i = 0; i < bgSw_.Count; i++)
             {
                 Rectangle r = bgSw_[i];
                 using (SolidBrush b = new SolidBrush(RowSwatch(i % 12))) g.FillRectangle(b, r);
                 bool sel = cur[i / 12] == i % 12;
-                using (Pen p = new Pen(sel ? C.Accent : hoverBg_ == i ? C.Sub : C.Line, sel ? 2f : 1f)) g.DrawRectangle(p, r);
+                using (Pen p = new Pen(sel ? Palette.Accent : hoverBg_ == i ? Palette.Sub : Palette.Line, sel ? 2f : 1f)) g.DrawRectangle(p, r);
             }
             if (hoverBg_ >= 0 && hoverBg_ < bgSw_.Count)
             {
                 string nm = SwatchNames[hoverBg_ % 12];
-                float w = g.MeasureString(nm, T.F(9f)).Width;
-                T.Txt(g, nm, T.F(9f), C.AccentText, pr.Right - 14 - w, pr.Y + 52 + hoverBg_ / 12 * BgGroupH - 2);
+                float w = g.MeasureString(nm, PaintHelpers.F(9f)).Width;
+                PaintHelpers.Txt(g, nm, PaintHelpers.F(9f), Palette.AccentText, pr.Right - 14 - w, pr.Y + 52 + hoverBg_ / 12 * BgGroupH - 2);
             }
-            T.Btn(g, bgReset_, "恢复默认（跟随主题）", T.F(9f), false, false, C.Text);
+            PaintHelpers.Btn(g, bgReset_, "恢复默认（跟随主题）", PaintHelpers.F(9f), false, false, Palette.Text);
 
-            int th = (int)g.MeasureString("提示音", T.F(9.5f)).Height;
-            T.Txt(g, "提示音", T.F(10f, true), C.Text, pr.X + 14, pr.Y + 228);
-            T.Txt(g, "消息声音", T.F(9.5f), C.Text, pr.X + 14, VAlignTop(bgSndSw_.Y, bgSndSw_.Height, th));
+            int th = (int)g.MeasureString("提示音", PaintHelpers.F(9.5f)).Height;
+            PaintHelpers.Txt(g, "提示音", PaintHelpers.F(10f, true), Palette.Text, pr.X + 14, pr.Y + 228);
+            PaintHelpers.Txt(g, "消息声音", PaintHelpers.F(9.5f), Palette.Text, pr.X + 14, VAlignTop(bgSndSw_.Y, bgSndSw_.Height, th));
             DrawSwitch(g, bgSndSw_, node_.Config.MsgSound, hoverSndSw_);
             DrawSoundFile(g, bgSndFile_, node_.MsgSoundFile, hoverSndFile_);
-            T.Txt(g, "下载完成声音", T.F(9.5f), C.Text, pr.X + 14, VAlignTop(bgDoneSw_.Y, bgDoneSw_.Height, th));
+            PaintHelpers.Txt(g, "下载完成声音", PaintHelpers.F(9.5f), Palette.Text, pr.X + 14, VAlignTop(bgDoneSw_.Y, bgDoneSw_.Height, th));
             DrawSwitch(g, bgDoneSw_, node_.Config.DoneSound, hoverDoneSw_);
             DrawSoundFile(g, bgDoneFile_, node_.DoneSoundFile, hoverDoneFile_);
 
-            T.Txt(g, "截图快捷键", T.F(9.5f), C.Text, pr.X + 14, VAlignTop(bgHotkeyBtn_.Y, bgHotkeyBtn_.Height, th));
-            T.Btn(g, bgHotkeyBtn_, hotkeyCapture_ ? "按下组合键…" : node_.ShotHotkey, T.F(9f), hoverHotkey_, hotkeyCapture_, C.Text);
-            T.Txt(g, "远程桌面许可", T.F(9.5f), C.Text, pr.X + 14, VAlignTop(bgRdSw_.Y, bgRdSw_.Height, th));
+            PaintHelpers.Txt(g, "截图快捷键", PaintHelpers.F(9.5f), Palette.Text, pr.X + 14, VAlignTop(bgHotkeyBtn_.Y, bgHotkeyBtn_.Height, th));
+            PaintHelpers.Btn(g, bgHotkeyBtn_, hotkeyCapture_ ? "按下组合键…" : node_.ShotHotkey, PaintHelpers.F(9f), hoverHotkey_, hotkeyCapture_, Palette.Text);
+            PaintHelpers.Txt(g, "远程桌面许可", PaintHelpers.F(9.5f), Palette.Text, pr.X + 14, VAlignTop(bgRdSw_.Y, bgRdSw_.Height, th));
             DrawSwitch(g, bgRdSw_, node_.AllowRd, hoverRdSw_);
-            T.Txt(g, "状态栏日志", T.F(9.5f), C.Text, pr.X + 14, VAlignTop(bgLogSw_.Y, bgLogSw_.Height, th));
+            PaintHelpers.Txt(g, "状态栏日志", PaintHelpers.F(9.5f), Palette.Text, pr.X + 14, VAlignTop(bgLogSw_.Y, bgLogSw_.Height, th));
             DrawSwitch(g, bgLogSw_, node_.ShowStatusLog, hoverLogSw_);
         }
 
         private static void DrawSoundFile(Graphics g, Rectangle r, string file, bool hover)
         {
-            using (SolidBrush b = new SolidBrush(hover ? C.Hover : C.Field)) T.FillRound(g, b, r, 4);
-            using (Pen p = new Pen(C.Line)) T.DrawRound(g, p, r, 4);
+            using (SolidBrush b = new SolidBrush(hover ? Palette.Hover : Palette.Field)) PaintHelpers.FillRound(g, b, r, 4);
+            using (Pen p = new Pen(Palette.Line)) PaintHelpers.DrawRound(g, p, r, 4);
             string s = string.IsNullOrEmpty(file) ? "系统音（点击选择）" : Path.GetFileName(file);
-            T.Txt(g, T.Ellipsize(g, s, T.F(8.5f), r.Width - 16), T.F(8.5f), C.Sub, r.X + 8, r.Y + 4);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, s, PaintHelpers.F(8.5f), r.Width - 16), PaintHelpers.F(8.5f), Palette.Sub, r.X + 8, r.Y + 4);
         }
 
         private void ClickBgPanel(Point p)
@@ -330,14 +330,14 @@ namespace Ls
             Rectangle pr = aboutPanel_;
             PanelBox(g, pr);
             g.DrawImage(AppIcon.Face(44), pr.X + 14, pr.Y + 16, 44, 44);
-            T.Txt(g, SoftName, T.F(12f, true), C.Text, pr.X + 70, pr.Y + 16);
-            T.Txt(g, "版本 v" + AppVersion(), T.F(9f), C.Sub, pr.X + 70, pr.Y + 42);
-            Font lf = T.F(9.5f);
+            PaintHelpers.Txt(g, SoftName, PaintHelpers.F(12f, true), Palette.Text, pr.X + 70, pr.Y + 16);
+            PaintHelpers.Txt(g, "版本 v" + AppVersion(), PaintHelpers.F(9f), Palette.Sub, pr.X + 70, pr.Y + 42);
+            Font lf = PaintHelpers.F(9.5f);
             SizeF sz = g.MeasureString(SoftSite, lf);
             aboutLink_ = new Rectangle(pr.X + 14, pr.Y + 86, (int)sz.Width + 4, (int)sz.Height + 2);
-            T.Txt(g, SoftSite, lf, C.AccentText, aboutLink_.X, aboutLink_.Y);
-            using (Pen p = new Pen(C.AccentText)) g.DrawLine(p, aboutLink_.X + 2, aboutLink_.Bottom - 2, aboutLink_.Right - 2, aboutLink_.Bottom - 2);
-            T.Txt(g, SoftMail, lf, C.Sub, pr.X + 14, pr.Y + 116);
+            PaintHelpers.Txt(g, SoftSite, lf, Palette.AccentText, aboutLink_.X, aboutLink_.Y);
+            using (Pen p = new Pen(Palette.AccentText)) g.DrawLine(p, aboutLink_.X + 2, aboutLink_.Bottom - 2, aboutLink_.Right - 2, aboutLink_.Bottom - 2);
+            PaintHelpers.Txt(g, SoftMail, lf, Palette.Sub, pr.X + 14, pr.Y + 116);
         }
 
         private void OpenAboutSite()
@@ -492,26 +492,26 @@ namespace Ls
             else if (!fs)
             {
                 string s = rdConnected_ ? "已连接，正在等待对端画面…（若长时间无画面，说明对端抓屏不可用）" : "当前未连接。";
-                SizeF sz = g.MeasureString(s, T.F(10f));
-                T.Txt(g, s, T.F(10f), C.Sub, vp.X + (vp.Width - sz.Width) / 2f, vp.Y + vp.Height / 2f - 20);
+                SizeF sz = g.MeasureString(s, PaintHelpers.F(10f));
+                PaintHelpers.Txt(g, s, PaintHelpers.F(10f), Palette.Sub, vp.X + (vp.Width - sz.Width) / 2f, vp.Y + vp.Height / 2f - 20);
                 if (!rdConnected_)
                 {
                     const string hint = "鼠标移动 / 左键 / 右键 / 双击 / 滚轮实时回传";
-                    SizeF hz = g.MeasureString(hint, T.F(9f));
-                    T.Txt(g, hint, T.F(9f), C.DimText, vp.X + (vp.Width - hz.Width) / 2f, vp.Y + vp.Height / 2f + 6);
+                    SizeF hz = g.MeasureString(hint, PaintHelpers.F(9f));
+                    PaintHelpers.Txt(g, hint, PaintHelpers.F(9f), Palette.DimText, vp.X + (vp.Width - hz.Width) / 2f, vp.Y + vp.Height / 2f + 6);
                 }
             }
 
             if (!fs)
             {
-                T.Btn(g, btnConnect_, "▶ 连接", T.F(9.5f, true), hoverBtn_ == 20, true, C.Text);
-                T.Btn(g, btnStop_, "■ 断开", T.F(9.5f), hoverBtn_ == 21, false, C.Red, rdConnected_);
+                PaintHelpers.Btn(g, btnConnect_, "▶ 连接", PaintHelpers.F(9.5f, true), hoverBtn_ == 20, true, Palette.Text);
+                PaintHelpers.Btn(g, btnStop_, "■ 断开", PaintHelpers.F(9.5f), hoverBtn_ == 21, false, Palette.Red, rdConnected_);
             }
             else
             {
-                using (SolidBrush b = new SolidBrush(Color.FromArgb(hoverBtn_ == 21 ? 220 : 160, 30, 30, 30))) T.FillRound(g, b, btnStop_, 5);
-                SizeF sz = g.MeasureString("■ 断开", T.F(9.5f));
-                T.Txt(g, "■ 断开", T.F(9.5f), Color.White, btnStop_.X + (btnStop_.Width - sz.Width) / 2f, btnStop_.Y + (btnStop_.Height - sz.Height) / 2f);
+                using (SolidBrush b = new SolidBrush(Color.FromArgb(hoverBtn_ == 21 ? 220 : 160, 30, 30, 30))) PaintHelpers.FillRound(g, b, btnStop_, 5);
+                SizeF sz = g.MeasureString("■ 断开", PaintHelpers.F(9.5f));
+                PaintHelpers.Txt(g, "■ 断开", PaintHelpers.F(9.5f), Color.White, btnStop_.X + (btnStop_.Width - sz.Width) / 2f, btnStop_.Y + (btnStop_.Height - sz.Height) / 2f);
             }
             DrawRdIcon(g, rdScaleR_, false, hoverBtn_ == 22 || rdScaleOpen_, fs);
             DrawRdIcon(g, rdFsR_, true, hoverBtn_ == 23, fs);
@@ -519,13 +519,13 @@ namespace Ls
             if (!fs)
             {
                 int sx = rdFsR_.Right + 14;
-                T.Txt(g, rdConnected_ ? "● 已连接" : "○ 未连接", T.F(9.5f, true), rdConnected_ ? C.Green : C.Sub, sx, btnStop_.Y + 5);
+                PaintHelpers.Txt(g, rdConnected_ ? "● 已连接" : "○ 未连接", PaintHelpers.F(9.5f, true), rdConnected_ ? Palette.Green : Palette.Sub, sx, btnStop_.Y + 5);
                 if (rdConnected_ && rdSw_ > 0)
                 {
                     int si = Array.IndexOf(RdScales, rdScale_);
                     string stat = "对端 " + rdSw_ + "×" + rdSh_ + " · 帧 " + rdFw_ + "×" + rdFh_ + " · " + rdFps_ + " fps · 帧 " + frames_
                         + " · 显示 " + (si >= 0 ? RdScaleNames[si] : rdScale_ + "%") + " · 键鼠直通";
-                    T.Txt(g, T.Ellipsize(g, stat, T.F(8.5f), bodyR_.Right - sx - 100), T.F(8.5f), C.Sub, sx + 78, btnStop_.Y + 6);
+                    PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, stat, PaintHelpers.F(8.5f), bodyR_.Right - sx - 100), PaintHelpers.F(8.5f), Palette.Sub, sx + 78, btnStop_.Y + 6);
                 }
             }
 
@@ -535,9 +535,9 @@ namespace Ls
                 for (int i = 0; i < RdScaleNames.Length; i++)
                 {
                     Rectangle r = RdScaleItem(i);
-                    if (hoverScale_ == i) using (SolidBrush b = new SolidBrush(C.Hover)) T.FillRound(g, b, r, 4);
+                    if (hoverScale_ == i) using (SolidBrush b = new SolidBrush(Palette.Hover)) PaintHelpers.FillRound(g, b, r, 4);
                     bool on = RdScales[i] == rdScale_;
-                    T.Txt(g, (on ? "✓ " : "    ") + RdScaleNames[i], T.F(9f, on), on ? C.AccentText : C.Text, r.X + 8, r.Y + 7);
+                    PaintHelpers.Txt(g, (on ? "✓ " : "    ") + RdScaleNames[i], PaintHelpers.F(9f, on), on ? Palette.AccentText : Palette.Text, r.X + 8, r.Y + 7);
                 }
             }
         }
@@ -546,8 +546,8 @@ namespace Ls
         private static void DrawRdIcon(Graphics g, Rectangle r, bool full, bool hover, bool dark)
         {
             if (dark || hover)
-                using (SolidBrush b = new SolidBrush(dark ? Color.FromArgb(hover ? 220 : 160, 30, 30, 30) : C.Hover)) T.FillRound(g, b, r, 5);
-            using (Pen p = new Pen(dark ? Color.White : C.Sub, 1.4f))
+                using (SolidBrush b = new SolidBrush(dark ? Color.FromArgb(hover ? 220 : 160, 30, 30, 30) : Palette.Hover)) PaintHelpers.FillRound(g, b, r, 5);
+            using (Pen p = new Pen(dark ? Color.White : Palette.Sub, 1.4f))
             {
                 int x = r.X + 8, y = r.Y + 8, w = r.Width - 16, h = r.Height - 16;
                 if (!full) { g.DrawRectangle(p, x, y + 2, w, h - 4); g.DrawLine(p, x + 3, y + h / 2, x + w - 3, y + h / 2); }
@@ -650,7 +650,7 @@ namespace Ls
             string dest = PromptSavePath(m.Name);
             if (dest == null) { lastLog_ = "已取消，未开始下载: " + m.Name; Invalidate(); return; }
             saveDest_[m.Fid] = dest;
-            saveName_[m.Fid] = Cry.SafeName(m.Name);
+            saveName_[m.Fid] = Crypto.SafeName(m.Name);
             SaveSaveDests();
             node_.RequestDownload(m.Fid);
             lastLog_ = "保存到 " + dest + "（下载中）";
@@ -663,7 +663,7 @@ namespace Ls
             if (dest == null) { lastLog_ = "已取消，未开始下载: " + name; Invalidate(); return; }
             string key = PeerNode.ShareKey(s.Id, rel);
             saveDest_[key] = dest;
-            saveName_[key] = Cry.SafeName(name);
+            saveName_[key] = Crypto.SafeName(name);
             SaveSaveDests();
             lastLog_ = node_.DownloadFromShare(s.OwnerId, s.Id, rel, size, name)
                 ? "保存到 " + dest + "（下载中）: " + name : "该文件正在下载中或无法下载: " + name;
@@ -714,7 +714,7 @@ namespace Ls
             protected override void OnPaint(PaintEventArgs e)
             {
                 e.Graphics.DrawImage(shot_, ClientRectangle);
-                using (Pen p = new Pen(C.Accent)) e.Graphics.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
+                using (Pen p = new Pen(Palette.Accent)) e.Graphics.DrawRectangle(p, 0, 0, Width - 1, Height - 1);
             }
 
             protected override void OnMouseDown(MouseEventArgs e) { if (e.Button == MouseButtons.Left) { drag_ = true; at_ = e.Location; } }
@@ -748,12 +748,12 @@ namespace Ls
                 Invalidate();
                 return;
             }
-            if (tab_ == 2 && rdConnected_ && frame_ != null && rdSw_ > 0 && rdTarget_.Length > 0 && !viewerOpen_ && Cry.Now() - rdMoveMs_ >= 40)
+            if (tab_ == 2 && rdConnected_ && frame_ != null && rdSw_ > 0 && rdTarget_.Length > 0 && !viewerOpen_ && Crypto.Now() - rdMoveMs_ >= 40)
             {
                 Rectangle dest = RdDest();
                 if (RdHit(dest, p))
                 {
-                    rdMoveMs_ = Cry.Now();
+                    rdMoveMs_ = Crypto.Now();
                     Point rp = Rd.ToRemote(p, dest, frame_.Width, frame_.Height, rdSw_, rdSh_);
                     node_.SendInput(rdTarget_, rp.X, rp.Y, 0, 0);
                 }

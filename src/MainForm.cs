@@ -231,10 +231,10 @@ namespace Ls
             StartPosition = FormStartPosition.CenterScreen;
             ClientSize = new Size(node.Config.Width, node.Config.Height);
             MinimumSize = new Size(880, 580);
-            BackColor = C.Deep;
+            BackColor = Palette.Deep;
             DoubleBuffered = true;
             SetStyle(ControlStyles.UserPaint | ControlStyles.ResizeRedraw | ControlStyles.AllPaintingInWmPaint | ControlStyles.DoubleBuffer, true);
-            Font = T.F(9.5f);
+            Font = PaintHelpers.F(9.5f);
             ImeMode = ImeMode.NoControl;
             BindNode();
             log_ = new ChatLog(node.Config.DataDir);
@@ -296,7 +296,7 @@ namespace Ls
         {
             if (done) { d.Remove(k); return; }
             SpeedSample s;
-            long now = Cry.Now();
+            long now = Crypto.Now();
             if (!d.TryGetValue(k, out s))
             {
                 s = new SpeedSample();
@@ -325,12 +325,12 @@ namespace Ls
         internal static double ReadSpeed(Dictionary<string, SpeedSample> d, string k)
         {
             SpeedSample s;
-            return d.TryGetValue(k, out s) && s.Speed > 0 && Cry.Now() - s.LastMove < 3000 ? s.Speed : 0;
+            return d.TryGetValue(k, out s) && s.Speed > 0 && Crypto.Now() - s.LastMove < 3000 ? s.Speed : 0;
         }
 
         internal static string SpeedText(double bps)
         {
-            return bps <= 0 ? string.Empty : " · " + Cry.Size((long)bps) + "/s";
+            return bps <= 0 ? string.Empty : " · " + Crypto.Size((long)bps) + "/s";
         }
 
         // 切回界面线程
@@ -412,20 +412,20 @@ namespace Ls
             // 共享目录列表回应
             node_.Message += m =>
             {
-                if (J.S(J.Get(m, "t")) != "share.files") return;
-                string sid = J.S(J.Get(m, "sid"));
-                bool ok = J.B(J.Get(m, "ok"));
+                if (Json.S(Json.Get(m, "t")) != "share.files") return;
+                string sid = Json.S(Json.Get(m, "sid"));
+                bool ok = Json.B(Json.Get(m, "ok"));
                 List<ShareEntry> items = new List<ShareEntry>();
                 if (ok)
                 {
-                    List<object> arr = J.A(J.Get(m, "files"));
+                    List<object> arr = Json.A(Json.Get(m, "files"));
                     if (arr != null)
                     {
                         for (int i = 0; i < arr.Count; i++)
                         {
-                            Dictionary<string, object> o = J.O(arr[i]);
+                            Dictionary<string, object> o = Json.O(arr[i]);
                             if (o == null) continue;
-                            items.Add(new ShareEntry(J.S(J.Get(o, "n")), J.L(J.Get(o, "s")), J.B(J.Get(o, "d")), J.L(J.Get(o, "t"))));
+                            items.Add(new ShareEntry(Json.S(Json.Get(o, "n")), Json.L(Json.Get(o, "s")), Json.B(Json.Get(o, "d")), Json.L(Json.Get(o, "t"))));
                         }
                     }
                 }
@@ -509,7 +509,7 @@ namespace Ls
             ChatItem it = new ChatItem();
             it.Name = "系统";
             it.Self = false;
-            it.Ts = Cry.Now();
+            it.Ts = Crypto.Now();
             it.Text = "欢迎使用 CowoCowo，节点自动互联，无需中心服务器。";
             it.Key = "##broadcast##";
             chats_.Add(it);

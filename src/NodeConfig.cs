@@ -83,32 +83,32 @@ namespace Ls {
             try {
                 string path = File_(dataDir);
                 if (!File.Exists(path)) return;
-                Dictionary<string, object> d = J.Parse(File.ReadAllText(path, Encoding.UTF8));
+                Dictionary<string, object> d = Json.Parse(File.ReadAllText(path, Encoding.UTF8));
                 if (d == null) return;
                 if (!ifaceExplicit) {
-                    object v = J.Get(d, "iface");
-                    if (v != null) cfg.Iface = J.S(v);
+                    object v = Json.Get(d, "iface");
+                    if (v != null) cfg.Iface = Json.S(v);
                 }
                 if (!broadcastExplicit) {
-                    object v = J.Get(d, "broadcast");
-                    if (v != null) cfg.UseBroadcast = J.B(v);
+                    object v = Json.Get(d, "broadcast");
+                    if (v != null) cfg.UseBroadcast = Json.B(v);
                 }
-                object av = J.Get(d, "avatar");
-                if (av != null) cfg.Avatar = J.S(av);
-                object nk = J.Get(d, "nick");
-                if (nk != null) cfg.Nick = NodeConfig.CleanNick(J.S(nk));
-                object bg = J.Get(d, "bg");
-                if (bg != null) { Dictionary<string, object> o = J.O(bg); if (o != null && o.Count > 0) { foreach (KeyValuePair<string, object> p in o) { int swi = J.I(p.Value); if (swi >= 0) { cfg.RowBg = swi; break; } } } }
-                object row = J.Get(d, "row"); if (row != null) cfg.RowBg = ClampSwatch(J.I(row));
-                object rh = J.Get(d, "rowHover"); if (rh != null) cfg.RowHoverBg = ClampSwatch(J.I(rh));
-                object rs = J.Get(d, "rowSel"); if (rs != null) cfg.RowSelBg = ClampSwatch(J.I(rs));
-                object ar = J.Get(d, "allowRd"); if (ar != null) cfg.AllowRd = J.B(ar);
-                object sm = J.Get(d, "msgSound"); if (sm != null) cfg.MsgSound = J.B(sm);
-                object sd = J.Get(d, "doneSound"); if (sd != null) cfg.DoneSound = J.B(sd);
-                object ss = J.Get(d, "showStatusLog"); if (ss != null) cfg.ShowStatusLog = J.B(ss);
-                object sf = J.Get(d, "msgSoundFile"); if (sf != null) cfg.MsgSoundFile = J.S(sf);
-                object sg = J.Get(d, "doneSoundFile"); if (sg != null) cfg.DoneSoundFile = J.S(sg);
-                object sk = J.Get(d, "shotHotkey"); if (sk != null) cfg.ShotHotkey = J.S(sk);
+                object av = Json.Get(d, "avatar");
+                if (av != null) cfg.Avatar = Json.S(av);
+                object nk = Json.Get(d, "nick");
+                if (nk != null) cfg.Nick = NodeConfig.CleanNick(Json.S(nk));
+                object bg = Json.Get(d, "bg");
+                if (bg != null) { Dictionary<string, object> o = Json.O(bg); if (o != null && o.Count > 0) { foreach (KeyValuePair<string, object> p in o) { int swi = Json.I(p.Value); if (swi >= 0) { cfg.RowBg = swi; break; } } } }
+                object row = Json.Get(d, "row"); if (row != null) cfg.RowBg = ClampSwatch(Json.I(row));
+                object rh = Json.Get(d, "rowHover"); if (rh != null) cfg.RowHoverBg = ClampSwatch(Json.I(rh));
+                object rs = Json.Get(d, "rowSel"); if (rs != null) cfg.RowSelBg = ClampSwatch(Json.I(rs));
+                object ar = Json.Get(d, "allowRd"); if (ar != null) cfg.AllowRd = Json.B(ar);
+                object sm = Json.Get(d, "msgSound"); if (sm != null) cfg.MsgSound = Json.B(sm);
+                object sd = Json.Get(d, "doneSound"); if (sd != null) cfg.DoneSound = Json.B(sd);
+                object ss = Json.Get(d, "showStatusLog"); if (ss != null) cfg.ShowStatusLog = Json.B(ss);
+                object sf = Json.Get(d, "msgSoundFile"); if (sf != null) cfg.MsgSoundFile = Json.S(sf);
+                object sg = Json.Get(d, "doneSoundFile"); if (sg != null) cfg.DoneSoundFile = Json.S(sg);
+                object sk = Json.Get(d, "shotHotkey"); if (sk != null) cfg.ShotHotkey = Json.S(sk);
             } catch {
             }
         }
@@ -119,7 +119,7 @@ namespace Ls {
             try {
                 string dir = string.IsNullOrEmpty(dataDir) ? "data" : dataDir;
                 Directory.CreateDirectory(dir);
-                Dictionary<string, object> d = J.Obj();
+                Dictionary<string, object> d = Json.Obj();
                 d["iface"] = cfg.Iface;
                 d["broadcast"] = cfg.UseBroadcast;
                 d["avatar"] = cfg.Avatar;
@@ -134,7 +134,7 @@ namespace Ls {
                 d["msgSoundFile"] = cfg.MsgSoundFile;
                 d["doneSoundFile"] = cfg.DoneSoundFile;
                 d["shotHotkey"] = cfg.ShotHotkey;
-                File.WriteAllText(File_(dir), J.Stringify(d), Encoding.UTF8);
+                File.WriteAllText(File_(dir), Json.Stringify(d), Encoding.UTF8);
             } catch {
             }
         }
@@ -159,7 +159,7 @@ namespace Ls {
         }
 
         public Dictionary<string, object> ToJson() {
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["id"] = Id;
             d["name"] = JoinName(Nick, Machine, Name);
             d["host"] = Host;
@@ -169,7 +169,7 @@ namespace Ls {
             d["last"] = Last;
             d["av"] = Avatar;
             if (AvatarData.Length > 0) d["avd"] = AvatarData;
-            List<object> a = J.Arr();
+            List<object> a = Json.Arr();
             for (int i = 0; i < Ips.Count; i++) a.Add(Ips[i]);
             d["ips"] = a;
             return d;
@@ -178,16 +178,16 @@ namespace Ls {
         public static PeerInfo From(Dictionary<string, object> d) {
             if (d == null) return null;
             PeerInfo p = new PeerInfo();
-            p.Id = J.S(J.Get(d, "id"));
-            p.Nick = NodeConfig.CleanNick(J.S(J.Get(d, "nick")));
-            p.Machine = J.S(J.Get(d, "cn"));
-            p.Name = JoinName(p.Nick, p.Machine, J.S(J.Get(d, "name")));
-            p.Host = J.S(J.Get(d, "host"));
-            p.Tcp = J.I(J.Get(d, "tcp"));
-            p.Last = J.L(J.Get(d, "last"));
+            p.Id = Json.S(Json.Get(d, "id"));
+            p.Nick = NodeConfig.CleanNick(Json.S(Json.Get(d, "nick")));
+            p.Machine = Json.S(Json.Get(d, "cn"));
+            p.Name = JoinName(p.Nick, p.Machine, Json.S(Json.Get(d, "name")));
+            p.Host = Json.S(Json.Get(d, "host"));
+            p.Tcp = Json.I(Json.Get(d, "tcp"));
+            p.Last = Json.L(Json.Get(d, "last"));
             p.Ips = ParseIps(d);
-            p.Avatar = J.S(J.Get(d, "av"));
-            p.AvatarData = J.S(J.Get(d, "avd"));
+            p.Avatar = Json.S(Json.Get(d, "av"));
+            p.AvatarData = Json.S(Json.Get(d, "avd"));
             return p;
         }
 
@@ -200,8 +200,8 @@ namespace Ls {
 
         public static List<string> ParseIps(Dictionary<string, object> d) {
             List<string> r = new List<string>();
-            List<object> a = J.A(J.Get(d, "ips"));
-            if (a != null) for (int i = 0; i < a.Count; i++) { string v = J.S(a[i]); if (v.Length > 0) r.Add(v); }
+            List<object> a = Json.A(Json.Get(d, "ips"));
+            if (a != null) for (int i = 0; i < a.Count; i++) { string v = Json.S(a[i]); if (v.Length > 0) r.Add(v); }
             return r;
         }
     }

@@ -24,14 +24,14 @@ namespace Ls {
             file_ = System.IO.Path.Combine(d, "outbox.json");
             try {
                 if (!File.Exists(file_)) return;
-                List<object> arr = J.A(J.Get(J.Parse("{\"a\":" + File.ReadAllText(file_, Encoding.UTF8) + "}"), "a"));
+                List<object> arr = Json.A(Json.Get(Json.Parse("{\"a\":" + File.ReadAllText(file_, Encoding.UTF8) + "}"), "a"));
                 if (arr == null) return;
                 for (int i = 0; i < arr.Count; i++) {
-                    Dictionary<string, object> o = J.O(arr[i]);
+                    Dictionary<string, object> o = Json.O(arr[i]);
                     if (o == null) continue;
                     OutboxItem it = new OutboxItem();
-                    it.Id = J.S(J.Get(o, "id")); it.Path = J.S(J.Get(o, "path")); it.Name = J.S(J.Get(o, "name"));
-                    it.Size = J.L(J.Get(o, "size")); it.Ts = J.L(J.Get(o, "ts"));
+                    it.Id = Json.S(Json.Get(o, "id")); it.Path = Json.S(Json.Get(o, "path")); it.Name = Json.S(Json.Get(o, "name"));
+                    it.Size = Json.L(Json.Get(o, "size")); it.Ts = Json.L(Json.Get(o, "ts"));
                     if (it.Id.Length > 0) list_.Add(it);
                 }
             } catch { }
@@ -41,14 +41,14 @@ namespace Ls {
             lock (sync_) {
                 list_.Add(it);
                 try {
-                    List<object> arr = J.Arr();
+                    List<object> arr = Json.Arr();
                     for (int i = 0; i < list_.Count; i++) {
-                        Dictionary<string, object> o = J.Obj();
+                        Dictionary<string, object> o = Json.Obj();
                         o["id"] = list_[i].Id; o["path"] = list_[i].Path; o["name"] = list_[i].Name;
                         o["size"] = list_[i].Size; o["ts"] = list_[i].Ts;
                         arr.Add(o);
                     }
-                    File.WriteAllText(file_, J.Stringify(arr), Encoding.UTF8);
+                    File.WriteAllText(file_, Json.Stringify(arr), Encoding.UTF8);
                     return true;
                 } catch { list_.Remove(it); return false; }
             }

@@ -36,13 +36,13 @@ namespace Ls {
                 map_.Clear();
                 try {
                     if (File.Exists(index_)) {
-                        List<object> arr = J.A(J.Get(J.Parse("{\"a\":" + File.ReadAllText(index_, Encoding.UTF8) + "}"), "a"));
+                        List<object> arr = Json.A(Json.Get(Json.Parse("{\"a\":" + File.ReadAllText(index_, Encoding.UTF8) + "}"), "a"));
                         for (int i = 0; arr != null && i < arr.Count; i++) {
-                            Dictionary<string, object> o = J.O(arr[i]);
+                            Dictionary<string, object> o = Json.O(arr[i]);
                             if (o == null) continue;
                             PartItem it = new PartItem();
-                            it.Key = J.S(J.Get(o, "key")); it.Name = J.S(J.Get(o, "name")); it.Path = J.S(J.Get(o, "path"));
-                            it.Size = J.L(J.Get(o, "size")); it.Off = J.L(J.Get(o, "off"));
+                            it.Key = Json.S(Json.Get(o, "key")); it.Name = Json.S(Json.Get(o, "name")); it.Path = Json.S(Json.Get(o, "path"));
+                            it.Size = Json.L(Json.Get(o, "size")); it.Off = Json.L(Json.Get(o, "off"));
                             if (it.Key.Length > 0 && File.Exists(it.Path)) map_[it.Key] = it;
                         }
                     }
@@ -67,7 +67,7 @@ namespace Ls {
         public PartItem Begin(string key, string name, long size) {
             PartItem it = new PartItem();
             it.Key = key; it.Name = name; it.Size = size;
-            it.Path = System.IO.Path.Combine(dir_, Cry.SafeName(name) + "." + Cry.Id().Substring(0, 8) + ".part");
+            it.Path = System.IO.Path.Combine(dir_, Crypto.SafeName(name) + "." + Crypto.Id().Substring(0, 8) + ".part");
             try { using (new FileStream(it.Path, FileMode.Create, FileAccess.Write)) { } } catch { return null; }
             lock (sync_) {
                 PartItem old;
@@ -91,7 +91,7 @@ namespace Ls {
         public string Finish(string key, string name) {
             PartItem it = Get(key);
             if (it == null) return string.Empty;
-            string dest = System.IO.Path.Combine(dir_, Cry.SafeName(name));
+            string dest = System.IO.Path.Combine(dir_, Crypto.SafeName(name));
             try {
                 if (File.Exists(dest)) File.Delete(dest);
                 File.Move(it.Path, dest);
@@ -115,13 +115,13 @@ namespace Ls {
             lock (sync_) {
                 lastSave_ = Environment.TickCount;
                 try {
-                    List<object> arr = J.Arr();
+                    List<object> arr = Json.Arr();
                     foreach (PartItem it in map_.Values) {
-                        Dictionary<string, object> o = J.Obj();
+                        Dictionary<string, object> o = Json.Obj();
                         o["key"] = it.Key; o["name"] = it.Name; o["path"] = it.Path; o["size"] = it.Size; o["off"] = it.Off;
                         arr.Add(o);
                     }
-                    File.WriteAllText(index_, J.Stringify(arr), Encoding.UTF8);
+                    File.WriteAllText(index_, Json.Stringify(arr), Encoding.UTF8);
                 } catch { }
             }
         }

@@ -44,7 +44,7 @@ namespace Ls {
         public bool UnshareFile(string fid) {
             FileMeta m = files_.Get(fid);
             if (m == null || m.OwnerId != id_ || !files_.RemoveLocal(fid)) return false;
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["t"] = "file.rm";
             d["fid"] = fid;
             Broadcast(d);
@@ -62,16 +62,16 @@ namespace Ls {
         }
 
         void FilesHello(Dictionary<string, object> hello) {
-            List<object> a = J.Arr();
+            List<object> a = Json.Arr();
             List<FileMeta> l = files_.List();
             for (int i = 0; i < l.Count; i++) if (l[i].OwnerId == id_) a.Add(l[i].Public());
             hello["files"] = a;
         }
 
         void FilesOnHello(PeerInfo p, Dictionary<string, object> m) {
-            List<object> a = J.A(J.Get(m, "files"));
+            List<object> a = Json.A(Json.Get(m, "files"));
             for (int i = 0; a != null && i < a.Count; i++) {
-                FileMeta f = FileMeta.From(J.O(a[i]));
+                FileMeta f = FileMeta.From(Json.O(a[i]));
                 if (f != null && f.OwnerId == p.Id) files_.Put(f);
             }
         }
@@ -85,14 +85,14 @@ namespace Ls {
         }
 
         public string SaveImageFile(byte[] data, string ext) {
-            string name = Cry.Id() + "." + SniffExt(data);
+            string name = Crypto.Id() + "." + SniffExt(data);
             File.WriteAllBytes(Path.Combine(Dir("images"), name), data);
             return name;
         }
 
         public string ImagePath(string imgFile) {
             if (string.IsNullOrEmpty(imgFile)) return string.Empty;
-            string p = Path.Combine(Dir("images"), Cry.SafeName(Path.GetFileName(imgFile)));
+            string p = Path.Combine(Dir("images"), Crypto.SafeName(Path.GetFileName(imgFile)));
             return File.Exists(p) ? p : string.Empty;
         }
 
@@ -100,7 +100,7 @@ namespace Ls {
             string src = ImagePath(imgFile);
             if (src.Length == 0) return string.Empty;
             try {
-                string dest = Path.Combine(Dir("downloads"), Cry.SafeName(name));
+                string dest = Path.Combine(Dir("downloads"), Crypto.SafeName(name));
                 File.Copy(src, dest, true);
                 return dest;
             } catch { return string.Empty; }
@@ -119,13 +119,13 @@ namespace Ls {
             if (thumb == null || thumb.Length > 96 * 1024) { Emit("图片过大，缩略图超过 96 KB，已放弃发送"); return string.Empty; }
             if (data == null || data.Length > 4 * 1024 * 1024) { Emit("原图超过 4 MB，已放弃发送（可先压缩）"); return string.Empty; }
             Dictionary<string, object> m = ChatMsg(string.Empty, to);
-            m["img"] = Cry.B64(thumb);
+            m["img"] = Crypto.B64(thumb);
             m["imgf"] = SaveImageFile(data, ext);
-            m["imgd"] = Cry.B64(data);
+            m["imgd"] = Crypto.B64(data);
             m["fnm"] = fname == null ? string.Empty : fname;
             m["fsz"] = (long)data.Length;
             Post(m);
-            return J.S(m["mid"]);
+            return Json.S(m["mid"]);
         }
 
         // ---------------- 聊天文件 ----------------
@@ -134,7 +134,7 @@ namespace Ls {
         public string SendChatFile(string path, string to) {
             if (string.IsNullOrEmpty(path) || !File.Exists(path)) { Emit("发送文件失败: 文件不存在 " + path); return string.Empty; }
             OutboxItem it = new OutboxItem();
-            it.Id = Cry.Id(); it.Path = path; it.Name = Path.GetFileName(path); it.Ts = Cry.Now();
+            it.Id = Crypto.Id(); it.Path = path; it.Name = Path.GetFileName(path); it.Ts = Crypto.Now();
             try { it.Size = new FileInfo(path).Length; } catch (Exception ex) { Emit("发送文件失败: " + ex.Message); return string.Empty; }
             if (!outbox_.Add(it)) { Emit("发送文件失败: 无法登记文件出处"); return string.Empty; }
             Dictionary<string, object> m = ChatMsg(string.Empty, to);
@@ -142,7 +142,7 @@ namespace Ls {
             m["fnm"] = it.Name;
             m["fsz"] = it.Size;
             Post(m);
-            return J.S(m["mid"]);
+            return Json.S(m["mid"]);
         }
 
         public OutboxItem SentFile(string fid) { return outbox_.Find(fid); }
@@ -158,7 +158,7 @@ namespace Ls {
             if (t == null) return false;
             lock (t) {
                 Close(t);
-                Emit("已暂停下载（已收 " + Cry.Size(t.Off) + "），点击文件片可继续: " + t.Show);
+                Emit("已暂停下载（已收 " + Crypto.Size(t.Off) + "），点击文件片可继续: " + t.Show);
             }
             return true;
         }
@@ -171,18 +171,18 @@ namespace Ls {
 
         /// <summary>收到图片原图先落盘再出 Chat；收到文件消息即回「已知晓」(off = -1)。</summary>
         void FilesOnChat(string from, Dictionary<string, object> m) {
-            string imgd = J.S(J.Get(m, "imgd"));
+            string imgd = Json.S(Json.Get(m, "imgd"));
             if (imgd.Length > 0) {
-                string name = Cry.SafeName(Path.GetFileName(J.S(J.Get(m, "imgf"))));
-                try { File.WriteAllBytes(Path.Combine(Dir("images"), name), Cry.UnB64(imgd)); } catch { }
+                string name = Crypto.SafeName(Path.GetFileName(Json.S(Json.Get(m, "imgf"))));
+                try { File.WriteAllBytes(Path.Combine(Dir("images"), name), Crypto.UnB64(imgd)); } catch { }
                 m["imgf"] = name;
             }
-            string fid = J.S(J.Get(m, "fid"));
-            if (fid.Length > 0) SendFStat(from, fid, -1, J.L(J.Get(m, "fsz")), false);
+            string fid = Json.S(Json.Get(m, "fid"));
+            if (fid.Length > 0) SendFStat(from, fid, -1, Json.L(Json.Get(m, "fsz")), false);
         }
 
         void SendFStat(string to, string fid, long off, long size, bool done) {
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["t"] = "fstat"; d["fid"] = fid; d["off"] = off; d["size"] = size; d["done"] = done;
             SendTo(to, d);
         }
@@ -215,27 +215,27 @@ namespace Ls {
                 t.Out.SetLength(off);
                 t.Out.Seek(off, SeekOrigin.Begin);
             } catch (Exception ex) { Emit("无法写入下载文件: " + ex.Message); return false; }
-            t.Path = p.Path; t.Off = off; t.StartTick = t.LastTick = Cry.Now();
+            t.Path = p.Path; t.Off = off; t.StartTick = t.LastTick = Crypto.Now();
             lock (downloads_) {
                 if (downloads_.ContainsKey(t.Fid)) { t.Out.Close(); return false; }
                 downloads_[t.Fid] = t;
             }
             int k = Kind(t.Fid);
             if (off >= t.Size) { Emit(WholeLog[k] + t.Show); lock (t) Complete(t); return true; }
-            Emit(off > 0 ? ResumeLog[k] + Cry.Size(off) + "）: " + t.Show : StartLog[k] + t.Show);
+            Emit(off > 0 ? ResumeLog[k] + Crypto.Size(off) + "）: " + t.Show : StartLog[k] + t.Show);
             Ask(t);
             return true;
         }
 
         void Ask(DownloadTask t) {
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["t"] = KindGet[Kind(t.Fid)];
             d["key"] = t.Fid;
             d["fid"] = t.Fid.StartsWith("cf:") ? t.Fid.Substring(3) : t.Fid;
             d["sid"] = t.Sid;
             d["rel"] = t.Rel;
             d["off"] = t.Off;
-            t.LastTick = Cry.Now();
+            t.LastTick = Crypto.Now();
             if (!SendTo(t.Owner, d)) Fail(t, "对端已不可读或已中断");
         }
 
@@ -259,23 +259,23 @@ namespace Ls {
         void Fail(DownloadTask t, string why) {
             if (Take(t.Fid) != t) return;
             lock (t) Close(t);
-            Emit("下载中断（" + why + "），已保留进度 " + Cry.Size(t.Off) + "，可稍后继续: " + t.Show);
+            Emit("下载中断（" + why + "），已保留进度 " + Crypto.Size(t.Off) + "，可稍后继续: " + t.Show);
         }
 
         void OnChunk(string from, Dictionary<string, object> m) {
             DownloadTask t;
-            lock (downloads_) if (!downloads_.TryGetValue(J.S(J.Get(m, "key")), out t) || t.Owner != from) return;
+            lock (downloads_) if (!downloads_.TryGetValue(Json.S(Json.Get(m, "key")), out t) || t.Owner != from) return;
             lock (t) {
-                if (t.Out == null || J.L(J.Get(m, "off")) != t.Off) return;
-                byte[] data = Cry.UnB64(J.S(J.Get(m, "data")));
-                if (!J.B(J.Get(m, "ok")) || (data.Length == 0 && t.Off < t.Size)) {
-                    string why = J.S(J.Get(m, "err"));
+                if (t.Out == null || Json.L(Json.Get(m, "off")) != t.Off) return;
+                byte[] data = Crypto.UnB64(Json.S(Json.Get(m, "data")));
+                if (!Json.B(Json.Get(m, "ok")) || (data.Length == 0 && t.Off < t.Size)) {
+                    string why = Json.S(Json.Get(m, "err"));
                     Fail(t, why.Length > 0 ? why : "对端已不可读或已中断");
                     return;
                 }
                 try { t.Out.Write(data, 0, data.Length); } catch (Exception ex) { Fail(t, "写文件失败: " + ex.Message); return; }
                 t.Off += data.Length;
-                t.LastTick = Cry.Now();
+                t.LastTick = Crypto.Now();
                 t.Retries = 0;
                 parts_.Update(t.Fid, t.Off);
                 if (t.Off >= t.Size) { Complete(t); return; }
@@ -294,7 +294,7 @@ namespace Ls {
             if (k == 0) {
                 FileMeta m = files_.Get(t.Fid);
                 string sha = string.Empty;
-                try { sha = Cry.Sha1File(t.Path); } catch { }
+                try { sha = Crypto.Sha1File(t.Path); } catch { }
                 if (m != null && m.Sha1.Length > 0 && sha != m.Sha1) {
                     parts_.Drop(t.Fid);
                     Emit("下载失败（SHA-1 校验不一致）: " + t.Show);
@@ -318,7 +318,7 @@ namespace Ls {
         /// <summary>对端久无回应：重发请求两次，仍无回应则中断并保留进度。</summary>
         void CheckDownloads() {
             List<DownloadTask> l = new List<DownloadTask>();
-            lock (downloads_) foreach (DownloadTask t in downloads_.Values) if (Cry.Now() - t.LastTick > 15000) l.Add(t);
+            lock (downloads_) foreach (DownloadTask t in downloads_.Values) if (Crypto.Now() - t.LastTick > 15000) l.Add(t);
             for (int i = 0; i < l.Count; i++) {
                 if (l[i].Retries++ < 2) { Emit("等待对端响应，正在重试下载: " + l[i].Show); Ask(l[i]); }
                 else Fail(l[i], "等待对端响应超时");
@@ -327,21 +327,21 @@ namespace Ls {
 
         // ---------------- 分块下载（提供方） ----------------
         void Serve(string to, Dictionary<string, object> req, byte[] data, long size, string err) {
-            Dictionary<string, object> d = J.Obj();
-            string t = J.S(J.Get(req, "t"));
+            Dictionary<string, object> d = Json.Obj();
+            string t = Json.S(Json.Get(req, "t"));
             d["t"] = t.Substring(0, t.Length - 4) + ".chunk";
-            d["key"] = J.S(J.Get(req, "key"));
-            d["off"] = J.L(J.Get(req, "off"));
+            d["key"] = Json.S(Json.Get(req, "key"));
+            d["off"] = Json.L(Json.Get(req, "off"));
             d["ok"] = data != null;
             d["size"] = size;
-            d["data"] = data == null ? string.Empty : Cry.B64(data);
+            d["data"] = data == null ? string.Empty : Crypto.B64(data);
             if (data == null) d["err"] = err;
             SendTo(to, d);
         }
 
         void FilesHandle(string from, string t, Dictionary<string, object> m) {
-            string fid = J.S(J.Get(m, "fid"));
-            long off = J.L(J.Get(m, "off"));
+            string fid = Json.S(Json.Get(m, "fid"));
+            long off = Json.L(Json.Get(m, "off"));
             if (t == "file.meta") {
                 FileMeta f = FileMeta.From(m);
                 if (f != null && f.OwnerId == from) files_.Put(f);
@@ -358,7 +358,7 @@ namespace Ls {
                 else RaiseFStat(fid, from, off, it.Size, false);
                 Serve(from, m, data, it == null ? 0 : it.Size, "发送端已不存在或已中断");
             } else if (t == "fstat") {
-                RaiseFStat(fid, from, off, J.L(J.Get(m, "size")), J.B(J.Get(m, "done")));
+                RaiseFStat(fid, from, off, Json.L(Json.Get(m, "size")), Json.B(Json.Get(m, "done")));
             } else if (t.EndsWith(".chunk")) OnChunk(from, m);
         }
     }

@@ -32,7 +32,7 @@ namespace Ls {
             lock (sync_) { PeerInfo p; return peers_.TryGetValue(id, out p) ? p.Name : id; }
         }
 
-        static Dictionary<string, object> Rd_(string t) { Dictionary<string, object> d = J.Obj(); d["t"] = t; return d; }
+        static Dictionary<string, object> Rd_(string t) { Dictionary<string, object> d = Json.Obj(); d["t"] = t; return d; }
 
         public void RequestFrame(string peer) { SendTo(peer, Rd_("rd.req")); }
 
@@ -75,7 +75,7 @@ namespace Ls {
         void Stream(string peer) {
             bool told = false;
             while (running_ && Watching(peer)) {
-                long t0 = Cry.Now();
+                long t0 = Crypto.Now();
                 int fw, fh, sw, sh;
                 byte[] jpg;
                 using (Bitmap shot = Rd.Grab()) {
@@ -84,15 +84,15 @@ namespace Ls {
                     sw = screen.Width; sh = screen.Height;
                     if (shot != null) jpg = Rd.Encode(shot, out fw, out fh);
                     else using (Bitmap blank = new Bitmap(sw, sh)) {
-                        using (Graphics g = Graphics.FromImage(blank)) g.Clear(C.Line);
+                        using (Graphics g = Graphics.FromImage(blank)) g.Clear(Palette.Line);
                         jpg = Rd.Encode(blank, out fw, out fh);
                     }
                 }
                 if (jpg == null || !Watching(peer)) break;
                 Dictionary<string, object> d = Rd_("rd.frame");
-                d["jpeg"] = Cry.B64(jpg); d["fw"] = (long)fw; d["fh"] = (long)fh; d["sw"] = (long)sw; d["sh"] = (long)sh;
+                d["jpeg"] = Crypto.B64(jpg); d["fw"] = (long)fw; d["fh"] = (long)fh; d["sw"] = (long)sw; d["sh"] = (long)sh;
                 if (!SendTo(peer, d)) break;
-                int wait = 200 - (int)(Cry.Now() - t0);
+                int wait = 200 - (int)(Crypto.Now() - t0);
                 if (wait > 0) Thread.Sleep(wait);
             }
             lock (watchers_) watchers_.Remove(peer);
@@ -109,7 +109,7 @@ namespace Ls {
             else if (t == "rd.deny") { LogHandler h = RdDenied; if (h != null) h(from); }
             else if (t == "rd.frame") {
                 FrameHandler h = Frame;
-                if (h != null) h(from, Cry.UnB64(J.S(J.Get(m, "jpeg"))), J.I(J.Get(m, "fw")), J.I(J.Get(m, "fh")), J.I(J.Get(m, "sw")), J.I(J.Get(m, "sh")));
+                if (h != null) h(from, Crypto.UnB64(Json.S(Json.Get(m, "jpeg"))), Json.I(Json.Get(m, "fw")), Json.I(Json.Get(m, "fh")), Json.I(Json.Get(m, "sw")), Json.I(Json.Get(m, "sh")));
             } else if ((t == "rd.input" || t == "rd.key") && AllowRd) {
                 try { Replay(t, m); } catch { }   // 非 Windows 没有 user32
             }
@@ -122,17 +122,17 @@ namespace Ls {
 
         static void Replay(string t, Dictionary<string, object> m) {
             if (t == "rd.key") {
-                if (J.I(J.Get(m, "mode")) == 0) { Type(J.S(J.Get(m, "text"))); return; }
-                int mods = J.I(J.Get(m, "mods"));
+                if (Json.I(Json.Get(m, "mode")) == 0) { Type(Json.S(Json.Get(m, "text"))); return; }
+                int mods = Json.I(Json.Get(m, "mods"));
                 byte[] modVk = { 0x11, 0x12, 0x10 };   // Ctrl / Alt / Shift
                 for (int i = 0; i < 3; i++) if ((mods & (1 << i)) != 0) keybd_event(modVk[i], 0, 0, UIntPtr.Zero);
-                byte vk = (byte)J.I(J.Get(m, "key"));
+                byte vk = (byte)Json.I(Json.Get(m, "key"));
                 keybd_event(vk, 0, 0, UIntPtr.Zero);
                 keybd_event(vk, 0, 2, UIntPtr.Zero);
                 for (int i = 2; i >= 0; i--) if ((mods & (1 << i)) != 0) keybd_event(modVk[i], 0, 2, UIntPtr.Zero);
                 return;
             }
-            int x = J.I(J.Get(m, "x")), y = J.I(J.Get(m, "y")), k = J.I(J.Get(m, "k")), d = J.I(J.Get(m, "d"));
+            int x = Json.I(Json.Get(m, "x")), y = Json.I(Json.Get(m, "y")), k = Json.I(Json.Get(m, "k")), d = Json.I(Json.Get(m, "d"));
             if (k != 4) SetCursorPos(x, y);
             if (k == 1 || k == 3) for (int i = 0; i < (k == 3 ? 2 : 1); i++) { mouse_event(0x02, 0, 0, 0, UIntPtr.Zero); mouse_event(0x04, 0, 0, 0, UIntPtr.Zero); }
             else if (k == 4) mouse_event(0x0800, 0, 0, d, UIntPtr.Zero);

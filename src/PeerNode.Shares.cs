@@ -52,9 +52,9 @@ namespace Ls {
         }
 
         Dictionary<string, object> ShareList() {
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["t"] = "share.list";
-            List<object> a = J.Arr();
+            List<object> a = Json.Arr();
             List<ShareItem> l = shares_.List();
             for (int i = 0; i < l.Count; i++) a.Add(l[i].ToJson());
             d["list"] = a;
@@ -66,7 +66,7 @@ namespace Ls {
             string owner = from;
             lock (sync_) { PeerInfo p; if (peers_.TryGetValue(from, out p)) owner = p.Name; }
             List<ShareItem> l = new List<ShareItem>();
-            for (int i = 0; i < a.Count; i++) { ShareItem s = ShareItem.From(J.O(a[i]), from, owner); if (s != null) l.Add(s); }
+            for (int i = 0; i < a.Count; i++) { ShareItem s = ShareItem.From(Json.O(a[i]), from, owner); if (s != null) l.Add(s); }
             lock (remoteShares_) remoteShares_[from] = l;
             FireChanged();
         }
@@ -77,7 +77,7 @@ namespace Ls {
         void SharesPeriodic() {
             if (++shareTick_ % 3 == 0) Broadcast(ShareList());
             List<string> stale = new List<string>();
-            lock (uploads_) foreach (KeyValuePair<string, Upload> kv in uploads_) if (Cry.Now() - kv.Value.Tick > 20000) stale.Add(kv.Key);
+            lock (uploads_) foreach (KeyValuePair<string, Upload> kv in uploads_) if (Crypto.Now() - kv.Value.Tick > 20000) stale.Add(kv.Key);
             for (int i = 0; i < stale.Count; i++) {
                 Upload u;
                 lock (uploads_) { if (!uploads_.TryGetValue(stale[i], out u)) continue; uploads_.Remove(stale[i]); }
@@ -92,17 +92,17 @@ namespace Ls {
                 if (h != null) h(ListShare(sid, rel));
                 return;
             }
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["t"] = "share.ls"; d["sid"] = sid; d["rel"] = rel == null ? string.Empty : rel;
             SendTo(owner, d);
         }
 
         Dictionary<string, object> ListShare(string sid, string rel) {
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["t"] = "share.files"; d["sid"] = sid; d["rel"] = rel;
             ShareItem s = shares_.Find(sid);
             string dir = s == null ? null : SharePath.SafeJoin(s.Path, rel);
-            List<object> files = J.Arr();
+            List<object> files = Json.Arr();
             bool ok = s != null && SharePerm.CanBrowse(s.Perm) && dir != null && Directory.Exists(dir);
             if (ok) {
                 try {
@@ -118,7 +118,7 @@ namespace Ls {
         }
 
         static Dictionary<string, object> Entry(string n, long size, bool dir, DateTime mtime) {
-            Dictionary<string, object> e = J.Obj();
+            Dictionary<string, object> e = Json.Obj();
             e["n"] = n; e["s"] = size; e["d"] = dir;
             e["t"] = (long)(mtime - new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc)).TotalMilliseconds;
             return e;
@@ -132,7 +132,7 @@ namespace Ls {
         }
 
         void ServeShare(string from, Dictionary<string, object> m) {
-            string sid = J.S(J.Get(m, "sid")), rel = J.S(J.Get(m, "rel"));
+            string sid = Json.S(Json.Get(m, "sid")), rel = Json.S(Json.Get(m, "rel"));
             ShareItem s = shares_.Find(sid);
             string path = s == null || !SharePerm.CanBrowse(s.Perm) ? null : SharePath.SafeJoin(s.Path, rel);
             if (path == null || !File.Exists(path)) {
@@ -142,7 +142,7 @@ namespace Ls {
             }
             long size = 0;
             try { size = new FileInfo(path).Length; } catch { }
-            Serve(from, m, FileStore.ReadFileChunk(path, J.L(J.Get(m, "off")), Chunk), size, "共享方已不可读或已中断");
+            Serve(from, m, FileStore.ReadFileChunk(path, Json.L(Json.Get(m, "off")), Chunk), size, "共享方已不可读或已中断");
         }
 
         // ---------------- 上传 ----------------
@@ -151,7 +151,7 @@ namespace Ls {
             Upload u = new Upload();
             u.Owner = owner; u.Sid = sid; u.Path = localPath; u.Name = Path.GetFileName(localPath);
             try { u.Size = new FileInfo(localPath).Length; } catch (Exception ex) { Emit("共享上传失败: " + ex.Message); return; }
-            string uid = Cry.Id();
+            string uid = Crypto.Id();
             lock (uploads_) uploads_[uid] = u;
             PutNext(uid, u);
         }
@@ -163,22 +163,22 @@ namespace Ls {
                 Emit("共享上传失败: 文件不存在");
                 return;
             }
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["t"] = "share.put"; d["uid"] = uid; d["sid"] = u.Sid; d["name"] = u.Name;
-            d["off"] = u.Off; d["size"] = u.Size; d["data"] = Cry.B64(data);
+            d["off"] = u.Off; d["size"] = u.Size; d["data"] = Crypto.B64(data);
             d["eof"] = u.Off + data.Length >= u.Size;
-            u.Tick = Cry.Now();
+            u.Tick = Crypto.Now();
             u.Off += data.Length;
             if (!SendTo(u.Owner, d)) { lock (uploads_) uploads_.Remove(uid); Emit("共享上传失败（对端拒绝或超时）: " + u.Name); }
         }
 
         void OnPutAck(Dictionary<string, object> m) {
-            string uid = J.S(J.Get(m, "uid"));
+            string uid = Json.S(Json.Get(m, "uid"));
             Upload u;
             lock (uploads_) if (!uploads_.TryGetValue(uid, out u)) return;
-            if (!J.B(J.Get(m, "ok"))) {
+            if (!Json.B(Json.Get(m, "ok"))) {
                 lock (uploads_) uploads_.Remove(uid);
-                Emit("共享上传失败（对端拒绝）: " + J.S(J.Get(m, "err")));
+                Emit("共享上传失败（对端拒绝）: " + Json.S(Json.Get(m, "err")));
             } else if (u.Off >= u.Size) {
                 lock (uploads_) uploads_.Remove(uid);
                 Emit("共享上传完成: " + u.Name);
@@ -187,8 +187,8 @@ namespace Ls {
 
         /// <summary>共享方收一块上传：校验共享、权限、路径与偏移，写入 name.part，最后一块改名为成品。</summary>
         void OnPut(string from, Dictionary<string, object> m) {
-            string uid = J.S(J.Get(m, "uid")), sid = J.S(J.Get(m, "sid")), name = J.S(J.Get(m, "name"));
-            long off = J.L(J.Get(m, "off"));
+            string uid = Json.S(Json.Get(m, "uid")), sid = Json.S(Json.Get(m, "sid")), name = Json.S(Json.Get(m, "name"));
+            long off = Json.L(Json.Get(m, "off"));
             ShareItem s = shares_.Find(sid);
             string err = null, dest = null, part = null;
             if (s == null) err = "共享不存在";
@@ -207,14 +207,14 @@ namespace Ls {
             }
             if (err == null) {
                 try {
-                    byte[] data = Cry.UnB64(J.S(J.Get(m, "data")));
+                    byte[] data = Crypto.UnB64(Json.S(Json.Get(m, "data")));
                     using (FileStream fs = new FileStream(part, off == 0 ? FileMode.Create : FileMode.Open, FileAccess.Write)) {
                         fs.Seek(off, SeekOrigin.Begin);
                         fs.Write(data, 0, data.Length);
                     }
                     inc.Off = off + data.Length;
-                    inc.Tick = Cry.Now();
-                    if (J.B(J.Get(m, "eof"))) {
+                    inc.Tick = Crypto.Now();
+                    if (Json.B(Json.Get(m, "eof"))) {
                         lock (incoming_) incoming_.Remove(uid);
                         if (File.Exists(dest)) File.Delete(dest);
                         File.Move(part, dest);
@@ -225,14 +225,14 @@ namespace Ls {
                 lock (incoming_) incoming_.Remove(uid);
                 Emit("拒绝共享写入: " + name + " · " + err);
             }
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["t"] = "share.putack"; d["uid"] = uid; d["ok"] = err == null; d["err"] = err == null ? string.Empty : err;
             SendTo(from, d);
         }
 
         void SharesHandle(string from, string t, Dictionary<string, object> m) {
-            if (t == "share.list") OnShareList(from, J.A(J.Get(m, "list")));
-            else if (t == "share.ls") SendTo(from, ListShare(J.S(J.Get(m, "sid")), J.S(J.Get(m, "rel"))));
+            if (t == "share.list") OnShareList(from, Json.A(Json.Get(m, "list")));
+            else if (t == "share.ls") SendTo(from, ListShare(Json.S(Json.Get(m, "sid")), Json.S(Json.Get(m, "rel"))));
             else if (t == "share.get") ServeShare(from, m);
             else if (t == "share.put") OnPut(from, m);
             else if (t == "share.putack") OnPutAck(m);

@@ -47,7 +47,7 @@ namespace Ls {
                 try { File.WriteAllText(idFile, id); } catch { }
             }
             id_ = id;
-            try { string av = Path.Combine(cfg.DataDir, "avatar.jpg"); if (File.Exists(av)) avatarData_ = Cry.B64(File.ReadAllBytes(av)); } catch { }
+            try { string av = Path.Combine(cfg.DataDir, "avatar.jpg"); if (File.Exists(av)) avatarData_ = Crypto.B64(File.ReadAllBytes(av)); } catch { }
             nics_ = NetIf.Enumerate();
             InitStores();
         }
@@ -74,9 +74,9 @@ namespace Ls {
         }
         public string Avatar { get { return cfg_.Avatar; } }
         public Image Photo() {
-            if (!T.SpecIsImg(cfg_.Avatar) || avatarData_.Length == 0) return null;
+            if (!PaintHelpers.SpecIsImg(cfg_.Avatar) || avatarData_.Length == 0) return null;
             lock (sync_) {
-                if (photo_ == null) try { photo_ = Image.FromStream(new MemoryStream(Cry.UnB64(avatarData_))); } catch { }
+                if (photo_ == null) try { photo_ = Image.FromStream(new MemoryStream(Crypto.UnB64(avatarData_))); } catch { }
                 return photo_;
             }
         }
@@ -107,10 +107,10 @@ namespace Ls {
 
         public void SetAvatarImage(byte[] data) {
             byte[] thumb;
-            try { using (Image src = Image.FromStream(new MemoryStream(data))) thumb = T.MakeAvatarBytes(src); } catch { return; }
-            lock (sync_) { avatarData_ = Cry.B64(thumb); photo_ = null; }
+            try { using (Image src = Image.FromStream(new MemoryStream(data))) thumb = PaintHelpers.MakeAvatarBytes(src); } catch { return; }
+            lock (sync_) { avatarData_ = Crypto.B64(thumb); photo_ = null; }
             try { File.WriteAllBytes(Path.Combine(cfg_.DataDir, "avatar.jpg"), thumb); } catch { }
-            SetAvatar("img," + T.SpecShape(cfg_.Avatar));
+            SetAvatar("img," + PaintHelpers.SpecShape(cfg_.Avatar));
         }
 
         public void SetRowBg(int which, int swatch) {
@@ -145,7 +145,7 @@ namespace Ls {
         }
 
         public Dictionary<string, object> Info() {
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["name"] = Name;
             d["peers"] = (long)LinkedCount;
             d["files"] = (long)Files.List().Count;
@@ -160,9 +160,9 @@ namespace Ls {
         PeerInfo SelfInfo() {
             PeerInfo p = new PeerInfo();
             p.Id = id_; p.Name = Name; p.Nick = cfg_.Nick; p.Machine = MachineName;
-            p.Host = Host; p.Tcp = cfg_.TcpPort; p.Last = Cry.Now(); p.Avatar = cfg_.Avatar;
+            p.Host = Host; p.Tcp = cfg_.TcpPort; p.Last = Crypto.Now(); p.Avatar = cfg_.Avatar;
             for (int i = 0; i < nics_.Count; i++) p.Ips.Add(nics_[i].Key);
-            lock (sync_) { p.AvatarData = T.SpecIsImg(cfg_.Avatar) ? avatarData_ : string.Empty; p.AvatarImg = photo_; }
+            lock (sync_) { p.AvatarData = PaintHelpers.SpecIsImg(cfg_.Avatar) ? avatarData_ : string.Empty; p.AvatarImg = photo_; }
             return p;
         }
 
@@ -274,8 +274,8 @@ namespace Ls {
                     if (kv.Value.Host == host && kv.Value.Tcp == port && linkOf_[kv.Key].Alive) return;
                 string k = host + ":" + port;
                 long last;
-                if (dialed_.TryGetValue(k, out last) && Cry.Now() - last < 10000) return;
-                dialed_[k] = Cry.Now();
+                if (dialed_.TryGetValue(k, out last) && Crypto.Now() - last < 10000) return;
+                dialed_[k] = Crypto.Now();
             }
             Spawn(delegate {
                 TcpClient c = new TcpClient();
@@ -301,7 +301,7 @@ namespace Ls {
             hello["token"] = cfg_.Token;
             AddHello(hello);
             l.HelloSent = true;
-            l.Send(J.Stringify(hello));
+            l.Send(Json.Stringify(hello));
             Spawn(delegate { ReadLoop(l); });
         }
 
@@ -311,7 +311,7 @@ namespace Ls {
                 while (running_ && l.Alive && (line = l.Reader.ReadLine()) != null) {
                     if (line.Length == 0) continue;
                     Dictionary<string, object> m = null;
-                    try { m = J.Parse(line); } catch { }
+                    try { m = Json.Parse(line); } catch { }
                     if (m != null) try { Handle(l, m); } catch (Exception ex) { Emit(ex.Message); }
                 }
             } catch { }
@@ -339,9 +339,9 @@ namespace Ls {
         /// <summary>握手：口令一致才互联；同一对节点的两条连接只留一条（Id 小者发起的那条）。</summary>
         void OnHello(Link l, Dictionary<string, object> m) {
             PeerInfo p = PeerInfo.From(m);
-            if (J.S(J.Get(m, "token")) != cfg_.Token || p.Id.Length == 0 || p.Id == id_) { l.Close(); return; }
+            if (Json.S(Json.Get(m, "token")) != cfg_.Token || p.Id.Length == 0 || p.Id == id_) { l.Close(); return; }
             p.Host = NetIf.ResolvePeerHost(p.Host, p.Ips, nics_, Remote(l));
-            p.Last = Cry.Now();
+            p.Last = Crypto.Now();
             Link drop = null;
             bool fresh;
             lock (sync_) {
@@ -378,12 +378,12 @@ namespace Ls {
         bool SendTo(string peerId, Dictionary<string, object> m) {
             Link l = LinkTo(peerId);
             if (l == null) return false;
-            l.Send(J.Stringify(m));
+            l.Send(Json.Stringify(m));
             return l.Alive;
         }
 
         void Broadcast(Dictionary<string, object> m) {
-            string line = J.Stringify(m);
+            string line = Json.Stringify(m);
             List<Link> all;
             lock (sync_) all = new List<Link>(linkOf_.Values);
             for (int i = 0; i < all.Count; i++) if (all[i].Alive) all[i].Send(line);
@@ -400,18 +400,18 @@ namespace Ls {
         }
 
         void Handle(Link l, Dictionary<string, object> m) {
-            string t = J.S(J.Get(m, "t"));
+            string t = Json.S(Json.Get(m, "t"));
             if (t == "hello") { OnHello(l, m); return; }
             if (l.PeerId.Length == 0) return;
-            string mid = J.S(J.Get(m, "mid"));
+            string mid = Json.S(Json.Get(m, "mid"));
             if (mid.Length > 0 && !FirstSight(mid)) return;
             MsgHandler mh = Message;
             if (mh != null) mh(m);
             if (t == "chat") OnChat(l.PeerId, m);
             else if (t == "seen") {
-                List<object> mids = J.A(J.Get(m, "mids"));
+                List<object> mids = Json.A(Json.Get(m, "mids"));
                 SeenHandler sh = Seen;
-                if (mids != null && sh != null) for (int i = 0; i < mids.Count; i++) sh(J.S(mids[i]), l.PeerId);
+                if (mids != null && sh != null) for (int i = 0; i < mids.Count; i++) sh(Json.S(mids[i]), l.PeerId);
             } else if (t == "info") OnInfo(l.PeerId, m);
             else if (t == "peers") OnPeers(m);
             else HandleMore(l, t, m);
@@ -431,27 +431,27 @@ namespace Ls {
                 if (!peers_.TryGetValue(from, out old)) return;
                 p.Id = from;
                 p.Host = NetIf.ResolvePeerHost(p.Host, p.Ips, nics_, old.Host);
-                p.Last = Cry.Now();
+                p.Last = Crypto.Now();
                 peers_[from] = p;
             }
             FireChanged();
         }
 
         void Gossip(Link only) {
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["t"] = "peers";
-            List<object> a = J.Arr();
+            List<object> a = Json.Arr();
             lock (sync_) foreach (KeyValuePair<string, PeerInfo> kv in peers_) a.Add(kv.Value.ToJson());
             d["list"] = a;
-            if (only != null) only.Send(J.Stringify(d)); else Broadcast(d);
+            if (only != null) only.Send(Json.Stringify(d)); else Broadcast(d);
         }
 
         /// <summary>gossip：邻居的邻居若尚未直连，就按其宣告地址直连（限速）。</summary>
         void OnPeers(Dictionary<string, object> m) {
-            List<object> a = J.A(J.Get(m, "list"));
+            List<object> a = Json.A(Json.Get(m, "list"));
             if (a == null) return;
             for (int i = 0; i < a.Count; i++) {
-                PeerInfo p = PeerInfo.From(J.O(a[i]));
+                PeerInfo p = PeerInfo.From(Json.O(a[i]));
                 if (p == null || p.Id.Length == 0 || p.Id == id_) continue;
                 bool known;
                 lock (sync_) known = peers_.ContainsKey(p.Id);
@@ -509,7 +509,7 @@ namespace Ls {
             d["t"] = "disc";
             d["token"] = cfg_.Token;
             d["wireless"] = Wireless;
-            byte[] raw = Encoding.UTF8.GetBytes(J.Stringify(d));
+            byte[] raw = Encoding.UTF8.GetBytes(Json.Stringify(d));
             IPAddress group = IPAddress.Parse(cfg_.Group);
             List<IPAddress> ifs = DiscIfaces();
             for (int i = 0; i < ifs.Count; i++) {
@@ -532,20 +532,20 @@ namespace Ls {
                 int n;
                 try { n = s.ReceiveFrom(buf, ref from); } catch { if (udp_ != s) break; Thread.Sleep(200); continue; }
                 Dictionary<string, object> d = null;
-                try { d = J.Parse(Encoding.UTF8.GetString(buf, 0, n)); } catch { }
-                if (d == null || J.S(J.Get(d, "t")) != "disc") continue;
-                if (J.Get(d, "host") == null || J.S(J.Get(d, "host")).Length == 0) d["host"] = ((IPEndPoint)from).Address.ToString();
+                try { d = Json.Parse(Encoding.UTF8.GetString(buf, 0, n)); } catch { }
+                if (d == null || Json.S(Json.Get(d, "t")) != "disc") continue;
+                if (Json.Get(d, "host") == null || Json.S(Json.Get(d, "host")).Length == 0) d["host"] = ((IPEndPoint)from).Address.ToString();
                 try { ApplyDiscovery(d); } catch { }
             }
         }
 
         /// <summary>处理一条 "disc" 公告：未知节点则直连；已知节点更新宣告地址 / 头像（变化即触发 Changed）。</summary>
         public void ApplyDiscovery(Dictionary<string, object> disc) {
-            string id = J.S(J.Get(disc, "id"));
-            if (id.Length == 0 || id == id_ || J.S(J.Get(disc, "token")) != cfg_.Token) return;
+            string id = Json.S(Json.Get(disc, "id"));
+            if (id.Length == 0 || id == id_ || Json.S(Json.Get(disc, "token")) != cfg_.Token) return;
             List<string> ips = PeerInfo.ParseIps(disc);
-            string host = NetIf.ResolvePeerHost(J.S(J.Get(disc, "host")), ips, nics_, string.Empty);
-            int tcp = J.I(J.Get(disc, "tcp"));
+            string host = NetIf.ResolvePeerHost(Json.S(Json.Get(disc, "host")), ips, nics_, string.Empty);
+            int tcp = Json.I(Json.Get(disc, "tcp"));
             bool linked, moved = false, changed = false;
             string name = string.Empty;
             lock (sync_) {
@@ -555,14 +555,14 @@ namespace Ls {
                     name = p.Name;
                     if (host.Length > 0 && host != p.Host) { p.Host = host; moved = true; }
                     if (!SameIps(ips, p.Ips)) p.Ips = ips;
-                    object av = J.Get(disc, "av");
-                    if (av != null && J.S(av) != p.Avatar) {
-                        p.Avatar = J.S(av);
-                        if (J.Get(disc, "avd") != null) { p.AvatarData = J.S(J.Get(disc, "avd")); p.AvatarImg = null; }
+                    object av = Json.Get(disc, "av");
+                    if (av != null && Json.S(av) != p.Avatar) {
+                        p.Avatar = Json.S(av);
+                        if (Json.Get(disc, "avd") != null) { p.AvatarData = Json.S(Json.Get(disc, "avd")); p.AvatarImg = null; }
                         changed = true;
                     }
                     if (tcp > 0) p.Tcp = tcp;
-                    p.Last = Cry.Now();
+                    p.Last = Crypto.Now();
                 }
             }
             if (!linked) { ConnectTo(host, tcp); return; }
@@ -574,21 +574,21 @@ namespace Ls {
         static string NewMid() { return Guid.NewGuid().ToString("N"); }
 
         Dictionary<string, object> ChatMsg(string text, string to) {
-            Dictionary<string, object> m = J.Obj();
+            Dictionary<string, object> m = Json.Obj();
             m["t"] = "chat";
             m["mid"] = NewMid();
             m["from"] = id_;
             m["name"] = Name;
             m["text"] = text == null ? string.Empty : text;
-            m["ts"] = Cry.Now();
+            m["ts"] = Crypto.Now();
             m["to"] = to == null ? string.Empty : to;
             return m;
         }
 
         /// <summary>发出一条聊天类消息并本地回显 Chat（to 为空 = 广播）。</summary>
         void Post(Dictionary<string, object> m) {
-            string to = J.S(J.Get(m, "to"));
-            FirstSight(J.S(J.Get(m, "mid")));
+            string to = Json.S(Json.Get(m, "to"));
+            FirstSight(Json.S(Json.Get(m, "mid")));
             RaiseChat(id_, m);      // 先回显：发送方先知道自己的 fid，对端的回执才对得上
             if (to.Length == 0) Broadcast(m); else SendTo(to, m);
         }
@@ -598,14 +598,14 @@ namespace Ls {
         void RaiseChat(string from, Dictionary<string, object> m) {
             ChatHandler h = Chat;
             if (h == null) return;
-            string to = J.S(J.Get(m, "to"));
-            h(from, J.S(J.Get(m, "name")), J.S(J.Get(m, "text")), J.L(J.Get(m, "ts")), to.Length > 0, to,
-                J.S(J.Get(m, "img")), J.S(J.Get(m, "imgf")), J.S(J.Get(m, "fnm")), J.L(J.Get(m, "fsz")),
-                J.S(J.Get(m, "fid")), J.S(J.Get(m, "mid")));
+            string to = Json.S(Json.Get(m, "to"));
+            h(from, Json.S(Json.Get(m, "name")), Json.S(Json.Get(m, "text")), Json.L(Json.Get(m, "ts")), to.Length > 0, to,
+                Json.S(Json.Get(m, "img")), Json.S(Json.Get(m, "imgf")), Json.S(Json.Get(m, "fnm")), Json.L(Json.Get(m, "fsz")),
+                Json.S(Json.Get(m, "fid")), Json.S(Json.Get(m, "mid")));
         }
 
         void OnChat(string from, Dictionary<string, object> m) {
-            string to = J.S(J.Get(m, "to"));
+            string to = Json.S(Json.Get(m, "to"));
             if (to.Length > 0 && to != id_) return;
             OnChatExtra(from, m);
             RaiseChat(from, m);
@@ -613,9 +613,9 @@ namespace Ls {
 
         public void SendSeen(string peerId, List<string> mids) {
             if (mids == null || mids.Count == 0) return;
-            Dictionary<string, object> m = J.Obj();
+            Dictionary<string, object> m = Json.Obj();
             m["t"] = "seen";
-            List<object> a = J.Arr();
+            List<object> a = Json.Arr();
             for (int i = 0; i < mids.Count; i++) a.Add(mids[i]);
             m["mids"] = a;
             SendTo(peerId, m);
@@ -623,7 +623,7 @@ namespace Ls {
 
         // ---------------- 其余部分（文件 / 共享 / 远程桌面）挂接点 ----------------
         void AddHello(Dictionary<string, object> hello) { FilesHello(hello); hello["shares"] = ShareList()["list"]; }
-        void OnHelloExtra(Link l, PeerInfo p, Dictionary<string, object> m) { FilesOnHello(p, m); OnShareList(p.Id, J.A(J.Get(m, "shares"))); }
+        void OnHelloExtra(Link l, PeerInfo p, Dictionary<string, object> m) { FilesOnHello(p, m); OnShareList(p.Id, Json.A(Json.Get(m, "shares"))); }
         void OnChatExtra(string from, Dictionary<string, object> m) { FilesOnChat(from, m); }
         void HandleMore(Link l, string t, Dictionary<string, object> m) { FilesHandle(l.PeerId, t, m); SharesHandle(l.PeerId, t, m); RdHandle(l.PeerId, t, m); }
         void PeerGone(string id) { DownloadsOf(id); SharesGone(id); }

@@ -167,8 +167,8 @@ namespace Ls {
                 string body = text;
                 if (fid.Length > 0) {
                     lock (got) got[fid] = new string[] { from, fname, fsize.ToString() };
-                    body = "[文件 " + fname + " · " + Cry.Size(fsize) + " · " + fid + "]";
-                } else if (imgFile.Length > 0) body = "[图片 " + fname + " · " + Cry.Size(fsize) + "]";
+                    body = "[文件 " + fname + " · " + Crypto.Size(fsize) + " · " + fid + "]";
+                } else if (imgFile.Length > 0) body = "[图片 " + fname + " · " + Crypto.Size(fsize) + "]";
                 Console.WriteLine("[" + name + "] " + body + (priv ? " (私聊)" : string.Empty));
             };
             node.Progress += delegate(string key, long done, long total) {
@@ -176,10 +176,10 @@ namespace Ls {
                 FileMeta f = node.Files.Get(key);
                 string[] g;
                 lock (got) if (key.StartsWith("cf:") && got.TryGetValue(key.Substring(3), out g)) key = g[1];
-                Console.WriteLine("  [下载] " + (f != null ? f.Name : key) + " · " + Cry.Size(total));
+                Console.WriteLine("  [下载] " + (f != null ? f.Name : key) + " · " + Crypto.Size(total));
             };
             node.Frame += delegate(string from, byte[] jpeg, int fw, int fh, int sw, int sh) {
-                Console.WriteLine("  [桌面帧] " + fw + "×" + fh + " · " + Cry.Size(jpeg.Length));
+                Console.WriteLine("  [桌面帧] " + fw + "×" + fh + " · " + Crypto.Size(jpeg.Length));
             };
             if (!node.Start()) {
                 Console.WriteLine("节点启动失败：TCP 端口 " + cfg.TcpPort + " 可能被占用。");
@@ -209,7 +209,7 @@ namespace Ls {
                     List<FileMeta> fs = node.Files.List();
                     if (fs.Count == 0) Console.WriteLine("  （暂无共享文件）");
                     for (int i = 0; i < fs.Count; i++)
-                        Console.WriteLine("  " + (i + 1) + ". " + fs[i].Name + "  " + Cry.Size(fs[i].Size) + (fs[i].OwnerId == node.Id ? "  [本机]" : string.Empty));
+                        Console.WriteLine("  " + (i + 1) + ". " + fs[i].Name + "  " + Crypto.Size(fs[i].Size) + (fs[i].OwnerId == node.Id ? "  [本机]" : string.Empty));
                 } else if (line.StartsWith("/put ")) {
                     FileMeta m = node.ShareFile(line.Substring(5).Trim().Trim('"'));
                     if (m != null) Console.WriteLine("  已共享: " + m.Name);

@@ -23,7 +23,7 @@ namespace Ls {
             w = 0; h = 0;
             if (bmp == null) return null;
             try {
-                byte[] jpg = T.Jpeg(bmp, 45);
+                byte[] jpg = PaintHelpers.Jpeg(bmp, 45);
                 w = bmp.Width; h = bmp.Height;
                 return jpg;
             } catch { return null; }

@@ -36,7 +36,7 @@ namespace Ls {
                         string ln = rows[i];
                         if (ln == null || ln.Length == 0) continue;
                         Dictionary<string, object> d = null;
-                        try { d = J.Parse(ln); } catch { }
+                        try { d = Json.Parse(ln); } catch { }
                         SeenState s = SeenState.Parse(d);
                         if (s != null && s.Mid.Length > 0) map_[s.Mid] = s;
                     }
@@ -74,12 +74,12 @@ namespace Ls {
 
         SeenState State_(string mid) { SeenState s; if (!map_.TryGetValue(mid, out s)) { s = new SeenState(); s.Mid = mid; map_[mid] = s; } return s; }
 
-        void Append_(SeenState s) { try { File.AppendAllText(path_, J.Stringify(s.ToJson()) + "\n", Encoding.UTF8); } catch { } }
+        void Append_(SeenState s) { try { File.AppendAllText(path_, Json.Stringify(s.ToJson()) + "\n", Encoding.UTF8); } catch { } }
 
         void Rewrite_() {
             try {
                 StringBuilder sb = new StringBuilder();
-                foreach (KeyValuePair<string, SeenState> kv in map_) sb.Append(J.Stringify(kv.Value.ToJson())).Append("\n");
+                foreach (KeyValuePair<string, SeenState> kv in map_) sb.Append(Json.Stringify(kv.Value.ToJson())).Append("\n");
                 File.WriteAllText(path_, sb.ToString(), Encoding.UTF8);
             } catch { }
         }

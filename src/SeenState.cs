@@ -15,7 +15,7 @@ namespace Ls {
         public void MarkRecvDone(string id) { if (RecvBy == null) RecvBy = new List<string>(); if (!RecvBy.Contains(id)) RecvBy.Add(id); }
 
         public Dictionary<string, object> ToJson() {
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["mid"] = Mid;
             if (Readers != null) d["r"] = Strs(Readers);
             if (RecvBy != null) d["rb"] = Strs(RecvBy);
@@ -26,20 +26,20 @@ namespace Ls {
         public static SeenState Parse(Dictionary<string, object> d) {
             if (d == null) return null;
             SeenState s = new SeenState();
-            s.Mid = J.S(J.Get(d, "mid"));
-            s.Readers = List_(J.A(J.Get(d, "r")));
-            s.RecvBy = List_(J.A(J.Get(d, "rb")));
-            object ro = J.Get(d, "ro");
-            if (ro != null) s.RecvOff = J.L(ro);
+            s.Mid = Json.S(Json.Get(d, "mid"));
+            s.Readers = List_(Json.A(Json.Get(d, "r")));
+            s.RecvBy = List_(Json.A(Json.Get(d, "rb")));
+            object ro = Json.Get(d, "ro");
+            if (ro != null) s.RecvOff = Json.L(ro);
             return s;
         }
 
-        static List<object> Strs(List<string> l) { List<object> a = J.Arr(); for (int i = 0; i < l.Count; i++) a.Add(l[i]); return a; }
+        static List<object> Strs(List<string> l) { List<object> a = Json.Arr(); for (int i = 0; i < l.Count; i++) a.Add(l[i]); return a; }
 
         static List<string> List_(List<object> a) {
             if (a == null) return null;
             List<string> r = new List<string>();
-            for (int i = 0; i < a.Count; i++) r.Add(J.S(a[i]));
+            for (int i = 0; i < a.Count; i++) r.Add(Json.S(a[i]));
             return r;
         }
     }

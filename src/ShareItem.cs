@@ -27,14 +27,14 @@ namespace Ls {
 
         // 线上形态：只含安全字段，绝不含 path。
         public Dictionary<string, object> ToJson() {
-            Dictionary<string, object> d = J.Obj();
+            Dictionary<string, object> d = Json.Obj();
             d["id"] = Id; d["name"] = Name; d["perm"] = (long)Perm; d["ts"] = Ts;
             return d;
         }
         public static ShareItem From(Dictionary<string, object> d, string ownerId, string ownerName) {
             if (d == null) return null;
-            return new ShareItem { Id = J.S(J.Get(d, "id")), Name = J.S(J.Get(d, "name")), Perm = J.I(J.Get(d, "perm")),
-                Ts = J.L(J.Get(d, "ts")), OwnerId = ownerId ?? string.Empty, OwnerName = ownerName ?? string.Empty };
+            return new ShareItem { Id = Json.S(Json.Get(d, "id")), Name = Json.S(Json.Get(d, "name")), Perm = Json.I(Json.Get(d, "perm")),
+                Ts = Json.L(Json.Get(d, "ts")), OwnerId = ownerId ?? string.Empty, OwnerName = ownerName ?? string.Empty };
         }
 
         // 落盘形态：本机的 shares.json（含路径），从不经消息发送。
@@ -42,8 +42,8 @@ namespace Ls {
             Dictionary<string, object> d = ToJson(); d["path"] = Path; d["owner"] = OwnerId; return d;
         }
         public static ShareItem FromDisk(Dictionary<string, object> d) {
-            ShareItem s = From(d, J.S(J.Get(d, "owner")), string.Empty);
-            s.Path = J.S(J.Get(d, "path"));
+            ShareItem s = From(d, Json.S(Json.Get(d, "owner")), string.Empty);
+            s.Path = Json.S(Json.Get(d, "path"));
             return s;
         }
     }

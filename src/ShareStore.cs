@@ -58,12 +58,12 @@ namespace Ls {
                 if (!d.Exists) return null;
 
                 ShareItem s = new ShareItem();
-                s.Id = Cry.Id().Substring(0, 12);
+                s.Id = Crypto.Id().Substring(0, 12);
                 // When the folder name is empty, the path as given becomes the display name.
                 s.Name = d.Name.Length > 0 ? d.Name : path;
                 s.Path = d.FullName;
                 s.Perm = perm;
-                s.Ts = Cry.Now();
+                s.Ts = Crypto.Now();
                 s.OwnerId = ownerId;
                 s.OwnerName = ownerName;
 
@@ -114,9 +114,9 @@ namespace Ls {
 
         void Save() {
             try {
-                List<object> arr = J.Arr();
+                List<object> arr = Json.Arr();
                 for (int i = 0; i < list_.Count; i++) arr.Add(list_[i].ToDisk());
-                string text = J.Stringify(arr);
+                string text = Json.Stringify(arr);
                 // The whole list is rewritten on every change; a failed write leaves memory and
                 // disk out of step without any error.
                 File.WriteAllText(file_, text, System.Text.Encoding.UTF8);
@@ -129,12 +129,12 @@ namespace Ls {
                 string raw = File.ReadAllText(file_, System.Text.Encoding.UTF8);
                 // The saved text is a bare array, so it is wrapped as {"a":[...]} to parse it as
                 // an object and then pulled back out by key.
-                Dictionary<string, object> wrap = J.Parse("{\"a\":" + raw + "}");
-                List<object> arr = J.A(J.Get(wrap, "a"));
+                Dictionary<string, object> wrap = Json.Parse("{\"a\":" + raw + "}");
+                List<object> arr = Json.A(Json.Get(wrap, "a"));
                 if (arr == null) return;
                 lock (sync_) {
                     for (int i = 0; i < arr.Count; i++) {
-                        Dictionary<string, object> o = J.O(arr[i]);
+                        Dictionary<string, object> o = Json.O(arr[i]);
                         if (o == null) continue;
                         ShareItem s = ShareItem.FromDisk(o);
                         // Entries with an empty id are dropped, so they cannot be found or

@@ -325,7 +325,7 @@ namespace Ls
         internal static Font InkFont(string family, float size)
         {
             // The key rounds size to one decimal: 14 gives "14" and 14.5 gives "14.5". Fallback
-            // order is the requested family, then T.FontName(), then generic sans
+            // order is the requested family, then PaintHelpers.FontName(), then generic sans
             // serif. Whatever succeeds is cached under the requested key, so a failing family is
             // not tried again.
             string k = family + "|" + size.ToString("0.#");
@@ -333,7 +333,7 @@ namespace Ls
             if (!inkFonts_.TryGetValue(k, out f))
             {
                 try { f = new Font(family, size, FontStyle.Bold); }
-                catch { try { f = new Font(T.FontName(), size, FontStyle.Bold); } catch { f = new Font(FontFamily.GenericSansSerif, size, FontStyle.Bold); } }
+                catch { try { f = new Font(PaintHelpers.FontName(), size, FontStyle.Bold); } catch { f = new Font(FontFamily.GenericSansSerif, size, FontStyle.Bold); } }
                 inkFonts_[k] = f;
             }
             return f;
@@ -343,7 +343,7 @@ namespace Ls
         /// Digit size is 0.42 of the diameter, at least 7: 22 gives 9.24, 18 gives 7.56 and 36
         /// gives 15.12.
         /// </summary>
-        internal static Font SeqFont(int dia) { return InkFont(T.FontName(), Math.Max(7f, dia * 0.42f)); }
+        internal static Font SeqFont(int dia) { return InkFont(PaintHelpers.FontName(), Math.Max(7f, dia * 0.42f)); }
         static SizeF ShotTextSize(Graphics g, string s, Font f, int cjkW)
         {
             // When measuring throws, the size is estimated instead: each char below 128 counts
@@ -822,7 +822,7 @@ namespace Ls
         {
             CloseSeqEdit();
             seqEdit_ = new TextBox(); seqEdit_.BorderStyle = BorderStyle.FixedSingle;
-            seqEdit_.Font = T.F(9.5f); seqEdit_.MaxLength = 4; seqEdit_.Text = seqNext_.ToString();
+            seqEdit_.Font = PaintHelpers.F(9.5f); seqEdit_.MaxLength = 4; seqEdit_.Text = seqNext_.ToString();
             // With a 66 px menu, rowH is 27, so the box sits at (X + w0, Y + 39), 64 × 21. That is
             // the second row, where DrawSeqMenu draws only a label and no chips.
             int rowH = (seqMenu_.Height - 12) / 2;
@@ -1189,10 +1189,10 @@ namespace Ls
             {
                 using (var b = new SolidBrush(s.Col))
                 {
-                    // Without a stored font it falls back to T.FontName() at 14. Lines
+                    // Without a stored font it falls back to PaintHelpers.FontName() at 14. Lines
                     // split on '\n' are drawn FontSz + 5 apart: 14 gives 19 px, and 19 is also
                     // used when FontSz is 0.
-                    Font f = s.FontF.Length > 0 && s.FontSz > 0 ? InkFont(s.FontF, s.FontSz) : InkFont(T.FontName(), 14);
+                    Font f = s.FontF.Length > 0 && s.FontSz > 0 ? InkFont(s.FontF, s.FontSz) : InkFont(PaintHelpers.FontName(), 14);
                     string[] lines = s.Text.Split(new[] { '\n' });
                     int th = (int)(s.FontSz > 0 ? s.FontSz + 5 : 19);
                     for (int L = 0; L < lines.Length; L++)
@@ -1256,12 +1256,12 @@ namespace Ls
                 using (var dim = new SolidBrush(Color.FromArgb(120, 0, 0, 0)))
                     e.Graphics.FillRectangle(dim, ClientRectangle);
                 string hint = "拖拽选择截图区域 · Esc 取消";
-                Font f = T.F(11f, true);
+                Font f = PaintHelpers.F(11f, true);
                 using (var b = new SolidBrush(Color.White))
                 {
                     SizeF s = ShotTextSize(e.Graphics, hint, f, 13);
                     var r = new Rectangle((Width - (int)s.Width - 32) / 2, 24, (int)s.Width + 32, (int)s.Height + 16);
-                    using (var p = new SolidBrush(Color.FromArgb(190, 30, 30, 30))) T.FillRound(e.Graphics, p, r, 6);
+                    using (var p = new SolidBrush(Color.FromArgb(190, 30, 30, 30))) PaintHelpers.FillRound(e.Graphics, p, r, 6);
                     ShotText(e.Graphics, hint, f, b, r.X + 16, r.Y + 8);
                 }
                 return;
@@ -1278,10 +1278,10 @@ namespace Ls
             }
             using (var p = new Pen(Color.White, 1f))
                 e.Graphics.DrawRectangle(p, s2.X - 1, s2.Y - 1, s2.Width + 2, s2.Height + 2);
-            using (var p = new Pen(C.Accent, 1.5f))
+            using (var p = new Pen(Palette.Accent, 1.5f))
                 e.Graphics.DrawRectangle(p, s2.X, s2.Y, s2.Width, s2.Height);
             string dim2 = s2.Width + " × " + s2.Height;
-            Font f2 = T.F(9f, true);
+            Font f2 = PaintHelpers.F(9f, true);
             using (var b = new SolidBrush(Color.White))
             {
                 SizeF ss = ShotTextSize(e.Graphics, dim2, f2, 9);
@@ -1292,7 +1292,7 @@ namespace Ls
                 int ly = fixed_ ? s2.Top + 8 : s2.Bottom + 6;
                 if (!fixed_ && ly + ss.Height + 10 > Height) ly = s2.Top - (int)ss.Height - 16;
                 var r = new Rectangle(lx, ly, (int)ss.Width + 14, (int)ss.Height + 10);
-                using (var p = new SolidBrush(Color.FromArgb(210, 20, 100, 200))) T.FillRound(e.Graphics, p, r, 4);
+                using (var p = new SolidBrush(Color.FromArgb(210, 20, 100, 200))) PaintHelpers.FillRound(e.Graphics, p, r, 4);
                 ShotText(e.Graphics, dim2, f2, b, r.X + 7, r.Y + 5);
             }
             // Strokes are clipped to the selection on screen exactly as Composite clips them, so
@@ -1315,9 +1315,9 @@ namespace Ls
         void DrawToolbar(Graphics g)
         {
             using (var sp = new SolidBrush(Color.FromArgb(40, 0, 0, 0)))
-                T.FillRound(g, sp, new Rectangle(tbRect_.X + 1, tbRect_.Y + 3, tbRect_.Width, tbRect_.Height), 10);
-            using (var p = new SolidBrush(C.White)) T.FillRound(g, p, tbRect_, 10);
-            using (var p = new Pen(C.Line, 1f)) T.DrawRound(g, p, tbRect_, 10);
+                PaintHelpers.FillRound(g, sp, new Rectangle(tbRect_.X + 1, tbRect_.Y + 3, tbRect_.Width, tbRect_.Height), 10);
+            using (var p = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, p, tbRect_, 10);
+            using (var p = new Pen(Palette.Line, 1f)) PaintHelpers.DrawRound(g, p, tbRect_, 10);
             for (int k = 0; k < btns_.Count; k++)
             {
                 // Only tool buttons can show as active, when tool_ equals the button index minus
@@ -1326,42 +1326,42 @@ namespace Ls
                 bool on = isTool && tool_ == k - 1;
                 if (k == 0)
                 {
-                    using (var p = new SolidBrush(hoverBtn_ == 0 ? C.AccentHover : C.Accent))
-                        T.FillRound(g, p, btns_[k], 6);
+                    using (var p = new SolidBrush(hoverBtn_ == 0 ? Palette.AccentHover : Palette.Accent))
+                        PaintHelpers.FillRound(g, p, btns_[k], 6);
                     ShotIcon(g, k, btns_[k], Color.White);
                 }
                 else if (k == ShotBtnColor)         // 颜色：圆点显示当前颜色，悬停时画底衬
                 {
-                    if (hoverBtn_ == k) using (var p = new SolidBrush(C.Hover)) T.FillRound(g, p, btns_[k], 6);
+                    if (hoverBtn_ == k) using (var p = new SolidBrush(Palette.Hover)) PaintHelpers.FillRound(g, p, btns_[k], 6);
                     int cx = btns_[k].X + btns_[k].Width / 2, cy = btns_[k].Y + btns_[k].Height / 2;
                     using (var p = new SolidBrush(curCol_)) g.FillEllipse(p, cx - 6, cy - 6, 13, 13);
-                    using (var p = new Pen(hoverBtn_ == k ? C.Text : C.Sub, 1.2f)) g.DrawEllipse(p, cx - 6, cy - 6, 13, 13);
+                    using (var p = new Pen(hoverBtn_ == k ? Palette.Text : Palette.Sub, 1.2f)) g.DrawEllipse(p, cx - 6, cy - 6, 13, 13);
                 }
                 else
                 {
                     // 选中的工具：强调色浅底 + 强调色图标
                     if (on || hoverBtn_ == k)
-                        using (var p = new SolidBrush(on ? C.AccentLight : C.Hover))
-                            T.FillRound(g, p, btns_[k], 6);
-                    ShotIcon(g, k, btns_[k], on ? C.AccentText : (hoverBtn_ == k ? C.Text : C.Sub));
+                        using (var p = new SolidBrush(on ? Palette.AccentLight : Palette.Hover))
+                            PaintHelpers.FillRound(g, p, btns_[k], 6);
+                    ShotIcon(g, k, btns_[k], on ? Palette.AccentText : (hoverBtn_ == k ? Palette.Text : Palette.Sub));
                 }
                 // Separators sit in the middle of the 6 px gaps after buttons 1 and 8; the .5 puts
                 // the 1 px line on a pixel centre.
                 if (k == 1 || k == 8)               // 分隔线：发送/取消 | 标注工具 | 其余
-                { float x = btns_[k].Right + 3.5f; using (var p = new Pen(C.Line, 1f)) g.DrawLine(p, x, btns_[k].Top + 2, x, btns_[k].Bottom - 2); }
+                { float x = btns_[k].Right + 3.5f; using (var p = new Pen(Palette.Line, 1f)) g.DrawLine(p, x, btns_[k].Top + 2, x, btns_[k].Bottom - 2); }
                 // The tooltip sits 26 px above the bar, centred on the button, and is kept 4 px
                 // inside the overlay.
                 if (hoverBtn_ == k)                 // 悬停提示气泡
                 {
-                    string tip = Localizer.Translate(ShotNames[k]); Font fp = T.F(9f);
+                    string tip = Localizer.Translate(ShotNames[k]); Font fp = PaintHelpers.F(9f);
                     SizeF sz = ShotTextSize(g, tip, fp, 9);
                     var tr = new Rectangle(btns_[k].X + btns_[k].Width / 2 - (int)sz.Width / 2 - 10, tbRect_.Y - 26, (int)sz.Width + 20, 20);
                     if (tr.X < 4) tr.X = 4; if (tr.Right > Width - 4) tr.X = Width - 4 - tr.Width;
                     using (var sh = new SolidBrush(Color.FromArgb(28, 0, 0, 0)))
-                        T.FillRound(g, sh, new Rectangle(tr.X + 2, tr.Y + 2, tr.Width, tr.Height), 4);
-                    using (var p = new SolidBrush(C.White)) T.FillRound(g, p, tr, 4);
-                    using (var p = new Pen(C.Line)) T.DrawRound(g, p, tr, 4);
-                    using (var b = new SolidBrush(C.Text)) ShotText(g, tip, fp, b, tr.X + 10, tr.Y + 3);
+                        PaintHelpers.FillRound(g, sh, new Rectangle(tr.X + 2, tr.Y + 2, tr.Width, tr.Height), 4);
+                    using (var p = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, p, tr, 4);
+                    using (var p = new Pen(Palette.Line)) PaintHelpers.DrawRound(g, p, tr, 4);
+                    using (var b = new SolidBrush(Palette.Text)) ShotText(g, tip, fp, b, tr.X + 10, tr.Y + 3);
                 }
             }
             // Submenus are drawn after the buttons, so an open menu covers the toolbar.
@@ -1377,32 +1377,32 @@ namespace Ls
         {
             Rectangle mr = longMenu_;
             using (var sp = new SolidBrush(Color.FromArgb(40, 0, 0, 0)))
-                T.FillRound(g, sp, new Rectangle(mr.X + 1, mr.Y + 3, mr.Width, mr.Height), 8);
-            using (var p = new SolidBrush(C.White)) T.FillRound(g, p, mr, 8);
-            using (var p = new Pen(C.Line, 1f)) T.DrawRound(g, p, mr, 8);
+                PaintHelpers.FillRound(g, sp, new Rectangle(mr.X + 1, mr.Y + 3, mr.Width, mr.Height), 8);
+            using (var p = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, p, mr, 8);
+            using (var p = new Pen(Palette.Line, 1f)) PaintHelpers.DrawRound(g, p, mr, 8);
             int[] mcl = ChipLayout(Localizer.Lang, 2);
-            T.Txt(g, Localizer.Translate("速度"), T.F(8.5f), C.Sub, mr.X + 8, mr.Y + 11);
+            PaintHelpers.Txt(g, Localizer.Translate("速度"), PaintHelpers.F(8.5f), Palette.Sub, mr.X + 8, mr.Y + 11);
             for (int k = 0; k < LongStepNames.Length; k++)
             {
                 // Chip positions match HitChips row 0, which OnMouseDown uses for speed presses.
                 Rectangle chip = new Rectangle(mr.X + mcl[0] + k * (mcl[1] + 4), mr.Y + 6, mcl[1], 24);
                 bool on = k == longStepIdx_;
-                if (on) using (var p = new SolidBrush(C.AccentLight)) T.FillRound(g, p, chip, 5);
-                using (var p = new Pen(on ? C.Accent : C.Line, on ? 1.3f : 1f)) T.DrawRound(g, p, chip, 5);
-                string name = Localizer.Translate(LongStepNames[k]); SizeF sz = ShotTextSize(g, name, T.F(8.5f, on), 9);
-                using (var b = new SolidBrush(on ? C.AccentText : C.Text))
-                    ShotText(g, name, T.F(8.5f, on), b, chip.X + (chip.Width - sz.Width) / 2, chip.Y + 5);
+                if (on) using (var p = new SolidBrush(Palette.AccentLight)) PaintHelpers.FillRound(g, p, chip, 5);
+                using (var p = new Pen(on ? Palette.Accent : Palette.Line, on ? 1.3f : 1f)) PaintHelpers.DrawRound(g, p, chip, 5);
+                string name = Localizer.Translate(LongStepNames[k]); SizeF sz = ShotTextSize(g, name, PaintHelpers.F(8.5f, on), 9);
+                using (var b = new SolidBrush(on ? Palette.AccentText : Palette.Text))
+                    ShotText(g, name, PaintHelpers.F(8.5f, on), b, chip.X + (chip.Width - sz.Width) / 2, chip.Y + 5);
             }
             // These start and cancel rectangles are repeated in OnMouseDown; the two must move
             // together.
             Rectangle go = new Rectangle(mr.X + 8, mr.Y + 40, 100, 22), can = new Rectangle(mr.X + mr.Width - 108, mr.Y + 40, 100, 22);
-            using (var p = new SolidBrush(C.Accent)) T.FillRound(g, p, go, 5);
-            using (var p = new SolidBrush(C.Card)) T.FillRound(g, p, can, 5);
-            using (var p = new Pen(C.Line, 1f)) T.DrawRound(g, p, can, 5);
-            string goT = Localizer.Translate("开始滚动截图"), canT = Localizer.Translate("取消"); Font l = T.F(9f, true), es = T.F(9f);
+            using (var p = new SolidBrush(Palette.Accent)) PaintHelpers.FillRound(g, p, go, 5);
+            using (var p = new SolidBrush(Palette.Card)) PaintHelpers.FillRound(g, p, can, 5);
+            using (var p = new Pen(Palette.Line, 1f)) PaintHelpers.DrawRound(g, p, can, 5);
+            string goT = Localizer.Translate("开始滚动截图"), canT = Localizer.Translate("取消"); Font l = PaintHelpers.F(9f, true), es = PaintHelpers.F(9f);
             SizeF gs = ShotTextSize(g, goT, l, 9), cs = ShotTextSize(g, canT, es, 9);
             using (var b = new SolidBrush(Color.White)) ShotText(g, goT, l, b, go.X + (go.Width - gs.Width) / 2, go.Y + 3);
-            using (var b = new SolidBrush(C.Text)) ShotText(g, canT, es, b, can.X + (can.Width - cs.Width) / 2, can.Y + 3);
+            using (var b = new SolidBrush(Palette.Text)) ShotText(g, canT, es, b, can.X + (can.Width - cs.Width) / 2, can.Y + 3);
         }
 
         /// <summary>长截图预览：深色背景上等比显示长图，顶部提示尺寸，底部是工具栏。</summary>
@@ -1425,15 +1425,15 @@ namespace Ls
                     g.DrawImage(longBmp_, disp);
                 }
                 catch {}
-                using (var p = new Pen(C.Line, 1f)) g.DrawRectangle(p, disp.X - 2, disp.Y - 2, disp.Width + 4, disp.Height + 4);
+                using (var p = new Pen(Palette.Line, 1f)) g.DrawRectangle(p, disp.X - 2, disp.Y - 2, disp.Width + 4, disp.Height + 4);
             }
 
             string tip = Localizer.Translate("长截图完成") + " · " + longBmp_.Width + " × " + longBmp_.Height + " · " + Localizer.Translate("发送/保存为原图，Esc 取消");
-            Font f = T.F(9.5f, true);
+            Font f = PaintHelpers.F(9.5f, true);
             SizeF sz = ShotTextSize(g, tip, f, 10);
             int pw = (int)sz.Width + 28, th = 30;
             Rectangle tr = new Rectangle((Width - pw) / 2, 14, pw, th);
-            using (var p = new SolidBrush(Color.FromArgb(220, 24, 26, 28))) T.FillRound(g, p, tr, 6);
+            using (var p = new SolidBrush(Color.FromArgb(220, 24, 26, 28))) PaintHelpers.FillRound(g, p, tr, 6);
             using (var p = new SolidBrush(Color.White)) ShotText(g, tip, f, p, tr.X + 14, tr.Y + 7);
 
             if (btns_.Count == 0) LayoutPreviewToolbar();
@@ -1444,13 +1444,13 @@ namespace Ls
         void DrawLongStatus(Graphics g)
         {
             string tip = Localizer.Translate(longRunning_ ? "正在滚动拼接…" : "已就绪") + " · " + longBmp_.Height + "px · " + Localizer.Translate("Enter 显示长图 / Esc 取消截图");
-            Font f = T.F(9f, true); SizeF ss = ShotTextSize(g, tip, f, 10);
+            Font f = PaintHelpers.F(9f, true); SizeF ss = ShotTextSize(g, tip, f, 10);
             int w = (int)ss.Width + 24, h = 26;
             // Sits above the toolbar, kept 6 px inside the overlay sideways; it drops below the
             // bar if there is no room above.
             int lx = Math.Max(6, Math.Min(Width - w - 6, tbRect_.X)), ly = tbRect_.Top - h - 6;
             if (ly < 6) ly = tbRect_.Bottom + 6;
-            using (var cp = new SolidBrush(Color.FromArgb(215, 30, 30, 30))) T.FillRound(g, cp, new Rectangle(lx, ly, w, h), 5);
+            using (var cp = new SolidBrush(Color.FromArgb(215, 30, 30, 30))) PaintHelpers.FillRound(g, cp, new Rectangle(lx, ly, w, h), 5);
             using (var b = new SolidBrush(Color.White)) ShotText(g, tip, f, b, lx + 12, ly + 5);
         }
 
@@ -1458,28 +1458,28 @@ namespace Ls
         void DrawChipMenu(Graphics g, Rectangle menu, string l1, string l2, string[] row0, string[] row1, int sel0, int sel1, int chipsX, int cw)
         {
             using (var sp = new SolidBrush(Color.FromArgb(40, 0, 0, 0)))
-                T.FillRound(g, sp, new Rectangle(menu.X + 1, menu.Y + 3, menu.Width, menu.Height), 8);
-            using (var p = new SolidBrush(C.White)) T.FillRound(g, p, menu, 8);
-            using (var p = new Pen(C.Line, 1f)) T.DrawRound(g, p, menu, 8);
+                PaintHelpers.FillRound(g, sp, new Rectangle(menu.X + 1, menu.Y + 3, menu.Width, menu.Height), 8);
+            using (var p = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, p, menu, 8);
+            using (var p = new Pen(Palette.Line, 1f)) PaintHelpers.DrawRound(g, p, menu, 8);
             // Row layout (y = menu.Y + 6 + r × (rowH + 4), chips from chipsX stepping cw + 4) must
             // stay identical to HitChips, or presses land on the wrong chip.
             int rowH = (menu.Height - 12) / 2;
             for (int r = 0; r < 2; r++)
             {
                 int y = menu.Y + 6 + r * (rowH + 4);
-                T.Txt(g, r == 0 ? l1 : l2, T.F(8.5f), C.Sub, menu.X + 8, y + rowH / 2 - 6);
+                PaintHelpers.Txt(g, r == 0 ? l1 : l2, PaintHelpers.F(8.5f), Palette.Sub, menu.X + 8, y + rowH / 2 - 6);
                 string[] names = r == 0 ? row0 : row1;
                 int sel = r == 0 ? sel0 : sel1;
                 for (int k = 0; k < names.Length; k++)
                 {
                     var chip = new Rectangle(chipsX + k * (cw + 4), y, cw, rowH);
                     bool on = k == sel;
-                    if (on) using (var p = new SolidBrush(C.AccentLight)) T.FillRound(g, p, chip, 5);
-                    using (var p = new Pen(on ? C.Accent : C.Line, on ? 1.3f : 1f)) T.DrawRound(g, p, chip, 5);
-                    Font f = T.F(8.5f, on);
+                    if (on) using (var p = new SolidBrush(Palette.AccentLight)) PaintHelpers.FillRound(g, p, chip, 5);
+                    using (var p = new Pen(on ? Palette.Accent : Palette.Line, on ? 1.3f : 1f)) PaintHelpers.DrawRound(g, p, chip, 5);
+                    Font f = PaintHelpers.F(8.5f, on);
                     string name = Localizer.Translate(names[k]);
                     SizeF ssz = ShotTextSize(g, name, f, 9);
-                    using (var b = new SolidBrush(on ? C.AccentText : C.Text))
+                    using (var b = new SolidBrush(on ? Palette.AccentText : Palette.Text))
                         ShotText(g, name, f, b, chip.X + (chip.Width - ssz.Width) / 2, chip.Y + (rowH - ssz.Height) / 2 + 1);
                 }
             }
@@ -1500,19 +1500,19 @@ namespace Ls
         void DrawPenMenu(Graphics g)
         {
             using (var sp = new SolidBrush(Color.FromArgb(40, 0, 0, 0)))
-                T.FillRound(g, sp, new Rectangle(penMenu_.X + 1, penMenu_.Y + 3, penMenu_.Width, penMenu_.Height), 8);
-            using (var p = new SolidBrush(C.White)) T.FillRound(g, p, penMenu_, 8);
-            using (var p = new Pen(C.Line, 1f)) T.DrawRound(g, p, penMenu_, 8);
+                PaintHelpers.FillRound(g, sp, new Rectangle(penMenu_.X + 1, penMenu_.Y + 3, penMenu_.Width, penMenu_.Height), 8);
+            using (var p = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, p, penMenu_, 8);
+            using (var p = new Pen(Palette.Line, 1f)) PaintHelpers.DrawRound(g, p, penMenu_, 8);
             for (int k = 0; k < 2; k++)
             {
                 // Rows are 22 px tall and 26 px apart from Y + 6; HitPenMenu splits the 60 px menu
                 // at 30, between the two rows.
                 var r = new Rectangle(penMenu_.X + 6, penMenu_.Y + 6 + k * 26, penMenu_.Width - 12, 22);
                 bool on = penStyle_ == k;
-                if (on) using (var p = new SolidBrush(C.AccentLight)) T.FillRound(g, p, r, 5);
-                using (var b = new SolidBrush(on ? C.AccentText : C.Text))
-                    ShotText(g, Localizer.Translate(k == 0 ? "画笔" : "荧光笔"), T.F(9.5f), b, r.X + 14, r.Y + 3);
-                if (on) using (var p = new Pen(C.Accent, 1.6f))
+                if (on) using (var p = new SolidBrush(Palette.AccentLight)) PaintHelpers.FillRound(g, p, r, 5);
+                using (var b = new SolidBrush(on ? Palette.AccentText : Palette.Text))
+                    ShotText(g, Localizer.Translate(k == 0 ? "画笔" : "荧光笔"), PaintHelpers.F(9.5f), b, r.X + 14, r.Y + 3);
+                if (on) using (var p = new Pen(Palette.Accent, 1.6f))
                     { p.StartCap = LineCap.Round; p.EndCap = LineCap.Round; g.DrawLines(p, new[] { new Point(r.X + 3, r.Y + 11), new Point(r.X + 6, r.Y + 15), new Point(r.X + 12, r.Y + 6) }); }
             }
         }
@@ -1520,19 +1520,19 @@ namespace Ls
         void DrawColMenu(Graphics g)
         {
             using (var sp = new SolidBrush(Color.FromArgb(40, 0, 0, 0)))
-                T.FillRound(g, sp, new Rectangle(colMenu_.X + 1, colMenu_.Y + 3, colMenu_.Width, colMenu_.Height), 8);
-            using (var p = new SolidBrush(C.White)) T.FillRound(g, p, colMenu_, 8);
-            using (var p = new Pen(C.Line, 1f)) T.DrawRound(g, p, colMenu_, 8);
+                PaintHelpers.FillRound(g, sp, new Rectangle(colMenu_.X + 1, colMenu_.Y + 3, colMenu_.Width, colMenu_.Height), 8);
+            using (var p = new SolidBrush(Palette.White)) PaintHelpers.FillRound(g, p, colMenu_, 8);
+            using (var p = new Pen(Palette.Line, 1f)) PaintHelpers.DrawRound(g, p, colMenu_, 8);
             for (int k = 0; k < ShotPalette.Length; k++)
             {
                 // Swatches are 20 px on a 26 px grid, four per row. The current colour is matched
                 // by ARGB value and gets an accent ring.
                 int col = k % 4, row = k / 4;
                 var sw = new Rectangle(colMenu_.X + 6 + col * 26, colMenu_.Y + 6 + row * 26, 20, 20);
-                using (var p = new SolidBrush(ShotPalette[k])) T.FillRound(g, p, sw, 5);
-                using (var p = new Pen(C.Line, 1f)) T.DrawRound(g, p, sw, 5);
+                using (var p = new SolidBrush(ShotPalette[k])) PaintHelpers.FillRound(g, p, sw, 5);
+                using (var p = new Pen(Palette.Line, 1f)) PaintHelpers.DrawRound(g, p, sw, 5);
                 if (ShotPalette[k].ToArgb() == curCol_.ToArgb())
-                    using (var p = new Pen(C.Accent, 1.6f)) T.DrawRound(g, p, new Rectangle(sw.X - 2, sw.Y - 2, sw.Width + 4, sw.Height + 4), 7);
+                    using (var p = new Pen(Palette.Accent, 1.6f)) PaintHelpers.DrawRound(g, p, new Rectangle(sw.X - 2, sw.Y - 2, sw.Width + 4, sw.Height + 4), 7);
             }
         }
 
@@ -1555,7 +1555,7 @@ namespace Ls
                 else if (id == 4) { g.DrawLine(p, cx - 6, cy + 5, cx + 6, cy - 5); g.DrawLines(p, new[] { new Point(cx, cy - 5), new Point(cx + 6, cy - 5), new Point(cx + 6, cy + 1) }); }
                 else if (id == 5) { GraphicsState gst = g.Save(); g.TranslateTransform(cx, cy); g.RotateTransform(45); g.DrawRectangle(p, -2, -8, 4, 11); g.DrawLine(p, -2, -3, 2, -3); g.DrawLines(p, new[] { new Point(-2, 3), new Point(0, 7), new Point(2, 3) }); g.Restore(gst); }
                 else if (id == 6) { g.DrawLine(p, cx - 5, cy - 5, cx + 5, cy - 5); g.DrawLine(p, cx, cy - 5, cx, cy + 5); }
-                else if (id == 7) { using (var b = new SolidBrush(c)) g.FillEllipse(b, cx - 7, cy - 7, 14, 14); SizeF s7 = ShotTextSize(g, "1", T.F(8f, true), 8); using (var b = new SolidBrush(Color.White)) ShotText(g, "1", T.F(8f, true), b, cx - s7.Width / 2 + 1, cy - 6); }
+                else if (id == 7) { using (var b = new SolidBrush(c)) g.FillEllipse(b, cx - 7, cy - 7, 14, 14); SizeF s7 = ShotTextSize(g, "1", PaintHelpers.F(8f, true), 8); using (var b = new SolidBrush(Color.White)) ShotText(g, "1", PaintHelpers.F(8f, true), b, cx - s7.Width / 2 + 1, cy - 6); }
                 else if (id == 8) { using (var b = new SolidBrush(c)) { g.FillRectangle(b, cx - 6, cy - 6, 6, 6); g.FillRectangle(b, cx, cy, 6, 6); } using (var b = new SolidBrush(Color.FromArgb(90, c))) { g.FillRectangle(b, cx, cy - 6, 6, 6); g.FillRectangle(b, cx - 6, cy, 6, 6); } }
                 else if (id == 10) { g.DrawArc(p, cx - 6, cy - 6, 12, 12, 180, 180); g.DrawLine(p, cx - 6, cy, cx - 6, cy + 4); g.DrawLines(p, new[] { new Point(cx - 3, cy + 1), new Point(cx - 6, cy + 4), new Point(cx - 9, cy + 1) }); }
                 else if (id == 11) { g.DrawRectangle(p, cx - 6, cy - 6, 9, 9); g.DrawLines(p, new[] { new Point(cx - 1, cy - 2), new Point(cx + 6, cy - 2), new Point(cx + 6, cy + 6), new Point(cx - 2, cy + 6), new Point(cx - 2, cy + 1) }); }

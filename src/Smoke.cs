@@ -39,8 +39,8 @@ namespace Ls
 
         private static bool Wait(Cond c, int ms)
         {
-            long dl = Cry.Now() + ms;
-            while (Cry.Now() < dl)
+            long dl = Crypto.Now() + ms;
+            while (Crypto.Now() < dl)
             {
                 if (c()) return true;
                 Thread.Sleep(40);
@@ -54,7 +54,7 @@ namespace Ls
             Console.WriteLine(new string('-', 60));
             pass_ = 0; fail_ = 0;
 
-            string root = Path.Combine(Path.GetTempPath(), "ls_smoke_" + Cry.Id());
+            string root = Path.Combine(Path.GetTempPath(), "ls_smoke_" + Crypto.Id());
             string aDir = Path.Combine(root, "a"), bDir = Path.Combine(root, "b");
             try { if (Directory.Exists(root)) Directory.Delete(root, true); } catch { }
             Directory.CreateDirectory(aDir);
@@ -69,17 +69,17 @@ namespace Ls
             b.Log += delegate(string s) { };
             a.Message += delegate(Dictionary<string, object> m)
             {
-                string t = J.S(J.Get(m, "t"));
+                string t = Json.S(Json.Get(m, "t"));
                 if (t == "rd.frame") Interlocked.Increment(ref ca.Frame);
                 if (t == "rd.deny") Interlocked.Increment(ref ca.Denied);
                 if (t == "file.get") Interlocked.Increment(ref ca.Get);
                 if (t == "rd.input") Interlocked.Increment(ref ca.Input);
-                if (t == "chat") { lastPriv_ = J.S(J.Get(m, "to")).Length > 0; }
+                if (t == "chat") { lastPriv_ = Json.S(Json.Get(m, "to")).Length > 0; }
             };
             b.Message += delegate(Dictionary<string, object> m)
             {
-                string t = J.S(J.Get(m, "t"));
-                if (t == "chat") { Interlocked.Increment(ref cb.Chat); lastChat_ = J.S(J.Get(m, "text")); }
+                string t = Json.S(Json.Get(m, "t"));
+                if (t == "chat") { Interlocked.Increment(ref cb.Chat); lastChat_ = Json.S(Json.Get(m, "text")); }
                 if (t == "file.meta") Interlocked.Increment(ref cb.Meta);
                 if (t == "file.chunk") Interlocked.Increment(ref cb.Chunk);
                 if (t == "rd.req") Interlocked.Increment(ref cb.Req);
@@ -140,7 +140,7 @@ namespace Ls
             sb.Append("</site>\n");
             File.WriteAllText(src, sb.ToString(), Encoding.UTF8);
             byte[] raw = File.ReadAllBytes(src);
-            string sha = Cry.Sha1Hex(raw);
+            string sha = Crypto.Sha1Hex(raw);
 
             FileMeta fm = a.ShareFile(src);
             Check(fm != null && Wait(delegate { return cb.Meta >= 1; }, 4000), "文件元数据广播", fm == null ? "null" : fm.Name);
@@ -155,12 +155,12 @@ namespace Ls
                     try
                     {
                         return File.Exists(dst) && new FileInfo(dst).Length == raw.Length
-                            && Cry.Sha1Hex(File.ReadAllBytes(dst)) == sha;
+                            && Crypto.Sha1Hex(File.ReadAllBytes(dst)) == sha;
                     }
                     catch { return false; }
                 }, 12000);
                 Check(done, "P2P 分块下载与 SHA-1 校验",
-                    Cry.Size(raw.Length) + " · " + cb.Chunk + " 块");
+                    Crypto.Size(raw.Length) + " · " + cb.Chunk + " 块");
                 Check(ca.Get >= 1, "分块请求链路", "请求=" + ca.Get);
             }
             else
@@ -248,7 +248,7 @@ namespace Ls
                 byte[] enc = Rd.Encode(snap, out w, out h);
                 Check(snap == null || (enc != null && enc.Length > 0 && w > 0 && w <= 4096),
                     "真实抓屏与 JPEG 编码",
-                    snap == null ? "无显示环境，跳过" : snap.Width + "×" + snap.Height + " → " + w + "×" + h + " · " + Cry.Size(enc.Length) + " q45");
+                    snap == null ? "无显示环境，跳过" : snap.Width + "×" + snap.Height + " → " + w + "×" + h + " · " + Crypto.Size(enc.Length) + " q45");
                 if (snap != null && enc != null)
                 {
                     using (MemoryStream ms = new MemoryStream(enc))
@@ -265,7 +265,7 @@ namespace Ls
                 int ew, eh;
                 byte[] enc2 = Rd.Encode(rawFrame, out ew, out eh);
                 Check(enc2 != null && ew == 1920 && eh == 1080,
-                    "帧分辨率：1920×1080 整帧原样编码不缩小", ew + "×" + eh + " · " + Cry.Size(enc2.Length) + " q45");
+                    "帧分辨率：1920×1080 整帧原样编码不缩小", ew + "×" + eh + " · " + Crypto.Size(enc2.Length) + " q45");
             }
 
             // 远程桌面坐标三级换算：显示坐标 → 索引图坐标(1280×720) → 被控实际屏坐标。
@@ -312,11 +312,11 @@ namespace Ls
             int rxKey = -1, rxMods = -1;
             b.Message += delegate(Dictionary<string, object> m)
             {
-                string t = J.S(J.Get(m, "t"));
+                string t = Json.S(Json.Get(m, "t"));
                 if (t == "rd.key")
                 {
-                    if (J.I(J.Get(m, "mode")) == 0) rxText = J.S(J.Get(m, "text"));
-                    else { rxKey = J.I(J.Get(m, "key")); rxMods = J.I(J.Get(m, "mods")); }
+                    if (Json.I(Json.Get(m, "mode")) == 0) rxText = Json.S(Json.Get(m, "text"));
+                    else { rxKey = Json.I(Json.Get(m, "key")); rxMods = Json.I(Json.Get(m, "mods")); }
                 }
             };
             a.SendRdText(b.Id, "你好 Cowo");
@@ -368,7 +368,7 @@ namespace Ls
             Check(nicOk, "本机网卡枚举与降级", nics.Count + " 个端点 · " + a.NetworkLabel);
 
             // 多网卡端点解析
-            Dictionary<string, object> mni = J.Parse("{\"ips\":[\"192.168.1.5\",\"10.0.0.9\",\"\"]}");
+            Dictionary<string, object> mni = Json.Parse("{\"ips\":[\"192.168.1.5\",\"10.0.0.9\",\"\"]}");
             List<string> mips = PeerInfo.ParseIps(mni);
             Check(mips.Count == 2 && mips[0] == "192.168.1.5" && mips[1] == "10.0.0.9",
                 "对端多网卡地址解析（忽略空值）", mips.Count + " 个");
@@ -396,9 +396,9 @@ namespace Ls
                 "网卡连接方式记忆与启动恢复", "恢复 " + swTo + " · 显式优先");
 
             Dictionary<string, object> ninfo = a.Info();
-            Check(J.S(J.Get(ninfo, "nic")).Length > 0 && J.B(J.Get(ninfo, "wireless")) == a.Wireless
-                && J.B(J.Get(ninfo, "broadcast")) && J.L(J.Get(ninfo, "nics")) > 0,
-                "节点网卡信息接口", J.S(J.Get(ninfo, "nic")) + " · " + J.L(J.Get(ninfo, "nics")) + " 端点");
+            Check(Json.S(Json.Get(ninfo, "nic")).Length > 0 && Json.B(Json.Get(ninfo, "wireless")) == a.Wireless
+                && Json.B(Json.Get(ninfo, "broadcast")) && Json.L(Json.Get(ninfo, "nics")) > 0,
+                "节点网卡信息接口", Json.S(Json.Get(ninfo, "nic")) + " · " + Json.L(Json.Get(ninfo, "nics")) + " 端点");
 
             // 列表排序比较器
             PeerInfo selfP = new PeerInfo(); selfP.Id = "SELF"; selfP.Name = "本机";
@@ -444,20 +444,20 @@ namespace Ls
             Check(sortOk, "邻居表排序 Windows 兼容", "含本机节点的多元素排序不抛异常");
 
             // JSON 往返 + 工具链
-            Dictionary<string, object> o = J.Obj();
+            Dictionary<string, object> o = Json.Obj();
             o["s"] = "中文 \"引号\" \\ 反斜杠 \n 换行";
-            o["n"] = 1234567890123L; o["b"] = true; o["arr"] = J.Arr();
-            J.A(o["arr"]).Add("x"); J.A(o["arr"]).Add(7L);
-            Dictionary<string, object> rt = J.Parse(J.Stringify(o));
-            Check(rt != null && J.S(J.Get(rt, "s")) == J.S(o["s"]) && J.L(J.Get(rt, "n")) == 1234567890123L
-                && J.B(J.Get(rt, "b")) && J.A(J.Get(rt, "arr")).Count == 2, "JSON 往返（中文/转义/长整数/数组）", J.Stringify(o).Length + " 字节");
+            o["n"] = 1234567890123L; o["b"] = true; o["arr"] = Json.Arr();
+            Json.A(o["arr"]).Add("x"); Json.A(o["arr"]).Add(7L);
+            Dictionary<string, object> rt = Json.Parse(Json.Stringify(o));
+            Check(rt != null && Json.S(Json.Get(rt, "s")) == Json.S(o["s"]) && Json.L(Json.Get(rt, "n")) == 1234567890123L
+                && Json.B(Json.Get(rt, "b")) && Json.A(Json.Get(rt, "arr")).Count == 2, "JSON 往返（中文/转义/长整数/数组）", Json.Stringify(o).Length + " 字节");
 
             byte[] payload = Encoding.UTF8.GetBytes("CowoCowo · .NET 3.5 原生窗口");
-            Check(Cry.UnB64(Cry.B64(payload)).Length == payload.Length && Cry.Sha1Hex(payload).Length == 40,
-                "Base64 / SHA-1 往返", Cry.Sha1Hex(payload).Substring(0, 12) + "…");
+            Check(Crypto.UnB64(Crypto.B64(payload)).Length == payload.Length && Crypto.Sha1Hex(payload).Length == 40,
+                "Base64 / SHA-1 往返", Crypto.Sha1Hex(payload).Substring(0, 12) + "…");
             Dictionary<string, object> info = a.Info();
-            Check(J.S(J.Get(info, "name")) == cfgA.Name && J.L(J.Get(info, "peers")) == 1,
-                "节点信息接口", "在线 " + J.L(J.Get(info, "peers")) + " · 文件 " + J.L(J.Get(info, "files")));
+            Check(Json.S(Json.Get(info, "name")) == cfgA.Name && Json.L(Json.Get(info, "peers")) == 1,
+                "节点信息接口", "在线 " + Json.L(Json.Get(info, "peers")) + " · 文件 " + Json.L(Json.Get(info, "files")));
 
             // ---- 系统计算机名 / 昵称 / 自定义名称 ----
             string cDir = Path.Combine(root, "c"), eDir = Path.Combine(root, "e");
@@ -501,13 +501,13 @@ namespace Ls
 
             // Ips 抖动：同一组地址换个顺序重新公告，不应断开直连
             int linkedBefore = a.LinkedCount;
-            Dictionary<string, object> disc = J.Obj();
+            Dictionary<string, object> disc = Json.Obj();
             disc["t"] = "disc"; disc["id"] = b.Id; disc["name"] = cfgB.Name; disc["host"] = "127.0.0.1";
             disc["tcp"] = (long)cfgB.TcpPort; disc["token"] = cfgB.Token;
-            List<object> ipsOld = J.Arr(); ipsOld.Add("10.0.0.5"); ipsOld.Add("192.168.1.8");
+            List<object> ipsOld = Json.Arr(); ipsOld.Add("10.0.0.5"); ipsOld.Add("192.168.1.8");
             disc["ips"] = ipsOld;
             a.ApplyDiscovery(disc);
-            List<object> ipsNew = J.Arr(); ipsNew.Add("192.168.1.8"); ipsNew.Add("10.0.0.5");
+            List<object> ipsNew = Json.Arr(); ipsNew.Add("192.168.1.8"); ipsNew.Add("10.0.0.5");
             disc["ips"] = ipsNew;
             a.ApplyDiscovery(disc);
             int linkedAfter = a.LinkedCount;
@@ -524,10 +524,10 @@ namespace Ls
             string hostBefore = string.Empty;
             List<PeerInfo> hostList = a.Peers();
             for (int hi = 0; hi < hostList.Count; hi++) if (hostList[hi].Id == b.Id) hostBefore = hostList[hi].Host;
-            Dictionary<string, object> disc2 = J.Obj();
+            Dictionary<string, object> disc2 = Json.Obj();
             disc2["t"] = "disc"; disc2["id"] = b.Id; disc2["name"] = cfgB.Name; disc2["host"] = "10.99.88.77";
             disc2["tcp"] = (long)cfgB.TcpPort; disc2["token"] = cfgB.Token; disc2["wireless"] = true;
-            List<object> ipsMoved = J.Arr(); ipsMoved.Add("192.168.1.8"); ipsMoved.Add("10.99.88.77");
+            List<object> ipsMoved = Json.Arr(); ipsMoved.Add("192.168.1.8"); ipsMoved.Add("10.99.88.77");
             disc2["ips"] = ipsMoved;
             a.ApplyDiscovery(disc2);
             string hostAfter = string.Empty;
@@ -603,10 +603,10 @@ namespace Ls
             Check(appIconOk, "应用图标：内嵌 ico 可装载、头像按尺寸重绘", appIconDetail);
 
             // ---- 收到消息的会话归属 ----
-            Dictionary<string, object> disc3 = J.Obj();
+            Dictionary<string, object> disc3 = Json.Obj();
             disc3["t"] = "disc"; disc3["id"] = b.Id; disc3["name"] = cfgB.Name; disc3["host"] = "127.0.0.1";
             disc3["tcp"] = (long)cfgB.TcpPort; disc3["token"] = cfgB.Token;
-            List<object> ipsLocal = J.Arr(); ipsLocal.Add("127.0.0.1");
+            List<object> ipsLocal = Json.Arr(); ipsLocal.Add("127.0.0.1");
             disc3["ips"] = ipsLocal;
             a.ApplyDiscovery(disc3);
             Wait(delegate { return a.LinkedCount > 0; }, 6000);
@@ -726,13 +726,13 @@ namespace Ls
             ChatLog hist = new ChatLog(histDir);
             ChatRecord r1 = new ChatRecord();
             r1.Key = "##broadcast##"; r1.From = a.Id; r1.Name = "设计部-01"; r1.Text = "第一条 含表情 😀";
-            r1.Ts = Cry.Now() - 2000; r1.Self = false; r1.Priv = false;
+            r1.Ts = Crypto.Now() - 2000; r1.Self = false; r1.Priv = false;
             ChatRecord r2 = new ChatRecord();
             r2.Key = b.Id; r2.From = b.Id; r2.Name = "调试终端-02"; r2.Text = "第二条私聊 \"带引号\"";
-            r2.Ts = Cry.Now() - 1000; r2.Self = false; r2.Priv = true;
+            r2.Ts = Crypto.Now() - 1000; r2.Self = false; r2.Priv = true;
             ChatRecord r3 = new ChatRecord();
             r3.Key = "##broadcast##"; r3.From = a.Id; r3.Name = "设计部-01"; r3.Text = "第三条 自己发的";
-            r3.Ts = Cry.Now(); r3.Self = true; r3.Priv = false;
+            r3.Ts = Crypto.Now(); r3.Self = true; r3.Priv = false;
             hist.Append(r1); hist.Append(r2); hist.Append(r3);
             ChatLog hist2 = new ChatLog(histDir);
             List<ChatRecord> loaded = hist2.Load(300);
@@ -757,7 +757,7 @@ namespace Ls
             byte[] photoBytes = File.ReadAllBytes(photoPath);
             photo.Dispose();
             byte[] photoThumb;
-            using (Bitmap photoBmp = new Bitmap(photoPath)) photoThumb = T.MakeAvatarBytes(photoBmp);
+            using (Bitmap photoBmp = new Bitmap(photoPath)) photoThumb = PaintHelpers.MakeAvatarBytes(photoBmp);
             string imB64 = string.Empty, imFile = string.Empty, imName = string.Empty;
             long imSize = 0;
             a.Chat += delegate(string from, string name, string text, long ts, bool pv, string to, string imgB64, string imgFile, string fname, long fsize, string fid, string mid)
@@ -769,7 +769,7 @@ namespace Ls
             bool imDecoded = false;
             try
             {
-                using (MemoryStream ims = new MemoryStream(Cry.UnB64(imB64)))
+                using (MemoryStream ims = new MemoryStream(Crypto.UnB64(imB64)))
                 using (Image imThumb = Image.FromStream(ims))
                     imDecoded = imThumb.Width > 0;
             }
@@ -814,7 +814,7 @@ namespace Ls
             Check(a.ImagePath(imFile).Length == 0, "孤儿原图可被裁剪清理", "data/images 已清空");
             ChatRecord imgRec = new ChatRecord();
             imgRec.Key = "##broadcast##"; imgRec.From = b.Id; imgRec.Name = "调试终端-02"; imgRec.Text = string.Empty;
-            imgRec.ImgFile = "img-1.png"; imgRec.ImgName = "照片.png"; imgRec.ImgSize = 12345; imgRec.Ts = Cry.Now();
+            imgRec.ImgFile = "img-1.png"; imgRec.ImgName = "照片.png"; imgRec.ImgSize = 12345; imgRec.Ts = Crypto.Now();
             hist.Append(imgRec);
             ChatLog hist3 = new ChatLog(histDir);
             List<ChatRecord> loaded3 = hist3.Load(300);
@@ -933,7 +933,7 @@ namespace Ls
                 for (long ti = 200000; ti < rrSize; ti++) if (rrGot[ti] != rrSrc[ti]) { rrTail = false; break; }
             }
             Check(rrDone && rrPrefix && rrTail && rrOffset == 200000, "断点续传：已有进度直接续传（保留前缀 / 后续字节与源一致）",
-                rrDone ? (rrPrefix && rrTail ? "从 " + Cry.Size(200000L) + " 续传，尾部逐字节一致" : "前缀 " + rrPrefix + " / 尾部 " + rrTail)
+                rrDone ? (rrPrefix && rrTail ? "从 " + Crypto.Size(200000L) + " 续传，尾部逐字节一致" : "前缀 " + rrPrefix + " / 尾部 " + rrTail)
                        : (rrReq ? "下载未完成" : "未能发起"));
 
             string ivName = "中断保留.bin";
@@ -965,7 +965,7 @@ namespace Ls
             bool ivKept = ivReq && a.PartialOffset(PeerNode.ChatFileKey(ivFid)) >= 40000
                 && !File.Exists(Path.Combine(Path.Combine(aDir, "downloads"), ivName));
             Check(ivKept, "断点续传：传输中断时保留 .part 与进度、不产出半成品",
-                ivKept ? "断点停在 " + Cry.Size(a.PartialOffset(PeerNode.ChatFileKey(ivFid))) : "断点未保留");
+                ivKept ? "断点停在 " + Crypto.Size(a.PartialOffset(PeerNode.ChatFileKey(ivFid))) : "断点未保留");
 
             byte[] pzBody = new byte[12 * 1024 * 1024];
             for (int zi = 0; zi < pzBody.Length; zi++) pzBody[zi] = (byte)(zi * 7 % 253);
@@ -987,7 +987,7 @@ namespace Ls
             Thread.Sleep(300);
             long pzOff2 = a.PartialOffset(PeerNode.ChatFileKey(pzFid));
             Check(pzPaused && !pzStill && pzOff > 0 && pzOff < pzBody.Length && pzOff2 == pzOff, "暂停下载：任务停止、断点保留且不再增长",
-                "断点 " + Cry.Size(pzOff) + " / " + Cry.Size(pzBody.Length) + " · 300ms 后 " + Cry.Size(pzOff2));
+                "断点 " + Crypto.Size(pzOff) + " / " + Crypto.Size(pzBody.Length) + " · 300ms 后 " + Crypto.Size(pzOff2));
             bool pzResume = a.DownloadChatFile(b.Id, pzFid, pzName, pzBody.Length);
             bool pzDone = pzResume && Wait(delegate
             {
@@ -1003,7 +1003,7 @@ namespace Ls
                     for (int zi = 0; zi < pzGot.Length; zi++) if (pzGot[zi] != pzBody[zi]) { pzSame = false; break; }
             }
             Check(pzDone && pzSame && pzOff > 0, "继续下载：从断点续传，成品逐字节一致",
-                pzDone ? "从 " + Cry.Size(pzOff) + " 续传 · 校验" + (pzSame ? "通过" : "失败") : "未完成");
+                pzDone ? "从 " + Crypto.Size(pzOff) + " 续传 · 校验" + (pzSame ? "通过" : "失败") : "未完成");
 
             string bigPath = Path.Combine(root, "big.bin");
             using (FileStream bfs = new FileStream(bigPath, FileMode.Create)) bfs.SetLength(64L * 1024 * 1024 + 1);
@@ -1012,11 +1012,11 @@ namespace Ls
             OutboxItem bigItem = bigList.Count > 0 ? bigList[bigList.Count - 1] : null;
             bool bigOk = bigMid.Length > 0 && bigItem != null && bigItem.Name == "big.bin" && bigItem.Size == 64L * 1024 * 1024 + 1
                 && b.SendChatFile(Path.Combine(root, "nope.bin"), a.Id) == string.Empty;
-            Check(bigOk, "单文件不限大小：>64 MB 附件可登记发送 / 缺失文件仍拒绝", bigItem != null ? "已登记 " + Cry.Size(bigItem.Size) : "未登记");
+            Check(bigOk, "单文件不限大小：>64 MB 附件可登记发送 / 缺失文件仍拒绝", bigItem != null ? "已登记 " + Crypto.Size(bigItem.Size) : "未登记");
 
             ChatRecord attRec = new ChatRecord();
             attRec.Key = "##broadcast##"; attRec.From = b.Id; attRec.Name = "调试终端-02"; attRec.Text = string.Empty;
-            attRec.FileId = "att-123"; attRec.ImgName = "附件.zip"; attRec.ImgSize = 4096; attRec.Ts = Cry.Now();
+            attRec.FileId = "att-123"; attRec.ImgName = "附件.zip"; attRec.ImgSize = 4096; attRec.Ts = Crypto.Now();
             hist.Append(attRec);
             ChatLog hist4 = new ChatLog(histDir);
             List<ChatRecord> loaded4 = hist4.Load(300);
@@ -1088,7 +1088,7 @@ namespace Ls
             MainForm.TickSpeed(speeds, "k", 0, false);
             MainForm.SpeedSample speedK = speeds["k"];
             speedK.LastOff = 0;
-            speedK.LastTick = Cry.Now() - 1000;
+            speedK.LastTick = Crypto.Now() - 1000;
             MainForm.TickSpeed(speeds, "k", 65536, false);
             double bps = MainForm.ReadSpeed(speeds, "k");
             bool speedOk = bps > 60000 && MainForm.SpeedText(bps).EndsWith("/s") && MainForm.SpeedText(0) == string.Empty
@@ -1102,7 +1102,7 @@ namespace Ls
 
             ChatRecord midRec = new ChatRecord();
             midRec.Key = "##broadcast##"; midRec.From = a.Id; midRec.Name = "设计部-01"; midRec.Text = "带消息号";
-            midRec.Mid = "mid-xyz789"; midRec.Ts = Cry.Now(); midRec.Self = true;
+            midRec.Mid = "mid-xyz789"; midRec.Ts = Crypto.Now(); midRec.Self = true;
             hist.Append(midRec);
             List<ChatRecord> midLoaded = new ChatLog(histDir).Load(300);
             bool midOk = midLoaded.Count > 0 && midLoaded[midLoaded.Count - 1].Mid == "mid-xyz789";
@@ -1132,9 +1132,9 @@ namespace Ls
             hist.Clear();
 
             // ---- 头像样式 / 昵称 / 行背景 ----
-            string spec = T.MakeSpec(5, 1);
-            Check(spec == "5,1" && T.SpecColor(spec) == 5 && T.SpecShape(spec) == 1 && T.SpecColor(string.Empty) == -1 && T.SpecShape(string.Empty) == 0,
-                "头像样式编码：颜色序号,形状序号（空 = 默认）", spec + " → 色 " + T.SpecColor(spec) + " / 形 " + T.SpecShape(spec));
+            string spec = PaintHelpers.MakeSpec(5, 1);
+            Check(spec == "5,1" && PaintHelpers.SpecColor(spec) == 5 && PaintHelpers.SpecShape(spec) == 1 && PaintHelpers.SpecColor(string.Empty) == -1 && PaintHelpers.SpecShape(string.Empty) == 0,
+                "头像样式编码：颜色序号,形状序号（空 = 默认）", spec + " → 色 " + PaintHelpers.SpecColor(spec) + " / 形 " + PaintHelpers.SpecShape(spec));
             string avDir = Path.Combine(root, "prefs");
             Directory.CreateDirectory(avDir);
             NodeConfig avCfg = new NodeConfig();
@@ -1166,10 +1166,10 @@ namespace Ls
             Prefs.Load(legacyCfg, legacyCfg.DataDir, false, false);
             Check(legacyCfg.RowBg == 3 && legacyCfg.RowHoverBg == -1, "旧版按节点 bg 表迁移为全局行背景", "bg{peer-x:3} → row=" + legacyCfg.RowBg);
 
-            Dictionary<string, object> disc4 = J.Obj();
+            Dictionary<string, object> disc4 = Json.Obj();
             disc4["t"] = "disc"; disc4["id"] = b.Id; disc4["name"] = cfgB.Name; disc4["host"] = "127.0.0.1";
             disc4["tcp"] = (long)cfgB.TcpPort; disc4["token"] = cfgB.Token; disc4["av"] = "9,0";
-            List<object> ipsAv = J.Arr(); ipsAv.Add("127.0.0.1");
+            List<object> ipsAv = Json.Arr(); ipsAv.Add("127.0.0.1");
             disc4["ips"] = ipsAv;
             a.ApplyDiscovery(disc4);
             string avSeen = string.Empty;
@@ -1246,13 +1246,13 @@ namespace Ls
             Rectangle boxMin = WinResize.Box(win0, 5, 900, 900, minSize);
             Check(boxMin.Width == 880 && boxMin.Height == 580 && boxMin.Right == win0.Right && boxMin.Bottom == win0.Bottom, "缩到最小尺寸时停住，右 / 下边不漂移",
                 boxMin.Width + "×" + boxMin.Height + " 右下角 " + boxMin.Right + "," + boxMin.Bottom);
-            using (Region rr = T.RoundRegion(new Rectangle(0, 0, 400, 300), 10))
+            using (Region rr = PaintHelpers.RoundRegion(new Rectangle(0, 0, 400, 300), 10))
             {
                 bool roundOk = rr.IsVisible(new Point(200, 150)) && rr.IsVisible(new Point(5, 150)) && !rr.IsVisible(new Point(0, 0))
                     && !rr.IsVisible(new Point(2, 2)) && rr.IsVisible(new Point(6, 6)) && !rr.IsVisible(new Point(399, 0));
                 Check(roundOk, "窗体 Region：圆角外不可见、圆角内可见", "四角裁剪 / 中部与边缘完整");
             }
-            Bitmap[] corners = T.CornerSet(10, C.TitleBg, C.Status);
+            Bitmap[] corners = PaintHelpers.CornerSet(10, Palette.TitleBg, Palette.Status);
             bool cornersOk = corners.Length == 8;
             for (int ci = 0; ci < corners.Length; ci++)
                 cornersOk &= corners[ci] != null && corners[ci].Width == 10 && corners[ci].Height == 10;
@@ -1273,7 +1273,7 @@ namespace Ls
                     if (ec.A > 250 && ec.GetBrightness() < edgeMin) edgeMin = ec.GetBrightness();
                 }
             }
-            bool edgeOk = edgeMin < 0.78f && C.WinEdge.GetBrightness() < 0.78f && C.WinEdge.ToArgb() != Color.White.ToArgb();
+            bool edgeOk = edgeMin < 0.78f && Palette.WinEdge.GetBrightness() < 0.78f && Palette.WinEdge.ToArgb() != Color.White.ToArgb();
             Check(edgeOk, "窗体边界：外框用加深描边色（WinEdge），白底可见", "角块弧线最亮描边核亮度 " + edgeMin.ToString("0.00") + " < 0.78");
 
             // ---- 标题栏置顶按钮 / 侧栏关于图标 ----
@@ -1282,8 +1282,8 @@ namespace Ls
             {
                 using (Graphics pg = Graphics.FromImage(pinBmp))
                 {
-                    pg.Clear(C.TitleBg);
-                    T.WinBtn(pg, new Rectangle(0, 0, 30, 20), 3, false, false, false);
+                    pg.Clear(Palette.TitleBg);
+                    PaintHelpers.WinBtn(pg, new Rectangle(0, 0, 30, 20), 3, false, false, false);
                 }
                 int ink = 0, blue = 0;
                 for (int qy = 0; qy < 20; qy++)
@@ -1291,7 +1291,7 @@ namespace Ls
                     for (int qx = 0; qx < 30; qx++)
                     {
                         Color pc = pinBmp.GetPixel(qx, qy);
-                        if (pc.ToArgb() != C.TitleBg.ToArgb()) ink++;
+                        if (pc.ToArgb() != Palette.TitleBg.ToArgb()) ink++;
                         if (pc.B > pc.R + 40) blue++;
                     }
                 }
@@ -1301,8 +1301,8 @@ namespace Ls
             {
                 using (Graphics pg2 = Graphics.FromImage(pinBmp2))
                 {
-                    pg2.Clear(C.TitleBg);
-                    T.WinBtn(pg2, new Rectangle(0, 0, 30, 20), 3, false, false, true);
+                    pg2.Clear(Palette.TitleBg);
+                    PaintHelpers.WinBtn(pg2, new Rectangle(0, 0, 30, 20), 3, false, false, true);
                 }
                 int blue2 = 0;
                 for (int qy = 0; qy < 20; qy++)
@@ -1322,14 +1322,14 @@ namespace Ls
             {
                 using (Graphics pg3 = Graphics.FromImage(pinBmp3))
                 {
-                    pg3.Clear(C.TitleBg);
-                    T.WinBtn(pg3, new Rectangle(0, 0, 30, 20), 3, false, false, false);
+                    pg3.Clear(Palette.TitleBg);
+                    PaintHelpers.WinBtn(pg3, new Rectangle(0, 0, 30, 20), 3, false, false, false);
                 }
                 for (int qy = 0; qy < 20; qy++)
                 {
                     for (int qx = 0; qx < 30; qx++)
                     {
-                        if (pinBmp3.GetPixel(qx, qy).ToArgb() != C.TitleBg.ToArgb())
+                        if (pinBmp3.GetPixel(qx, qy).ToArgb() != Palette.TitleBg.ToArgb())
                         {
                             pinInk++;
                             if (qx < minX) minX = qx;
@@ -1350,7 +1350,7 @@ namespace Ls
                 using (Graphics ig = Graphics.FromImage(ib))
                 {
                     ig.Clear(Color.White);
-                    T.IconInfo(ig, new Rectangle(0, 0, 30, 26), infoColor);
+                    PaintHelpers.IconInfo(ig, new Rectangle(0, 0, 30, 26), infoColor);
                 }
                 for (int qy = 0; qy < 26; qy++)
                     for (int qx = 0; qx < 30; qx++)
@@ -1378,8 +1378,8 @@ namespace Ls
             using (Bitmap wb = new Bitmap(8, 8))
             using (Graphics wg = Graphics.FromImage(wb))
             {
-                List<string> w1 = EmojiArt.WrapRich(wg, "第一行\n第二行", T.F(9f), 400, 15f);
-                List<string> w2 = EmojiArt.WrapRich(wg, "😀😀\n😀", T.F(9f), 400, 15f);
+                List<string> w1 = EmojiArt.WrapRich(wg, "第一行\n第二行", PaintHelpers.F(9f), 400, 15f);
+                List<string> w2 = EmojiArt.WrapRich(wg, "😀😀\n😀", PaintHelpers.F(9f), 400, 15f);
                 wrapOk = w1.Count == 2 && w1[0] == "第一行" && w1[1] == "第二行" && w2.Count == 2 && w2[0] == "😀😀" && w2[1] == "😀";
             }
             Check(wrapOk, "多行输入换行（WrapRich 按 \\n 分段 / 表情不拆）", "两段两行 · 段内表情完整");
@@ -1429,7 +1429,7 @@ namespace Ls
                 gi.Clear(Color.FromArgb(30, 160, 90));
                 gi.FillRectangle(Brushes.OrangeRed, 150, 80, 100, 140);
             }
-            byte[] thumb = T.MakeAvatarBytes(imgSrc);
+            byte[] thumb = PaintHelpers.MakeAvatarBytes(imgSrc);
             bool thumbOk = thumb != null && thumb.Length > 0 && thumb.Length <= 8192;
             Image timg = null;
             if (thumbOk) timg = Image.FromStream(new MemoryStream(thumb));
@@ -1447,7 +1447,7 @@ namespace Ls
             using (Graphics gx = Graphics.FromImage(avCanvas))
             {
                 gx.Clear(Color.White);
-                T.Avatar(gx, new Rectangle(0, 0, 40, 40), "x", "A", "img", srcBmp);
+                PaintHelpers.Avatar(gx, new Rectangle(0, 0, 40, 40), "x", "A", "img", srcBmp);
             }
             Color cInner = avCanvas.GetPixel(20, 20);
             Color cOuter = avCanvas.GetPixel(1, 1);
@@ -1465,7 +1465,7 @@ namespace Ls
                 {
                     gc2.Clear(Color.White);                                          // 消息区底色
                     gc2.SetClip(new Rectangle(0, 20, 80, 20), CombineMode.Replace);  // 消息区裁剪
-                    System.Drawing.Drawing2D.GraphicsState sav = T.ClipRound(gc2, new Rectangle(10, 4, 60, 32), 6);
+                    System.Drawing.Drawing2D.GraphicsState sav = PaintHelpers.ClipRound(gc2, new Rectangle(10, 4, 60, 32), 6);
                     gc2.DrawImage(imgT, 10, 4, 60, 32);                              // 图片上翻溢出消息区顶
                     gc2.Restore(sav);
                 }
@@ -1483,7 +1483,7 @@ namespace Ls
                 {
                     gu2.Clear(Color.White);
                     gu2.SetClip(new Rectangle(0, 0, 40, 40), CombineMode.Replace);   // 外层侧栏裁剪
-                    T.Avatar(gu2, new Rectangle(6, 6, 28, 28), "x", "A", "img,0", imgU);
+                    PaintHelpers.Avatar(gu2, new Rectangle(6, 6, 28, 28), "x", "A", "img,0", imgU);
                     using (SolidBrush sb2 = new SolidBrush(Color.Black))
                         gu2.FillRectangle(sb2, 40, 0, 40, 40);                       // 侧栏外填充
                 }
@@ -1516,7 +1516,7 @@ namespace Ls
             {
                 List<PeerInfo> ps = b.Peers();
                 for (int i = 0; i < ps.Count; i++)
-                    if (ps[i].Id == a.Id) return T.SpecIsImg(ps[i].Avatar) && ps[i].AvatarData.Length > 0 && ps[i].Photo() != null;
+                    if (ps[i].Id == a.Id) return PaintHelpers.SpecIsImg(ps[i].Avatar) && ps[i].AvatarData.Length > 0 && ps[i].Photo() != null;
                 return false;
             }, 6000);
             string heroSeen = string.Empty;
@@ -1524,7 +1524,7 @@ namespace Ls
             Check(heroSynced, "选图片头像 → 缩略图同步到对端并可解码显示", "B 侧所见 = " + heroSeen);
             // 本机条目（侧栏自己的头像）同样带缩略图。
             string mimgAv = string.Empty; bool mimgPhoto = false;
-            { List<PeerInfo> selfList = a.Peers(); for (int i = 0; i < selfList.Count; i++) if (selfList[i].Id == a.Id) { mimgAv = selfList[i].Avatar + "/" + selfList[i].AvatarData.Length + "B"; mimgPhoto = T.SpecIsImg(selfList[i].Avatar) && selfList[i].AvatarData.Length > 0 && selfList[i].Photo() != null; } }
+            { List<PeerInfo> selfList = a.Peers(); for (int i = 0; i < selfList.Count; i++) if (selfList[i].Id == a.Id) { mimgAv = selfList[i].Avatar + "/" + selfList[i].AvatarData.Length + "B"; mimgPhoto = PaintHelpers.SpecIsImg(selfList[i].Avatar) && selfList[i].AvatarData.Length > 0 && selfList[i].Photo() != null; } }
             Check(mimgPhoto, "本机条目同步图片头像并可解码（侧栏自己的头像）", "本机条目所见 = " + mimgAv);
             a.SetAvatar("img,1");
             bool shapeSynced = Wait(delegate
@@ -1591,17 +1591,17 @@ namespace Ls
             bool listOk = false, listDeny = false;
             b.Message += delegate(Dictionary<string, object> m)
             {
-                if (J.S(J.Get(m, "t")) != "share.files") return;
-                if (!J.B(J.Get(m, "ok"))) { listDeny = true; return; }
-                List<object> fa = J.A(J.Get(m, "files"));
+                if (Json.S(Json.Get(m, "t")) != "share.files") return;
+                if (!Json.B(Json.Get(m, "ok"))) { listDeny = true; return; }
+                List<object> fa = Json.A(Json.Get(m, "files"));
                 lock (gotList)
                 {
                     gotList.Clear();
                     if (fa != null)
                         for (int i = 0; i < fa.Count; i++)
                         {
-                            Dictionary<string, object> e2 = J.O(fa[i]);
-                            if (e2 != null) gotList.Add(new ShareEntry(J.S(J.Get(e2, "n")), J.L(J.Get(e2, "s")), J.B(J.Get(e2, "d")), J.L(J.Get(e2, "t"))));
+                            Dictionary<string, object> e2 = Json.O(fa[i]);
+                            if (e2 != null) gotList.Add(new ShareEntry(Json.S(Json.Get(e2, "n")), Json.L(Json.Get(e2, "s")), Json.B(Json.Get(e2, "d")), Json.L(Json.Get(e2, "t"))));
                         }
                     listOk = true;
                 }
@@ -1637,7 +1637,7 @@ namespace Ls
             bool subSha = false;
             if (subOk)
             {
-                try { subSha = Cry.Sha1Hex(File.ReadAllBytes(subDst)) == Cry.Sha1Hex(subData); }
+                try { subSha = Crypto.Sha1Hex(File.ReadAllBytes(subDst)) == Crypto.Sha1Hex(subData); }
                 catch { }
             }
             Check(subOk && subSha && subNoFlat && subNoPart,

@@ -16,7 +16,7 @@ namespace Ls.Tests {
         }
 
         static bool SameFile(string a, string b) {
-            return File.Exists(b) && Cry.Sha1File(a) == Cry.Sha1File(b);
+            return File.Exists(b) && Crypto.Sha1File(a) == Crypto.Sha1File(b);
         }
 
         // 收件人记下收到的附件：fid → 文件名 / 大小
@@ -69,7 +69,7 @@ namespace Ls.Tests {
                 Assert.True(Util.Wait(delegate { return file != null; }, 5000));
                 Assert.Equal(png.Length, stored);
                 Assert.EndsWith(".png", file);
-                Assert.Equal(Cry.B64(thumb), inline);
+                Assert.Equal(Crypto.B64(thumb), inline);
                 Assert.Empty(b.Files.List());
                 Assert.Equal(string.Empty, a.SendImage(png, ".png", new byte[97 * 1024], "x.png", string.Empty));
                 Assert.Equal(string.Empty, a.SendImage(new byte[4 * 1024 * 1024 + 1], ".png", thumb, "y.png", string.Empty));

@@ -141,10 +141,10 @@ namespace Ls.Tests {
             try {
                 int changed = 0;
                 a.Changed += delegate { changed++; };
-                Dictionary<string, object> disc = J.Obj();
+                Dictionary<string, object> disc = Json.Obj();
                 disc["t"] = "disc"; disc["id"] = b.Id; disc["host"] = "10.99.88.77"; disc["tcp"] = (long)b.TcpPort; disc["token"] = "";
                 disc["av"] = "9,0";
-                List<object> ips = J.Arr(); ips.Add("10.99.88.77"); disc["ips"] = ips;
+                List<object> ips = Json.Arr(); ips.Add("10.99.88.77"); disc["ips"] = ips;
                 a.ApplyDiscovery(disc);
                 PeerInfo seen = a.Peers().Find(delegate(PeerInfo q) { return q.Id == b.Id; });
                 Assert.Equal("10.99.88.77", seen.Host);

@@ -19,8 +19,8 @@ namespace Ls.Tests {
                 };
                 a.RdDenied += delegate(string from) { if (from == b.Id) denied++; };
                 b.Message += delegate(Dictionary<string, object> m) {
-                    string t = J.S(J.Get(m, "t"));
-                    if (t == "rd.input" || t == "rd.key") lock (atB) atB.Add(t + ":" + J.I(J.Get(m, "k")) + J.S(J.Get(m, "text")) + J.I(J.Get(m, "key")));
+                    string t = Json.S(Json.Get(m, "t"));
+                    if (t == "rd.input" || t == "rd.key") lock (atB) atB.Add(t + ":" + Json.I(Json.Get(m, "k")) + Json.S(Json.Get(m, "text")) + Json.I(Json.Get(m, "key")));
                 };
                 a.RequestFrame(b.Id);
                 Assert.True(Util.Wait(delegate { return denied == 1; }, 4000));

@@ -10,9 +10,9 @@ namespace Ls.Tests {
         static List<string> Listings(PeerNode n) {
             List<string> l = new List<string>();
             n.Message += delegate(Dictionary<string, object> m) {
-                if (J.S(J.Get(m, "t")) != "share.files") return;
-                List<object> f = J.A(J.Get(m, "files"));
-                lock (l) l.Add(J.S(J.Get(m, "sid")) + "|" + J.B(J.Get(m, "ok")) + "|" + (f == null ? 0 : f.Count));
+                if (Json.S(Json.Get(m, "t")) != "share.files") return;
+                List<object> f = Json.A(Json.Get(m, "files"));
+                lock (l) l.Add(Json.S(Json.Get(m, "sid")) + "|" + Json.B(Json.Get(m, "ok")) + "|" + (f == null ? 0 : f.Count));
             };
             return l;
         }

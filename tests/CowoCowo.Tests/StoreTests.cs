@@ -7,37 +7,37 @@ namespace Ls.Tests {
     public class StoreTests {
         [Fact]
         public void JsonRoundTrip() {
-            Dictionary<string, object> o = J.Obj();
+            Dictionary<string, object> o = Json.Obj();
             o["s"] = "中文 \"引号\" \\ 反斜杠 \n 换行 😀";
             o["n"] = 1234567890123L;
             o["d"] = 1.5;
             o["b"] = true;
             o["z"] = null;
-            List<object> a = J.Arr(); a.Add("x"); a.Add(7L); o["arr"] = a;
-            string text = J.Stringify(o);
+            List<object> a = Json.Arr(); a.Add("x"); a.Add(7L); o["arr"] = a;
+            string text = Json.Stringify(o);
             Assert.DoesNotContain("\n", text);
-            Dictionary<string, object> rt = J.Parse(text);
-            Assert.Equal(J.S(o["s"]), J.S(J.Get(rt, "s")));
-            Assert.IsType<long>(J.Get(rt, "n"));
-            Assert.Equal(1234567890123L, J.L(J.Get(rt, "n")));
-            Assert.IsType<double>(J.Get(rt, "d"));
-            Assert.True(J.B(J.Get(rt, "b")));
-            Assert.Null(J.Get(rt, "z"));
-            Assert.Equal(2, J.A(J.Get(rt, "arr")).Count);
-            Assert.Equal("x", J.S(J.A(J.Get(rt, "arr"))[0]));
+            Dictionary<string, object> rt = Json.Parse(text);
+            Assert.Equal(Json.S(o["s"]), Json.S(Json.Get(rt, "s")));
+            Assert.IsType<long>(Json.Get(rt, "n"));
+            Assert.Equal(1234567890123L, Json.L(Json.Get(rt, "n")));
+            Assert.IsType<double>(Json.Get(rt, "d"));
+            Assert.True(Json.B(Json.Get(rt, "b")));
+            Assert.Null(Json.Get(rt, "z"));
+            Assert.Equal(2, Json.A(Json.Get(rt, "arr")).Count);
+            Assert.Equal("x", Json.S(Json.A(Json.Get(rt, "arr"))[0]));
         }
 
         [Fact]
         public void JsonMalformedInputFails() {
             foreach (string bad in new string[] { "{", "{\"a\":", "{\"a\" 1}", "{\"a\":1,}", "{\"a\":\"x}", "{\"a\":1} x", "nope" }) {
                 Dictionary<string, object> d = null;
-                try { d = J.Parse(bad); } catch (FormatException) { }
+                try { d = Json.Parse(bad); } catch (FormatException) { }
                 Assert.Null(d);
             }
-            Assert.Null(J.Parse("[1,2]"));
-            Assert.Null(J.Get(null, "k"));
-            Assert.Equal(string.Empty, J.S(null));
-            Assert.Equal(0, J.I("abc"));
+            Assert.Null(Json.Parse("[1,2]"));
+            Assert.Null(Json.Get(null, "k"));
+            Assert.Equal(string.Empty, Json.S(null));
+            Assert.Equal(0, Json.I("abc"));
         }
 
         [Fact]

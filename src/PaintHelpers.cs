@@ -8,7 +8,7 @@ using System.IO;
 
 namespace Ls {
     /// <summary>界面绘制工具箱（字体、圆角、图标、头像……）。</summary>
-    internal static class T {
+    internal static class PaintHelpers {
         // ---- 字体 ----
         static readonly Dictionary<string, Font> fonts_ = new Dictionary<string, Font>();
         static string fontName_;
@@ -120,7 +120,7 @@ namespace Ls {
                     g.Clear(Color.Transparent);
                     g.SmoothingMode = SmoothingMode.None;
                     using (SolidBrush b = new SolidBrush(fill[k])) g.FillEllipse(b, 0, 0, r * 2, r * 2);
-                    using (Pen p = new Pen(C.WinEdge)) g.DrawEllipse(p, 0, 0, r * 2 - 1, r * 2 - 1);
+                    using (Pen p = new Pen(Palette.WinEdge)) g.DrawEllipse(p, 0, 0, r * 2 - 1, r * 2 - 1);
                 }
                 for (int i = 0; i < 4; i++) {
                     Bitmap b = (Bitmap)tl.Clone();
@@ -156,10 +156,10 @@ namespace Ls {
 
         /// <summary>圆角按钮：primary 为主题色实底白字，否则白底描边；禁用时变灰。</summary>
         public static void Btn(Graphics g, Rectangle r, string text, Font f, bool hover, bool primary, Color fg, bool enabled) {
-            Color back = primary ? (!enabled ? C.Dim : hover ? C.AccentHover : C.Accent) : (hover && enabled ? C.Hover : C.White);
+            Color back = primary ? (!enabled ? Palette.Dim : hover ? Palette.AccentHover : Palette.Accent) : (hover && enabled ? Palette.Hover : Palette.White);
             using (SolidBrush b = new SolidBrush(back)) FillRound(g, b, r, 4);
-            if (!primary) using (Pen p = new Pen(C.Line)) DrawRound(g, p, r, 4);
-            Color tc = !enabled ? C.DimText : primary ? Color.White : fg;
+            if (!primary) using (Pen p = new Pen(Palette.Line)) DrawRound(g, p, r, 4);
+            Color tc = !enabled ? Palette.DimText : primary ? Color.White : fg;
             SizeF sz = g.MeasureString(text, f);
             Txt(g, text, f, tc, r.X + (r.Width - sz.Width) / 2f, r.Y + (r.Height - sz.Height) / 2f);
         }
@@ -169,12 +169,12 @@ namespace Ls {
 
         /// <summary>标题栏按钮：0 最小化、1 最大化/还原、2 关闭、3 置顶（1 像素 T 形，置顶后主题色并右倾）。</summary>
         public static void WinBtn(Graphics g, Rectangle r, int kind, bool hover, bool maximized, bool pinned) {
-            if (hover) using (SolidBrush b = new SolidBrush(kind == 2 ? C.Red : C.Hover)) g.FillRectangle(b, r);
-            Color ink = kind == 2 && hover ? Color.White : C.Text;
+            if (hover) using (SolidBrush b = new SolidBrush(kind == 2 ? Palette.Red : Palette.Hover)) g.FillRectangle(b, r);
+            Color ink = kind == 2 && hover ? Color.White : Palette.Text;
             int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
             SmoothingMode m = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.None;
-            using (Pen p = new Pen(ink)) using (SolidBrush ib = new SolidBrush(kind == 3 ? C.Sub : ink)) {
+            using (Pen p = new Pen(ink)) using (SolidBrush ib = new SolidBrush(kind == 3 ? Palette.Sub : ink)) {
                 if (kind == 0) g.DrawLine(p, cx - 5, cy, cx + 4, cy);
                 else if (kind == 1 && !maximized) g.DrawRectangle(p, cx - 5, cy - 5, 9, 9);
                 else if (kind == 1) {
@@ -193,7 +193,7 @@ namespace Ls {
                     g.SmoothingMode = SmoothingMode.AntiAlias;
                     g.TranslateTransform(cx, cy);
                     g.RotateTransform(20);
-                    using (Pen ap = new Pen(C.Accent, 1.6f)) {
+                    using (Pen ap = new Pen(Palette.Accent, 1.6f)) {
                         g.DrawLine(ap, -5, -5, 5, -5);
                         g.DrawLine(ap, 0, -5, 0, 5);
                     }
@@ -208,11 +208,11 @@ namespace Ls {
 
         /// <summary>顶栏页签图标：0 聊天、1 共享、2 远程桌面。</summary>
         public static void TabIcon(Graphics g, Rectangle r, int idx, bool active, bool hover) {
-            if (active || hover) using (SolidBrush b = new SolidBrush(active ? C.AccentLight : C.Hover)) FillRound(g, b, r, 6);
+            if (active || hover) using (SolidBrush b = new SolidBrush(active ? Palette.AccentLight : Palette.Hover)) FillRound(g, b, r, 6);
             SmoothingMode m = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
-            using (Pen p = IconPen(active ? C.Accent : hover ? C.Text : C.Sub)) {
+            using (Pen p = IconPen(active ? Palette.Accent : hover ? Palette.Text : Palette.Sub)) {
                 if (idx == 0) {
                     using (GraphicsPath gp = Round(new Rectangle(cx - 8, cy - 7, 16, 11), 3)) g.DrawPath(p, gp);
                     g.DrawLine(p, cx - 4, cy + 4, cx - 6, cy + 7);
@@ -232,11 +232,11 @@ namespace Ls {
 
         /// <summary>输入栏工具图标：0 表情、1 图片、2 文件、3 截图、4 清屏。</summary>
         public static void ToolIcon(Graphics g, Rectangle r, int idx, bool hover) {
-            if (hover) using (SolidBrush b = new SolidBrush(C.Hover)) FillRound(g, b, r, 5);
+            if (hover) using (SolidBrush b = new SolidBrush(Palette.Hover)) FillRound(g, b, r, 5);
             SmoothingMode m = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
             int cx = r.X + r.Width / 2, cy = r.Y + r.Height / 2;
-            using (Pen p = IconPen(hover ? C.Text : C.Sub)) {
+            using (Pen p = IconPen(hover ? Palette.Text : Palette.Sub)) {
                 if (idx == 0) {
                     g.DrawEllipse(p, cx - 7, cy - 7, 14, 14);
                     g.DrawArc(p, cx - 4, cy - 3, 8, 7, 20, 140);
@@ -265,7 +265,7 @@ namespace Ls {
         public static void BroadcastIcon(Graphics g, Rectangle r) {
             SmoothingMode m = g.SmoothingMode;
             g.SmoothingMode = SmoothingMode.AntiAlias;
-            using (SolidBrush b = new SolidBrush(C.Accent)) g.FillEllipse(b, r);
+            using (SolidBrush b = new SolidBrush(Palette.Accent)) g.FillEllipse(b, r);
             float u = r.Width / 24f, x = r.X, y = r.Y;
             using (SolidBrush w = new SolidBrush(Color.White)) {
                 g.FillPolygon(w, new PointF[] { new PointF(x + 6 * u, y + 10 * u), new PointF(x + 9 * u, y + 10 * u), new PointF(x + 14 * u, y + 6 * u),
@@ -293,7 +293,7 @@ namespace Ls {
 
         // ---- 头像 ----
         /// <summary>头像 12 色：蓝 靛蓝 紫 青绿 棕橙 玫红 绿 红 青蓝 橙 灰蓝 洋红。</summary>
-        public static readonly Color[] Palette = {
+        public static readonly Color[] AvatarColors = {
             Color.FromArgb(15, 108, 189), Color.FromArgb(63, 81, 181), Color.FromArgb(123, 77, 184), Color.FromArgb(0, 150, 136),
             Color.FromArgb(176, 96, 40), Color.FromArgb(216, 27, 96), Color.FromArgb(46, 140, 60), Color.FromArgb(211, 47, 47),
             Color.FromArgb(2, 136, 209), Color.FromArgb(239, 124, 0), Color.FromArgb(84, 110, 122), Color.FromArgb(194, 24, 171)
@@ -312,13 +312,13 @@ namespace Ls {
                     g.DrawImage(photo, r, new Rectangle((photo.Width - side) / 2, (photo.Height - side) / 2, side, side), GraphicsUnit.Pixel);
                 } else {
                     int c = SpecColor(spec);
-                    if (c < 0 || c >= Palette.Length) {
+                    if (c < 0 || c >= AvatarColors.Length) {
                         int h = 0;
                         string k = id ?? string.Empty;
                         for (int i = 0; i < k.Length; i++) h = h * 31 + k[i];
-                        c = (h & 0x7fffffff) % Palette.Length;
+                        c = (h & 0x7fffffff) % AvatarColors.Length;
                     }
-                    using (SolidBrush b = new SolidBrush(Palette[c])) g.FillPath(b, path);
+                    using (SolidBrush b = new SolidBrush(AvatarColors[c])) g.FillPath(b, path);
                     if (!string.IsNullOrEmpty(initial)) {
                         Font f = F(Math.Max(6f, r.Height * 0.34f), true);
                         SizeF sz = g.MeasureString(initial, f);

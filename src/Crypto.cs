@@ -5,7 +5,7 @@ using System.Security.Cryptography;
 using System.Text;
 
 namespace Ls {
-    public static class Cry {
+    public static class Crypto {
         static readonly DateTime Epoch=new DateTime(1970,1,1,0,0,0,
             DateTimeKind.Utc);
 

@@ -3,7 +3,7 @@ using System.Drawing;
 namespace Ls
 {
     /// <summary>界面色板（浅色）。</summary>
-    public static class C
+    public static class Palette
     {
         // —— 蓝调 ——
         public static readonly Color Accent = Color.FromArgb(15, 108, 189);

@@ -8,7 +8,7 @@ namespace Ls {
     /// 极简 JSON：对象 = Dictionary&lt;string,object&gt;，数组 = List&lt;object&gt;，
     /// 整数读成 long、带小数读成 double。输出永不含原始换行（一行一条的线协议）。
     /// </summary>
-    public static class J {
+    public static class Json {
         public static Dictionary<string, object> Obj() { return new Dictionary<string, object>(); }
         public static List<object> Arr() { return new List<object>(); }
 
