@@ -357,14 +357,14 @@ namespace Ls
                     }
                 // ShareListHit returns a share row index below 1000 and a file row as 1000 plus
                 // its index.
-                int shit = ShareListHit(p);
-                if (shit >= 0 && shit < 1000)
+                int shareHit = ShareListHit(p);
+                if (shareHit >= 0 && shareHit < 1000)
                 {
-                    ShareItem s = sharesView_[shit];
+                    ShareItem s = sharesView_[shareHit];
                     // Share rows are 44 pixels tall, below offsets of WinR + 24 + 26 and shifted
                     // by scrollFiles_. ShareRowOps lays out the row's two operation segments from
                     // this top, so these offsets must match the list layout.
-                    int rowTop = bodyR_.Top + WinR + 24 + 26 + shit * 44 - scrollFiles_;
+                    int rowTop = bodyR_.Top + WinR + 24 + 26 + shareHit * 44 - scrollFiles_;
                     Rectangle seg1, seg2;
                     string t1, t2;
                     // On this node's own shares the segments open the permission menu or remove
@@ -382,9 +382,9 @@ namespace Ls
                         if (t2.Length > 0 && seg2.Contains(p)) { PickUpload(s); return; }
                     }
                 }
-                else if (shit >= 1000)
+                else if (shareHit >= 1000)
                 {
-                    int fi = shit - 1000;
+                    int fi = shareHit - 1000;
                     if (fi >= 0 && fi < filesView_.Count)
                     {
                         FileMeta m = filesView_[fi];
@@ -646,10 +646,10 @@ namespace Ls
 
         protected override void WndProc(ref Message m)
         {
-            // Message 0x0312 carrying id 0xC050 takes a screenshot and is not passed on; the long-shot
+            // Message 0x0312 carrying WinHotkey.ShotId takes a screenshot and is not passed on; the long-shot
             // ids finish or cancel the running long screenshot. Messages
             // 0x010D and 0x010F re-place the IME window and then go to the base handler.
-            if (m.Msg == 0x0312 && m.WParam.ToInt32() == 0xC050)
+            if (m.Msg == 0x0312 && m.WParam.ToInt32() == WinHotkey.ShotId)
             { PickScreenShot(); m.Result = IntPtr.Zero; return; }
             // 长截图期间的全局 Enter / Esc：完成或取消拼接
             if (m.Msg == 0x0312 && shotOverlay_ != null && m.WParam.ToInt32() == WinHotkey.LongEnterId) { shotOverlay_.FinishLongShot(); return; }
