@@ -42,7 +42,7 @@ public partial class MainForm : Form {
 
     // 表情面板布局：画在输入区"上方"(弹出)，放不下则画在下方，8 列
     private void ComputeEmojiPanel() {
-        int cols = 8, cell = 34, pad = WinR, header = 30;
+        int cols = 8, cell = 34, pad = 10, header = 30;
         int items = emojis_.Length;
         int rows = (items + cols - 1) / cols;
         int w = cols * cell + pad * 2;
@@ -86,7 +86,7 @@ public partial class MainForm : Form {
         Rectangle clipB = new Rectangle(bodyR_.Left, bodyR_.Top + 8, bodyR_.Width, bodyR_.Bottom - bodyR_.Top - 8);
         if (clipB.Height < 20) { clipB.Height = 20; }
         int hsrows = System.Math.Max(shares_.Count, 0) * 44;
-        int feRows = files_.Count * SideMini;
+        int feRows = files_.Count * 56;
         int content = 60 + System.Math.Max(hsrows, 40) + 12 + 24 + 28 + feRows + 16;
         int maxScroll = System.Math.Max(0, content - clipB.Height);
         if (scrollFiles_ > maxScroll) { scrollFiles_ = maxScroll; }
@@ -94,7 +94,7 @@ public partial class MainForm : Form {
         GraphicsState clipSt = g.Save();
         g.SetClip(clipB, CombineMode.Intersect);
 
-        int y = bodyR_.Top + WinR - scrollFiles_;
+        int y = bodyR_.Top + 10 - scrollFiles_;
         // ---------- 共享文件夹区 ----------
         PaintHelpers.Txt(g, "共享文件夹  ·  " + shares_.Count, PaintHelpers.F(10f, true), Palette.Text, lx, y + 2);
         btnAddFolder_ = new Rectangle(lx + cw - 24, y, 22, 20);
@@ -124,13 +124,13 @@ public partial class MainForm : Form {
                 g.DrawLine(fp, fx - 8, fy - 3, fx - 4, fy - 7);
                 g.DrawLine(fp, fx - 4, fy - 7, fx + 1, fy - 7);
                 g.DrawLine(fp, fx + 1, fy - 7, fx + 1, fy - 3);
-                g.DrawRectangle(fp, fx - 8, fy - 3, 16, WinR);
+                g.DrawRectangle(fp, fx - 8, fy - 3, 16, 10);
             }
             // 名称列宽度，至少 90
-            float nw2 = fc[1] - SideMini - 8; if (nw2 < 90) { nw2 = 90; }
-            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, s.Name, PaintHelpers.F(10.5f, true), nw2), PaintHelpers.F(10.5f, true), Palette.Text, lx + SideMini, ry + 6);
+            float nw2 = fc[1] - 56 - 8; if (nw2 < 90) { nw2 = 90; }
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, s.Name, PaintHelpers.F(10.5f, true), nw2), PaintHelpers.F(10.5f, true), Palette.Text, lx + 56, ry + 6);
             string sub = owner ? s.Path : "来自 " + s.OwnerName;
-            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, sub, PaintHelpers.F(8.5f), nw2), PaintHelpers.F(8.5f), Palette.Sub, lx + SideMini, ry + 25);
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, sub, PaintHelpers.F(8.5f), nw2), PaintHelpers.F(8.5f), Palette.Sub, lx + 56, ry + 25);
             PaintHelpers.Txt(g, owner ? "本机" : PaintHelpers.Ellipsize(g, s.OwnerName, PaintHelpers.F(9.5f), fc[2] - fc[1] - 8), PaintHelpers.F(9.5f), owner ? Palette.Green : Palette.Text, lx + fc[1], ry + 14);
             Color pb = s.Perm == 0 ? Palette.Green : (s.Perm == 1 ? Palette.AccentText : Palette.Orange);
             PaintHelpers.Txt(g, SharePerm.Name(s.Perm), PaintHelpers.F(9.5f, true), pb, lx + fc[2], ry + 14);
@@ -146,7 +146,7 @@ public partial class MainForm : Form {
         }
         g.Restore(tableClip);
         if (shares_.Count == 0) {
-            PaintHelpers.Txt(g, "还没有共享文件夹，点右上角 ＋ 添加，对端将实时看到。", PaintHelpers.F(9.5f), Palette.Sub, lx + SideMini, y + WinR);
+            PaintHelpers.Txt(g, "还没有共享文件夹，点右上角 ＋ 添加，对端将实时看到。", PaintHelpers.F(9.5f), Palette.Sub, lx + 56, y + 10);
         }
         y += System.Math.Max(hsrows, 40);
 
@@ -161,11 +161,11 @@ public partial class MainForm : Form {
         y += 28;
         for (int i = 0; i < filesView_.Count; i++) {
             FileMeta f = filesView_[i];
-            int ry = y + i * SideMini;
-            if (ry + SideMini < clipB.Top || ry > clipB.Bottom) { continue; }
+            int ry = y + i * 56;
+            if (ry + 56 < clipB.Top || ry > clipB.Bottom) { continue; }
             if (hoverRow_ == 1000 + i || (i % 2 == 1)) {
                 using (SolidBrush rb = new SolidBrush(hoverRow_ == 1000 + i ? Palette.Hover : Palette.Card)) {
-                    g.FillRectangle(rb, lx, ry, cw, SideMini);
+                    g.FillRectangle(rb, lx, ry, cw, 56);
                 }
             }
             string ext = "FILE";
@@ -174,9 +174,9 @@ public partial class MainForm : Form {
             if (ext.Length > 4) { ext = ext.Substring(0, 4); }
             using (SolidBrush fb = new SolidBrush(Palette.Accent)) { PaintHelpers.FillRound(g, fb, new Rectangle(lx + 12, ry + 12, 32, 32), 4); }
             PaintHelpers.Txt(g, ext, PaintHelpers.F(8f, true), Color.White, lx + 16, ry + 21);
-            float fnw = ec[1] - SideMini - 8; if (fnw < 90) { fnw = 90; }
-            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, f.Name, PaintHelpers.F(10.5f, true), fnw), PaintHelpers.F(10.5f, true), Palette.Text, lx + SideMini, ry + 9);
-            PaintHelpers.Txt(g, f.Sha1.Length > 16 ? f.Sha1.Substring(0, 16) + "…" : f.Sha1, PaintHelpers.F(8.5f), Palette.Sub, lx + SideMini, ry + 30);
+            float fnw = ec[1] - 56 - 8; if (fnw < 90) { fnw = 90; }
+            PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, f.Name, PaintHelpers.F(10.5f, true), fnw), PaintHelpers.F(10.5f, true), Palette.Text, lx + 56, ry + 9);
+            PaintHelpers.Txt(g, f.Sha1.Length > 16 ? f.Sha1.Substring(0, 16) + "…" : f.Sha1, PaintHelpers.F(8.5f), Palette.Sub, lx + 56, ry + 30);
             PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, Crypto.Size(f.Size), PaintHelpers.F(9.5f), ec[2] - ec[1] - 8), PaintHelpers.F(9.5f), Palette.Sub, lx + ec[1], ry + 19);
             bool owner = f.OwnerId == node_.Id;
             PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, owner ? "本机" : PeerName(f.OwnerId), PaintHelpers.F(9.5f), ec[3] - ec[2] - 8), PaintHelpers.F(9.5f), owner ? Palette.Green : Palette.Text, lx + ec[2], ry + 19);
@@ -189,14 +189,14 @@ public partial class MainForm : Form {
                 double dp2; bool dpResume = progress_.TryGetValue(f.Fid, out dp2);
                 if (!dpResume) { long have = node_.PartialOffset(f.Fid); if (have > 0 && f.Size > have) { dp2 = (double)have / f.Size; } }
                 if (dp2 > 0 && dp2 < 1) {
-                    using (SolidBrush tr = new SolidBrush(Palette.Line)) { g.FillRectangle(tr, lx + SideMini, ry + BgGroupH, cw - 160, 4); }
-                    using (SolidBrush pgb = new SolidBrush(Palette.Blue)) { g.FillRectangle(pgb, lx + SideMini, ry + BgGroupH, (int)((cw - 160) * dp2), 4); }
+                    using (SolidBrush tr = new SolidBrush(Palette.Line)) { g.FillRectangle(tr, lx + 56, ry + 46, cw - 160, 4); }
+                    using (SolidBrush pgb = new SolidBrush(Palette.Blue)) { g.FillRectangle(pgb, lx + 56, ry + 46, (int)((cw - 160) * dp2), 4); }
                 }
             }
         }
-        if (files_.Count == 0) { PaintHelpers.Txt(g, "暂无共享文件，点右上角 ＋ 添加。", PaintHelpers.F(10f), Palette.Sub, lx + SideMini, y + 20); }
+        if (files_.Count == 0) { PaintHelpers.Txt(g, "暂无共享文件，点右上角 ＋ 添加。", PaintHelpers.F(10f), Palette.Sub, lx + 56, y + 20); }
         // 顶部淡出遮罩
-        PaintHelpers.TopFade(g, clipB, Palette.White, WinR);
+        PaintHelpers.TopFade(g, clipB, Palette.White, 10);
         g.Restore(clipSt);
         if (browseOpen_) { DrawBrowsePanel(g); }
     }
@@ -239,7 +239,7 @@ public partial class MainForm : Form {
     }
     // 钳制列 idx 的候选宽度 want：其余列固定、第一列保留 48px 状态条与 90px 最小宽度
     public static int ClampColW(int w, int[] cw, int idx, int want) {
-        return ClampColW(w, cw, idx, want, SideMini);
+        return ClampColW(w, cw, idx, want, 56);
     }
     public static int ClampColW(int w, int[] cw, int idx, int want, int minW) {
         int others = 0;
@@ -306,7 +306,7 @@ public partial class MainForm : Form {
         int lx = bodyR_.Left + 16;
         if (p.X < lx || p.X > bodyR_.Right - 16) { return -1; }
         if (p.Y < bodyR_.Top + 6) { return -1; }
-        int hsTop = bodyR_.Top + WinR + 24 + 26; // 第一行 top（未滚动）
+        int hsTop = bodyR_.Top + 10 + 24 + 26; // 第一行 top（未滚动）
         int hsAt = hsTop - scrollFiles_;
         if (vs.Count > 0 && p.Y >= hsAt && p.Y < hsAt + vs.Count * 44) {
             int r = (p.Y - hsAt) / 44; if (r >= 0 && r < vs.Count) { return r; }
@@ -314,14 +314,14 @@ public partial class MainForm : Form {
         int feTop = hsTop + System.Math.Max(vs.Count * 44, 40) + 12 + 24 + 28;
         int feAt = feTop - scrollFiles_;
         if (p.Y >= feAt && fvs.Count > 0) {
-            int r = (p.Y - feAt) / SideMini; if (r >= 0 && r < fvs.Count) { return 1000 + r; }
+            int r = (p.Y - feAt) / 56; if (r >= 0 && r < fvs.Count) { return 1000 + r; }
         }
         return -1;
     }
     // —— 分割线命中：返回文件夹列 i / 文件列 100+i，未命中 -1 ——
     private int SepHit(Point p) {
         int lx = bodyR_.Left + 16, cw = bodyR_.Width - 32;
-        int hsTop = bodyR_.Top + WinR + 24 - scrollFiles_;
+        int hsTop = bodyR_.Top + 10 + 24 - scrollFiles_;
         int hsRows = System.Math.Max(shares_.Count * 44, 40);
         int hsBottom = hsTop + 26 + hsRows;
         int[] fc = ColX(cw, colWFolder_);
@@ -331,7 +331,7 @@ public partial class MainForm : Form {
         int[] ec = ColX(cw, colWFile_);
         int fsTop = hsBottom + 12 + 24; // 文件区表头 top
         for (int i = 0; i < colWFile_.Length; i++) {
-            if (System.Math.Abs(p.X - (lx + ec[i + 1])) <= 3 && p.Y >= fsTop && p.Y < fsTop + 28 + files_.Count * SideMini) { return 100 + i; }
+            if (System.Math.Abs(p.X - (lx + ec[i + 1])) <= 3 && p.Y >= fsTop && p.Y < fsTop + 28 + files_.Count * 56) { return 100 + i; }
         }
         return -1;
     }
@@ -352,12 +352,12 @@ public partial class MainForm : Form {
         this.Invalidate();
     }
     private void ComputeBrowsePanel() {
-        int header = BgGroupH;
+        int header = 46;
         int row = 30;
         int cnt = browseItems_.Count + (browsePath_.Length > 0 ? 1 : 0);
         int h = header + (browseLoading_ || browseErr_ || cnt == 0 ? 44 : cnt * row) + 26;
         int w = 400;
-        int minY = bodyR_.Top + WinR;
+        int minY = bodyR_.Top + 10;
         int maxH = bodyR_.Bottom - minY - 12;
         if (h > maxH) { h = maxH; }
         int x = bodyR_.Right - w - 20;
@@ -374,12 +374,12 @@ public partial class MainForm : Form {
         PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, sub, PaintHelpers.F(8.5f), p.Width - 28), PaintHelpers.F(8.5f), Palette.Sub, p.X + 14, p.Y + 26);
         using (Pen ln = new Pen(Palette.LineSoft)) { g.DrawLine(ln, p.X + 8, p.Y + 44, p.Right - 8, p.Y + 44); }
         // 列表区（裁剪，滚动不画出面板）
-        Rectangle li = new Rectangle(p.X + 12, p.Y + BgGroupH, p.Width - 24, p.Height - BgGroupH - 26);
+        Rectangle li = new Rectangle(p.X + 12, p.Y + 46, p.Width - 24, p.Height - 46 - 26);
         GraphicsState gs = g.Save();
         g.SetClip(li, CombineMode.Intersect);
         int iy = li.Top;
-        if (browseLoading_) { PaintHelpers.Txt(g, "正在读取目录…", PaintHelpers.F(9.5f), Palette.Sub, li.X + 8, iy + WinR); }
-        else if (browseErr_) { PaintHelpers.Txt(g, "读取失败（共享不存在或无读取权限）", PaintHelpers.F(9.5f), Palette.Red, li.X + 8, iy + WinR); }
+        if (browseLoading_) { PaintHelpers.Txt(g, "正在读取目录…", PaintHelpers.F(9.5f), Palette.Sub, li.X + 8, iy + 10); }
+        else if (browseErr_) { PaintHelpers.Txt(g, "读取失败（共享不存在或无读取权限）", PaintHelpers.F(9.5f), Palette.Red, li.X + 8, iy + 10); }
         else {
             if (browsePath_.Length > 0) {
                 Rectangle up = new Rectangle(li.X, iy + 1, li.Width, 28);
@@ -393,8 +393,8 @@ public partial class MainForm : Form {
                 if (iy + 30 > li.Bottom) { break; }
                 if (hoverBrowse_ == i) { using (SolidBrush hb = new SolidBrush(Palette.Hover)) { PaintHelpers.FillRound(g, hb, r, 4); } }
                 using (SolidBrush ib = new SolidBrush(e.Dir ? Palette.Accent : Palette.Sub)) { PaintHelpers.FillRound(g, ib, new Rectangle(li.X + 4, iy + 6, 18, 18), 3); }
-                if (e.Dir) { using (Pen fp = new Pen(Color.White, 1.2f)) { g.DrawRectangle(fp, li.X + 8, iy + 12, WinR, 7); } }
-                else { PaintHelpers.Txt(g, "F", PaintHelpers.F(8f, true), Color.White, li.X + WinR, iy + 8); }
+                if (e.Dir) { using (Pen fp = new Pen(Color.White, 1.2f)) { g.DrawRectangle(fp, li.X + 8, iy + 12, 10, 7); } }
+                else { PaintHelpers.Txt(g, "F", PaintHelpers.F(8f, true), Color.White, li.X + 10, iy + 8); }
                 PaintHelpers.Txt(g, PaintHelpers.Ellipsize(g, e.Name, PaintHelpers.F(9.5f), li.Width - 190), PaintHelpers.F(9.5f), e.Dir ? Palette.Text : Palette.Text, li.X + 30, iy + 7);
                 if (!e.Dir) {
                     PaintHelpers.Txt(g, Crypto.Size(e.Size), PaintHelpers.F(8.5f), Palette.Sub, r.Right - 158, iy + 9);
@@ -414,7 +414,7 @@ public partial class MainForm : Form {
         PaintHelpers.Txt(g, "目录点击进入 · 文件点「下载」先选保存位置", PaintHelpers.F(8f), Palette.Sub, p.X + 14, p.Bottom - 20);
     }
     private void ClickBrowse(Point p) {
-        Rectangle li = new Rectangle(browseRect_.X + 12, browseRect_.Y + BgGroupH, browseRect_.Width - 24, browseRect_.Height - BgGroupH - 26);
+        Rectangle li = new Rectangle(browseRect_.X + 12, browseRect_.Y + 46, browseRect_.Width - 24, browseRect_.Height - 46 - 26);
         int iy = li.Top;
         if (browsePath_.Length > 0) {
             if (new Rectangle(li.X, iy + 1, li.Width, 28).Contains(p)) {

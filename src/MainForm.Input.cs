@@ -361,10 +361,10 @@ namespace Ls
                 if (shareHit >= 0 && shareHit < 1000)
                 {
                     ShareItem s = sharesView_[shareHit];
-                    // Share rows are 44 pixels tall, below offsets of WinR + 24 + 26 and shifted
+                    // Share rows are 44 pixels tall, below offsets of 10 + 24 + 26 and shifted
                     // by scrollFiles_. ShareRowOps lays out the row's two operation segments from
                     // this top, so these offsets must match the list layout.
-                    int rowTop = bodyR_.Top + WinR + 24 + 26 + shareHit * 44 - scrollFiles_;
+                    int rowTop = bodyR_.Top + 10 + 24 + 26 + shareHit * 44 - scrollFiles_;
                     Rectangle seg1, seg2;
                     string t1, t2;
                     // On this node's own shares the segments open the permission menu or remove
@@ -392,9 +392,9 @@ namespace Ls
                         {
                             // File rows start below the share list, which takes at least 40 pixels
                             // even when empty: 3 shares give 132, none give 40. Then 12 + 24 + 28
-                            // pixels are added, and each row is SideMini tall.
-                            int fileRowTop = bodyR_.Top + WinR + 24 + 26
-                                + System.Math.Max(shares_.Count * 44, 40) + 12 + 24 + 28 + fi * SideMini - scrollFiles_;
+                            // pixels are added, and each row is 56 pixels tall.
+                            int fileRowTop = bodyR_.Top + 10 + 24 + 26
+                                + System.Math.Max(shares_.Count * 44, 40) + 12 + 24 + 28 + fi * 56 - scrollFiles_;
                             if (FileRowRemove(fileRowTop).Contains(p)) node_.UnshareFile(m.Fid);
                         }
                         else if (p.X >= bodyR_.Right - 104)

@@ -160,9 +160,9 @@ namespace Ls {
         int rm = 12;
         int rx = W - 14;
         rdFsR_ = new Rectangle(rx - 28, rm, 28, 28);
-        rx = rx - BgSwatches;
+        rx = rx - 36;
         rdScaleR_ = new Rectangle(rx - 28, rm, 28, 28);
-        rx = rx - BgSwatches;
+        rx = rx - 36;
         btnStop_ = new Rectangle(rx - 74, rm + 1, 74, 28);
         btnConnect_ = new Rectangle(-400, -400, 1, 1);
         inputR_ = msgR_ = searchR_ = new Rectangle(-400, -400, 1, 1);
@@ -187,7 +187,7 @@ namespace Ls {
       avatarSw_.Clear();
       int aox = avatarPanel_.X + 14, aoy = avatarPanel_.Y + 100;
       for (int i = 0; i < PaintHelpers.AvatarColors.Length; i++)
-        avatarSw_.Add(new Rectangle(aox + (i % 6) * BgSwatches, aoy + (i / 6) * BgSwatches, 28, 28));
+        avatarSw_.Add(new Rectangle(aox + (i % 6) * 36, aoy + (i / 6) * 36, 28, 28));
       avatarShape_.Clear();
       int shop = aoy + 72 + 14;
       avatarShape_.Add(new Rectangle(aox, shop, 100, 28));
@@ -208,7 +208,7 @@ namespace Ls {
         bgSw_.Add(new Rectangle(bsx + (i % cols) * stepX, sy, swSz, swSz));
       }
       bgReset_ = new Rectangle(bgPanel_.X + 14, bgPanel_.Y + 186, bgPanel_.Width - 28, 28);
-      bgSndSw_ = new Rectangle(bgPanel_.Right - 58, bgPanel_.Y + SideExpanded, 44, 22);
+      bgSndSw_ = new Rectangle(bgPanel_.Right - 58, bgPanel_.Y + 258, 44, 22);
       bgSndFile_ = new Rectangle(bgPanel_.X + 14, bgPanel_.Y + 284, bgPanel_.Width - 28, 22);
       bgDoneSw_ = new Rectangle(bgPanel_.Right - 58, bgPanel_.Y + 310, 44, 22);
       bgDoneFile_ = new Rectangle(bgPanel_.X + 14, bgPanel_.Y + 336, bgPanel_.Width - 28, 22);
@@ -225,7 +225,7 @@ namespace Ls {
       // The composer's bottom margin equals the window radius.
       int cComposerBottom = WinR;
       inputR_ = new Rectangle(bx, bodyR_.Bottom - cComposerBottom - composerH, bw, composerH);
-      sendR_ = new Rectangle(inputR_.Right - WinR - 88, inputR_.Bottom - 32, 88, 28);
+      sendR_ = new Rectangle(inputR_.Right - 10 - 88, inputR_.Bottom - 32, 88, 28);
       msgR_ = new Rectangle(bx, bodyR_.Top + 8, bw, inputR_.Top - 8 - (bodyR_.Top + 8));
       iconBtns_.Clear();
       int ix = inputR_.X + 8, iy = inputR_.Bottom - 32;
@@ -341,12 +341,12 @@ namespace Ls {
         } else inputHost_.Bounds = new Rectangle(-400, -400, 1, 1);
 
         if (!sideCollapsed_ && searching_ && !viewerOpen_) {
-          searchHost_.Bounds = new Rectangle(searchR_.X + 29, searchR_.Y + 5, Math.Max(40, searchR_.Width - 37), searchR_.Height - WinR);
+          searchHost_.Bounds = new Rectangle(searchR_.X + 29, searchR_.Y + 5, Math.Max(40, searchR_.Width - 37), searchR_.Height - 10);
         } else searchHost_.Bounds = new Rectangle(-400, -400, 1, 1);
 
         if (nickHost_ != null) {
           if (avatarOpen_ && nickField_.Width > 0)
-            nickHost_.Bounds = new Rectangle(nickField_.X + 48, nickField_.Y + 5, Math.Max(40, nickField_.Width - 58), nickField_.Height - WinR);
+            nickHost_.Bounds = new Rectangle(nickField_.X + 48, nickField_.Y + 5, Math.Max(40, nickField_.Width - 58), nickField_.Height - 10);
           else nickHost_.Bounds = new Rectangle(-400, -400, 1, 1);
         }
       } catch {}

@@ -53,8 +53,8 @@ namespace Ls
             if (hoverViewer_ == 100) using (SolidBrush hv = new SolidBrush(Palette.Hover)) PaintHelpers.FillRound(g, hv, viewerCloseR_, 8);
             using (Pen xp = new Pen(Palette.Sub, 1.5f))
             {
-                int x1 = viewerCloseR_.X + WinR, y1 = viewerCloseR_.Y + WinR;
-                g.DrawLine(xp, x1, y1, x1 + WinR, y1 + WinR); g.DrawLine(xp, x1 + WinR, y1, x1, y1 + WinR);
+                int x1 = viewerCloseR_.X + 10, y1 = viewerCloseR_.Y + 10;
+                g.DrawLine(xp, x1, y1, x1 + 10, y1 + 10); g.DrawLine(xp, x1 + 10, y1, x1, y1 + 10);
             }
 
             using (Pen lp = new Pen(Palette.LineSoft)) g.DrawLine(lp, card.X + 1, card.Y + 66, card.Right - 1, card.Y + 66);
@@ -82,7 +82,7 @@ namespace Ls
             int pw = pp * 2 + 7 * ts + 6 * gg;
             int px = card.X + (card.Width - pw) / 2;
             int py = card.Bottom + 14;
-            if (py + tp > contentR_.Bottom - WinR) py = card.Bottom - tp - 14;   // no room below - place inside
+            if (py + tp > contentR_.Bottom - 10) py = card.Bottom - tp - 14;   // no room below - place inside
             viewerPill_ = new Rectangle(px, py, pw, tp);
             using (SolidBrush sh = new SolidBrush(Color.FromArgb(48, 0, 0, 0)))
                 PaintHelpers.FillRound(g, sh, new Rectangle(px + 2, py + 3, pw, tp), tp / 2);
@@ -122,7 +122,7 @@ namespace Ls
                     Rectangle ir = new Rectangle(mr.X + mpad, mr.Y + mpad + k * mih, mw - mpad * 2, mih);
                     viewerMenuItemR_.Add(ir);
                     if (viewerMenuHover_ == k) using (SolidBrush hv = new SolidBrush(Palette.Hover)) PaintHelpers.FillRound(g, hv, ir, 6);
-                    PaintHelpers.Txt(g, mu[k], PaintHelpers.F(9.5f), k == 2 ? Palette.Sub : Palette.Text, ir.X + WinR, ir.Y + 8);
+                    PaintHelpers.Txt(g, mu[k], PaintHelpers.F(9.5f), k == 2 ? Palette.Sub : Palette.Text, ir.X + 10, ir.Y + 8);
                 }
             }
             else { viewerMenuR_ = Rectangle.Empty; viewerMenuItemR_.Clear(); }
@@ -308,7 +308,7 @@ namespace Ls
         }
 
         // Layout shared by MainForm.Paint and the overlay's hit-testing, so the two can't drift.
-        internal static Rectangle ShotMenuRectFor(Rectangle icon) { return new Rectangle(icon.X, icon.Y + BgSwatches, 200, 26); }
+        internal static Rectangle ShotMenuRectFor(Rectangle icon) { return new Rectangle(icon.X, icon.Y + 36, 200, 26); }
         internal static Rectangle ShotHideRectFor(Rectangle menu) { return new Rectangle(menu.X + 58, menu.Y + 2, menu.Width - 62, 22); }
         private Rectangle ShotMenuRect() { return iconBtns_.Count > 3 ? ShotMenuRectFor(iconBtns_[3]) : Rectangle.Empty; }
         private Rectangle ShotHideRect()

@@ -24,7 +24,7 @@ namespace Ls
             if (st.Length == 0) return;
             Font f = PaintHelpers.F(9);
             SizeF sz = g.MeasureString(st, f);
-            int sx = bx - WinR - (int)sz.Width;
+            int sx = bx - 10 - (int)sz.Width;
             if (sx < msgR_.Left + 8) return;     //气泡太宽时让位，避免盖住消息体
             int sy = by + (bh - (int)sz.Height) / 2;
             PaintHelpers.Txt(g, st, f, n > 0 ? Palette.Accent : Palette.Sub, sx, sy);
@@ -417,12 +417,12 @@ namespace Ls
             }
             g.Restore(sv);
             // 消息区顶部渐变：滚动内容渐隐到纯白（跟随圆角内容区）
-            PaintHelpers.TopFade(g, msgR_, Palette.White, WinR);
+            PaintHelpers.TopFade(g, msgR_, Palette.White, 10);
             if (cs.Count == 0 && InPrivate())
             {
                 string em = "与 " + PaintHelpers.Ellipsize(g, SessionName(), PaintHelpers.F(11), 170) + " 的单独会话  ·  消息仅对方可见";
                 SizeF ms = g.MeasureString(em, PaintHelpers.F(11));
-                PaintHelpers.Txt(g, em, PaintHelpers.F(11), Palette.Sub, msgR_.Left + (msgR_.Width - ms.Width) / 2, msgR_.Top + msgR_.Height / 2 - WinR);
+                PaintHelpers.Txt(g, em, PaintHelpers.F(11), Palette.Sub, msgR_.Left + (msgR_.Width - ms.Width) / 2, msgR_.Top + msgR_.Height / 2 - 10);
             }
             using (SolidBrush b = new SolidBrush(Palette.Field)) PaintHelpers.FillRound(g, b, inputR_, 6);
             using (Pen p = new Pen(inputFocus_ ? Palette.Accent : Palette.Line, inputFocus_ ? 1.5f : 1f)) PaintHelpers.DrawRound(g, p, inputR_, 6);
@@ -431,26 +431,26 @@ namespace Ls
             // 宿主获得焦点时由系统绘制文本/composition/caret，避免自绘盖住预编辑
             if (!hostFocused)
             {
-                if (input_.Length == 0) PaintHelpers.Txt(g, "输入消息…  Enter 发送 · Shift+Enter 换行" + (InPrivate() ? "（私聊 " + PaintHelpers.Ellipsize(g, SessionName(), PaintHelpers.F(10), 90f) + "）" : "（广播给所有节点）"), PaintHelpers.F(10), Palette.Sub, inputR_.X + WinR + 2, inputR_.Y + WinR);
+                if (input_.Length == 0) PaintHelpers.Txt(g, "输入消息…  Enter 发送 · Shift+Enter 换行" + (InPrivate() ? "（私聊 " + PaintHelpers.Ellipsize(g, SessionName(), PaintHelpers.F(10), 90f) + "）" : "（广播给所有节点）"), PaintHelpers.F(10), Palette.Sub, inputR_.X + 12, inputR_.Y + 10);
                 else
                 {
-                    List<string> lns = EmojiArt.WrapRich(g, input_, PaintHelpers.F(10.5f), inputR_.Width - WinR * 2 - 4, 17f);
+                    List<string> lns = EmojiArt.WrapRich(g, input_, PaintHelpers.F(10.5f), inputR_.Width - 10 * 2 - 4, 17f);
                     int skip = Math.Max(0, lns.Count - 3);
                     for (int i = skip; i < lns.Count; i++)
-                        EmojiArt.DrawLine(g, lns[i], PaintHelpers.F(10.5f), Palette.Text, inputR_.X + WinR + 2, inputR_.Y + WinR + (i - skip) * 19, 17f, 19f);
+                        EmojiArt.DrawLine(g, lns[i], PaintHelpers.F(10.5f), Palette.Text, inputR_.X + 12, inputR_.Y + 10 + (i - skip) * 19, 17f, 19f);
                 }
                 // 闪烁光标（原生输入时由宿主绘制，这里不交叠）
                 if (inputFocus_ && caretOn_)
                 {
                     float cx2, cy2;
-                    if (input_.Length == 0){cx2 = inputR_.X + WinR + 2;cy2 = inputR_.Y + WinR;}
+                    if (input_.Length == 0){cx2 = inputR_.X + 12;cy2 = inputR_.Y + 10;}
                     else
                     {
-                        List<string> lns = EmojiArt.WrapRich(g, input_, PaintHelpers.F(10.5f), inputR_.Width - WinR * 2 - 4, 17f);
+                        List<string> lns = EmojiArt.WrapRich(g, input_, PaintHelpers.F(10.5f), inputR_.Width - 10 * 2 - 4, 17f);
                         int li = lns.Count - 1; if (li < 0) li = 0;
                         int shown = Math.Min(lns.Count, 3) - 1; if (shown < 0) shown = 0;
-                        cx2 = inputR_.X + WinR + 2 + EmojiArt.MeasureLine(g, lns[li], PaintHelpers.F(10.5f), 17f);
-                        cy2 = inputR_.Y + WinR + shown * 19;
+                        cx2 = inputR_.X + 12 + EmojiArt.MeasureLine(g, lns[li], PaintHelpers.F(10.5f), 17f);
+                        cy2 = inputR_.Y + 10 + shown * 19;
                     }
                     using (Pen pc = new Pen(Palette.Text, 1.3f)) g.DrawLine(pc, cx2, cy2, cx2, cy2 + 16);
                 }

@@ -152,7 +152,7 @@ namespace Ls
             }
 
             // ---------- 置顶：本机节点 ----------
-            var av = new Rectangle(16, TitleH + 14, BgGroupH, BgGroupH);
+            var av = new Rectangle(16, TitleH + 14, 46, 46);
             avatarSelf_ = av;
             PaintHelpers.Avatar(g, av, node_.Id, First(node_.Name), node_.Avatar, node_.Photo());
             if (avatarOpen_)
@@ -171,7 +171,7 @@ namespace Ls
                 PaintHelpers.DrawRound(g, pen, searchR_, 6);
             // 搜索图标
             int sx = searchR_.X + 16, sy = searchR_.Y + 16;
-            using (var pen = new Pen(Palette.Sub, 1.4f)) { g.DrawEllipse(pen, sx - 6, sy - 6, WinR, WinR); g.DrawLine(pen, sx + 3, sy + 3, sx + 8, sy + 8); }
+            using (var pen = new Pen(Palette.Sub, 1.4f)) { g.DrawEllipse(pen, sx - 6, sy - 6, 10, 10); g.DrawLine(pen, sx + 3, sy + 3, sx + 8, sy + 8); }
             bool editing = searchHost_ != null && searchHost_.Focused;
             if (!editing)
             {
@@ -211,7 +211,7 @@ namespace Ls
 
                 if (bcast)
                 {
-                    PaintHelpers.BroadcastIcon(g, new Rectangle(14, ry + 13, BgSwatches, BgSwatches));
+                    PaintHelpers.BroadcastIcon(g, new Rectangle(14, ry + 13, 36, 36));
                     int ub = unread_.Of("##broadcast##");
                     PaintHelpers.TxtE(g, "广播会话", PaintHelpers.F(11f, true), Palette.Text, 62, ry + 11, sideW_ - 76 - (ub > 0 ? 30 : 0));
                     PaintHelpers.Txt(g, "所有在线节点可见", PaintHelpers.F(9f), Palette.Sub, 62, ry + 32);
@@ -219,7 +219,7 @@ namespace Ls
                 }
                 else
                 {
-                    PaintHelpers.Avatar(g, new Rectangle(14, ry + 13, BgSwatches, BgSwatches), p.Id, First(Roster.Title(p)), p.Avatar, p.Photo());
+                    PaintHelpers.Avatar(g, new Rectangle(14, ry + 13, 36, 36), p.Id, First(Roster.Title(p)), p.Avatar, p.Photo());
                     PaintHelpers.Dot(g, 44, ry + 41, 9, Palette.Green);
                     int u = unread_.Of(p.Id);
                     PaintHelpers.TxtE(g, Roster.Title(p), PaintHelpers.F(11f, true), Palette.Text, 62, ry + 11, sideW_ - 76 - (u > 0 ? 30 : 0));
@@ -232,12 +232,12 @@ namespace Ls
 
         private void DrawSideMini(Graphics g)
         {
-            int cx = WinR;
+            int cx = 10;
             // 本机
-            var av = new Rectangle(cx, TitleH + 14, BgSwatches, BgSwatches);
+            var av = new Rectangle(cx, TitleH + 14, 36, 36);
             avatarSelf_ = av;
             PaintHelpers.Avatar(g, av, node_.Id, First(node_.Name), node_.Avatar, node_.Photo());
-            PaintHelpers.Dot(g, av.Right - 8, av.Bottom - 8, WinR, Palette.Green);
+            PaintHelpers.Dot(g, av.Right - 8, av.Bottom - 8, 10, Palette.Green);
             using (var pen = new Pen(Palette.Line)) g.DrawLine(pen, 8, TitleH + 58, sideW_ - 8, TitleH + 58);
 
             var pl = PeerListRect();
@@ -256,7 +256,7 @@ namespace Ls
                 Color rc;
                 RowColors(sel, i == hoverPeer_, out rc);
                 if (rc != Color.Empty) using (var b = new SolidBrush(rc)) PaintHelpers.FillRound(g, b, r, 5);
-                var av2 = new Rectangle(cx, ry + 4, BgSwatches, BgSwatches);
+                var av2 = new Rectangle(cx, ry + 4, 36, 36);
                 if (bcast) PaintHelpers.BroadcastIcon(g, av2);
                 else
                 {
@@ -266,7 +266,7 @@ namespace Ls
                 int u = unread_.Of(p.Id);
                 if (u > 0)
                 {
-                    var dr = new Rectangle(av2.Right - WinR, av2.Y, WinR, WinR);
+                    var dr = new Rectangle(av2.Right - 10, av2.Y, 10, 10);
                     using (var b = new SolidBrush(Palette.Side)) g.FillEllipse(b, dr.X - 1, dr.Y - 1, 12, 12);
                     using (var b = new SolidBrush(Palette.Red)) g.FillEllipse(b, dr);
                 }
@@ -321,7 +321,7 @@ namespace Ls
                 using (var b = new SolidBrush(Color.FromArgb(28, 0, 0, 0))) PaintHelpers.FillRound(g, b, new Rectangle(tr.X + 2, tr.Y + 2, tr.Width, tr.Height), 4);
                 using (var b = new SolidBrush(Color.White)) PaintHelpers.FillRound(g, b, tr, 4);
                 using (var pen = new Pen(Palette.Line)) PaintHelpers.DrawRound(g, pen, tr, 4);
-                PaintHelpers.Txt(g, tip, f, Palette.Text, tr.X + WinR, tr.Y + 6);
+                PaintHelpers.Txt(g, tip, f, Palette.Text, tr.X + 10, tr.Y + 6);
                 return;
             }
             if ((hoverTool_ == 0 && !avatarOpen_) || (hoverTool_ == 1 && !bgOpen_) || (hoverTool_ == 2 && !aboutOpen_))
@@ -360,7 +360,7 @@ namespace Ls
                 using (var b = new SolidBrush(Color.FromArgb(28, 0, 0, 0))) PaintHelpers.FillRound(g, b, new Rectangle(tr.X + 2, tr.Y + 2, tr.Width, tr.Height), 4);
                 using (var b = new SolidBrush(Color.White)) PaintHelpers.FillRound(g, b, tr, 4);
                 using (var pen = new Pen(Palette.Line)) PaintHelpers.DrawRound(g, pen, tr, 4);
-                PaintHelpers.Txt(g, tip, f, Palette.Text, tr.X + WinR, tr.Y + 6);
+                PaintHelpers.Txt(g, tip, f, Palette.Text, tr.X + 10, tr.Y + 6);
                 return;
             }
             if (hoverPeer_ < 0) return;
@@ -405,8 +405,8 @@ namespace Ls
             for (int i = 0; i < 3; i++)
             {
                 int y = tr.Y + 8 + i * 19;
-                PaintHelpers.Txt(g, labels[i], fSmall, Palette.Sub, tr.X + WinR, y + 1);
-                PaintHelpers.Txt(g, lines[i], i == 0 ? fName : fVal, Palette.Text, tr.X + WinR + labelW, y);
+                PaintHelpers.Txt(g, labels[i], fSmall, Palette.Sub, tr.X + 10, y + 1);
+                PaintHelpers.Txt(g, lines[i], i == 0 ? fName : fVal, Palette.Text, tr.X + 10 + labelW, y);
             }
         }
 
@@ -427,7 +427,7 @@ namespace Ls
             using (var b = new SolidBrush(Color.FromArgb(28, 0, 0, 0))) PaintHelpers.FillRound(g, b, new Rectangle(r.X + 2, r.Y + 2, r.Width, r.Height), 4);
             using (var b = new SolidBrush(Color.White)) PaintHelpers.FillRound(g, b, r, 4);
             using (var pen = new Pen(Palette.Line)) PaintHelpers.DrawRound(g, pen, r, 4);
-            PaintHelpers.Txt(g, s, PaintHelpers.F(9.5f), Palette.Text, r.X + WinR, r.Y + 6);
+            PaintHelpers.Txt(g, s, PaintHelpers.F(9.5f), Palette.Text, r.X + 10, r.Y + 6);
         }
 
         private string First(string s) { return string.IsNullOrEmpty(s) ? "?" : s.Substring(0, 1); }

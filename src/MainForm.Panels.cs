@@ -177,7 +177,7 @@ namespace Ls
             PaintHelpers.Txt(g, "个人资料", PaintHelpers.F(10f, true), Palette.Text, pr.X + 14, pr.Y + 12);
             string spec = node_.Avatar;
             if (spec.Length == 0) PaintHelpers.Txt(g, "按节点 Id 取色", PaintHelpers.F(8.5f), Palette.Sub, pr.X + 14, pr.Y + 36);
-            PaintHelpers.Avatar(g, new Rectangle(pr.Right - 50, pr.Y + 10, BgSwatches, BgSwatches), node_.Id, First(node_.Name), spec, node_.Photo());
+            PaintHelpers.Avatar(g, new Rectangle(pr.Right - 50, pr.Y + 10, 36, 36), node_.Id, First(node_.Name), spec, node_.Photo());
 
             using (SolidBrush b = new SolidBrush(Palette.Field)) PaintHelpers.FillRound(g, b, nickField_, 5);
             using (Pen p = new Pen(nickHost_ != null && nickHost_.Focused ? Palette.Accent : Palette.Line)) PaintHelpers.DrawRound(g, p, nickField_, 5);
@@ -196,7 +196,7 @@ namespace Ls
                         g.DrawEllipse(p, r.X - 3, r.Y - 3, r.Width + 6, r.Height + 6);
             }
             if (hoverAvatar_ >= 0 && hoverAvatar_ < SwatchNames.Length)
-                PaintHelpers.Txt(g, SwatchNames[hoverAvatar_], PaintHelpers.F(8.5f), Palette.Sub, pr.X + 14 + 6 * BgSwatches - 6, avatarSw_[0].Y + 6);
+                PaintHelpers.Txt(g, SwatchNames[hoverAvatar_], PaintHelpers.F(8.5f), Palette.Sub, pr.X + 14 + 6 * 36 - 6, avatarSw_[0].Y + 6);
             string[] shapes = { "圆形", "圆角" };
             for (int i = 0; i < avatarShape_.Count; i++)
                 PaintHelpers.Btn(g, avatarShape_[i], shapes[i], PaintHelpers.F(9f), false, shape == i, Palette.Text);
@@ -856,7 +856,7 @@ namespace Ls
         /// <summary>浏览面板的行命中：-2 返回上级，i 为条目，-1 未命中（与 ClickBrowse 同一几何）。</summary>
         private int BrowseHit(Point p)
         {
-            Rectangle li = new Rectangle(browseRect_.X + 12, browseRect_.Y + BgGroupH, browseRect_.Width - 24, browseRect_.Height - BgGroupH - 26);
+            Rectangle li = new Rectangle(browseRect_.X + 12, browseRect_.Y + 46, browseRect_.Width - 24, browseRect_.Height - 46 - 26);
             if (!li.Contains(p)) return -1;
             int iy = li.Top;
             if (browsePath_.Length > 0)
