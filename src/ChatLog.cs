@@ -63,7 +63,7 @@ namespace Ls {
             path_=Path.Combine(d,"chat.log");
         }
 
-        public string Path_ { get { return path_; } }
+        public string FilePath { get { return path_; } }
 
         /** 追加一条会话记录（仅文字/图片/文件元数据） */
         public void Append(ChatRecord r) {

@@ -74,14 +74,14 @@ namespace Ls {
     }
 
     public static class Prefs {
-        private static string File_(string dataDir) {
+        private static string PrefsFile(string dataDir) {
             return Path.Combine(string.IsNullOrEmpty(dataDir) ? "data" : dataDir, "prefs.json");
         }
 
         // 仅补全由命令行/网卡推断未指定的字段，不覆盖用户显式设置。
         public static void Load(NodeConfig cfg, string dataDir, bool ifaceExplicit, bool broadcastExplicit) {
             try {
-                string path = File_(dataDir);
+                string path = PrefsFile(dataDir);
                 if (!File.Exists(path)) return;
                 Dictionary<string, object> d = Json.Parse(File.ReadAllText(path, Encoding.UTF8));
                 if (d == null) return;
@@ -134,7 +134,7 @@ namespace Ls {
                 d["msgSoundFile"] = cfg.MsgSoundFile;
                 d["doneSoundFile"] = cfg.DoneSoundFile;
                 d["shotHotkey"] = cfg.ShotHotkey;
-                File.WriteAllText(File_(dir), Json.Stringify(d), Encoding.UTF8);
+                File.WriteAllText(PrefsFile(dir), Json.Stringify(d), Encoding.UTF8);
             } catch {
             }
         }

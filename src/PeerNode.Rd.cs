@@ -24,7 +24,7 @@ namespace Ls {
             lock (watchers_) { ws = new List<string>(watchers_.Keys); watchers_.Clear(); }
             for (int i = 0; i < ws.Count; i++) {
                 Emit("许可已关闭，停止向 " + PeerName(ws[i]) + " 推送本机屏幕");
-                SendTo(ws[i], Rd_("rd.deny"));
+                SendTo(ws[i], RdMsg("rd.deny"));
             }
         }
 
@@ -32,26 +32,26 @@ namespace Ls {
             lock (sync_) { PeerInfo p; return peers_.TryGetValue(id, out p) ? p.Name : id; }
         }
 
-        static Dictionary<string, object> Rd_(string t) { Dictionary<string, object> d = Json.Obj(); d["t"] = t; return d; }
+        static Dictionary<string, object> RdMsg(string t) { Dictionary<string, object> d = Json.Obj(); d["t"] = t; return d; }
 
-        public void RequestFrame(string peer) { SendTo(peer, Rd_("rd.req")); }
+        public void RequestFrame(string peer) { SendTo(peer, RdMsg("rd.req")); }
 
-        public void StopFrame(string peer) { SendTo(peer, Rd_("rd.stop")); }
+        public void StopFrame(string peer) { SendTo(peer, RdMsg("rd.stop")); }
 
         public void SendInput(string peer, int x, int y, int kind, int data) {
-            Dictionary<string, object> d = Rd_("rd.input");
+            Dictionary<string, object> d = RdMsg("rd.input");
             d["x"] = (long)x; d["y"] = (long)y; d["k"] = (long)kind; d["d"] = (long)data;
             SendTo(peer, d);
         }
 
         public void SendRdKey(string peer, int vk, int mods) {
-            Dictionary<string, object> d = Rd_("rd.key");
+            Dictionary<string, object> d = RdMsg("rd.key");
             d["mode"] = 1L; d["key"] = (long)vk; d["mods"] = (long)mods;
             SendTo(peer, d);
         }
 
         public void SendRdText(string peer, string text) {
-            Dictionary<string, object> d = Rd_("rd.key");
+            Dictionary<string, object> d = RdMsg("rd.key");
             d["mode"] = 0L; d["text"] = text == null ? string.Empty : text;
             SendTo(peer, d);
         }
@@ -60,7 +60,7 @@ namespace Ls {
         void OnRdReq(string from) {
             if (!AllowRd) {
                 Emit("已拒绝 " + PeerName(from) + " 的远程桌面请求（未开启远程桌面许可）");
-                SendTo(from, Rd_("rd.deny"));
+                SendTo(from, RdMsg("rd.deny"));
                 return;
             }
             lock (watchers_) {
@@ -89,7 +89,7 @@ namespace Ls {
                     }
                 }
                 if (jpg == null || !Watching(peer)) break;
-                Dictionary<string, object> d = Rd_("rd.frame");
+                Dictionary<string, object> d = RdMsg("rd.frame");
                 d["jpeg"] = Crypto.B64(jpg); d["fw"] = (long)fw; d["fh"] = (long)fh; d["sw"] = (long)sw; d["sh"] = (long)sh;
                 if (!SendTo(peer, d)) break;
                 int wait = 200 - (int)(Crypto.Now() - t0);

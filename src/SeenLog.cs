@@ -23,7 +23,7 @@ namespace Ls {
             path_ = Path.Combine(d, "seen.log");
         }
 
-        public string Path_ { get { return path_; } }
+        public string FilePath { get { return path_; } }
         public int Count { get { lock (sync_) return map_.Count; } }
 
         /// <summary>回放 seen.log 重建状态（最后一行胜出），触发膨胀压缩。</summary>
@@ -40,7 +40,7 @@ namespace Ls {
                         SeenState s = SeenState.Parse(d);
                         if (s != null && s.Mid.Length > 0) map_[s.Mid] = s;
                     }
-                    if (rows.Length > map_.Count + CompactOver) Rewrite_();
+                    if (rows.Length > map_.Count + CompactOver) Rewrite();
                 } catch { }
             }
         }
@@ -53,18 +53,18 @@ namespace Ls {
         /// <summary>记录"某个接收方已打开/已下载"（阅后即焚认可）。</summary>
         public void MarkReader(string mid, string reader) {
             if (string.IsNullOrEmpty(mid) || string.IsNullOrEmpty(reader)) return;
-            lock (sync_) { SeenState s = State_(mid); int n = s.Readers == null ? 0 : s.Readers.Count; s.MarkReader(reader); if ((s.Readers == null ? 0 : s.Readers.Count) != n) Append_(s); }
+            lock (sync_) { SeenState s = StateOf(mid); int n = s.Readers == null ? 0 : s.Readers.Count; s.MarkReader(reader); if ((s.Readers == null ? 0 : s.Readers.Count) != n) AppendState(s); }
         }
 
         /// <summary>记录发送方视角下某接收方的进度：done=true 即"已收完"（阅后即焚条件之一），否则更新续传水位。</summary>
         public void MarkRecv(string mid, string peer, long off, long size, bool done) {
             if (string.IsNullOrEmpty(mid)) return;
             lock (sync_) {
-                SeenState s = State_(mid);
+                SeenState s = StateOf(mid);
                 int n = s.RecvBy == null ? 0 : s.RecvBy.Count; long o = s.RecvOff;
                 if (done) { s.MarkRecvDone(peer); if (size > s.RecvOff) s.RecvOff = size; }
                 else if (off > s.RecvOff) s.RecvOff = off;
-                if ((s.RecvBy == null ? 0 : s.RecvBy.Count) != n || s.RecvOff != o) Append_(s);
+                if ((s.RecvBy == null ? 0 : s.RecvBy.Count) != n || s.RecvOff != o) AppendState(s);
             }
         }
 
@@ -72,11 +72,11 @@ namespace Ls {
             lock (sync_) { map_.Clear(); try { if (File.Exists(path_)) File.Delete(path_); } catch { } }
         }
 
-        SeenState State_(string mid) { SeenState s; if (!map_.TryGetValue(mid, out s)) { s = new SeenState(); s.Mid = mid; map_[mid] = s; } return s; }
+        SeenState StateOf(string mid) { SeenState s; if (!map_.TryGetValue(mid, out s)) { s = new SeenState(); s.Mid = mid; map_[mid] = s; } return s; }
 
-        void Append_(SeenState s) { try { File.AppendAllText(path_, Json.Stringify(s.ToJson()) + "\n", Encoding.UTF8); } catch { } }
+        void AppendState(SeenState s) { try { File.AppendAllText(path_, Json.Stringify(s.ToJson()) + "\n", Encoding.UTF8); } catch { } }
 
-        void Rewrite_() {
+        void Rewrite() {
             try {
                 StringBuilder sb = new StringBuilder();
                 foreach (KeyValuePair<string, SeenState> kv in map_) sb.Append(Json.Stringify(kv.Value.ToJson())).Append("\n");

@@ -27,8 +27,8 @@ namespace Ls {
             if (d == null) return null;
             SeenState s = new SeenState();
             s.Mid = Json.S(Json.Get(d, "mid"));
-            s.Readers = List_(Json.A(Json.Get(d, "r")));
-            s.RecvBy = List_(Json.A(Json.Get(d, "rb")));
+            s.Readers = ToStrings(Json.A(Json.Get(d, "r")));
+            s.RecvBy = ToStrings(Json.A(Json.Get(d, "rb")));
             object ro = Json.Get(d, "ro");
             if (ro != null) s.RecvOff = Json.L(ro);
             return s;
@@ -36,7 +36,7 @@ namespace Ls {
 
         static List<object> Strs(List<string> l) { List<object> a = Json.Arr(); for (int i = 0; i < l.Count; i++) a.Add(l[i]); return a; }
 
-        static List<string> List_(List<object> a) {
+        static List<string> ToStrings(List<object> a) {
             if (a == null) return null;
             List<string> r = new List<string>();
             for (int i = 0; i < a.Count; i++) r.Add(Json.S(a[i]));
