@@ -105,7 +105,7 @@ namespace Ls {
                                 && lines.Length>200) {
                                 int keep=lines.Length>400
                                     ?400:200;
-                                int s=System.Math.Max(0,
+                                int s=Math.Max(0,
                                     lines.Length-keep);
                                 start=s;
                                 StringBuilder sb=

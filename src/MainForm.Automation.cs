@@ -15,8 +15,8 @@ namespace Ls
             "适应窗口", "对端屏幕 1:1", "实际大小（100%）", "75%", "50%"
         };
         private static readonly int[] RdScales = new[] { 0, -1, 100, 75, 50 };
-        private static readonly string[] HDR_FOLDER = new[] { "文件夹", "所属节点", "权限", "日期", "操作" };
-        private static readonly string[] HDR_FILE = new[] { "文件名", "大小", "来源", "操作" };
+        private static readonly string[] FolderHeaders = new[] { "文件夹", "所属节点", "权限", "日期", "操作" };
+        private static readonly string[] FileHeaders = new[] { "文件名", "大小", "来源", "操作" };
         private static readonly int[] MinFolderCol = new[] { 76, 56, 66, 90 };
         private static readonly int[] MinFileCol = new[] { 64, 64, 84 };
 

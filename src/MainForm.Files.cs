@@ -85,10 +85,10 @@ public partial class MainForm : Form {
         // 内容可上下滚动（窗口变矮也能滚到底部）
         Rectangle clipB = new Rectangle(bodyR_.Left, bodyR_.Top + 8, bodyR_.Width, bodyR_.Bottom - bodyR_.Top - 8);
         if (clipB.Height < 20) { clipB.Height = 20; }
-        int hsrows = System.Math.Max(shares_.Count, 0) * 44;
+        int hsrows = Math.Max(shares_.Count, 0) * 44;
         int feRows = files_.Count * 56;
-        int content = 60 + System.Math.Max(hsrows, 40) + 12 + 24 + 28 + feRows + 16;
-        int maxScroll = System.Math.Max(0, content - clipB.Height);
+        int content = 60 + Math.Max(hsrows, 40) + 12 + 24 + 28 + feRows + 16;
+        int maxScroll = Math.Max(0, content - clipB.Height);
         if (scrollFiles_ > maxScroll) { scrollFiles_ = maxScroll; }
         if (scrollFiles_ < 0) { scrollFiles_ = 0; }
         GraphicsState clipSt = g.Save();
@@ -101,7 +101,7 @@ public partial class MainForm : Form {
         DrawPlusBtn(g, btnAddFolder_, hoverBtn_ == 13);
         y += 24;
         hdrFolderR_.Clear();
-        DrawTableHead(g, lx, y, cw, 26, fc, HDR_FOLDER, sortFolder_, sortFolderDesc_, hoverHdrFolder_, hdrFolderR_);
+        DrawTableHead(g, lx, y, cw, 26, fc, FolderHeaders, sortFolder_, sortFolderDesc_, hoverHdrFolder_, hdrFolderR_);
         y += 26;
 
         // 表格行裁剪 + 行级视口裁剪
@@ -148,7 +148,7 @@ public partial class MainForm : Form {
         if (shares_.Count == 0) {
             PaintHelpers.Txt(g, "还没有共享文件夹，点右上角 ＋ 添加，对端将实时看到。", PaintHelpers.F(9.5f), Palette.Sub, lx + 56, y + 10);
         }
-        y += System.Math.Max(hsrows, 40);
+        y += Math.Max(hsrows, 40);
 
         // ---------- 共享文件区 ----------
         y += 12;
@@ -157,7 +157,7 @@ public partial class MainForm : Form {
         DrawPlusBtn(g, btnAddFile_, hoverBtn_ == 14);
         y += 24;
         hdrFileR_.Clear();
-        DrawTableHead(g, lx, y, cw, 28, ec, HDR_FILE, sortFile_, sortFileDesc_, hoverHdrFile_, hdrFileR_);
+        DrawTableHead(g, lx, y, cw, 28, ec, FileHeaders, sortFile_, sortFileDesc_, hoverHdrFile_, hdrFileR_);
         y += 28;
         for (int i = 0; i < filesView_.Count; i++) {
             FileMeta f = filesView_[i];
@@ -246,7 +246,7 @@ public partial class MainForm : Form {
         for (int j = 0; j < cw.Length; j++) { if (j != idx) { others += cw[j]; } }
         int maxW = w - 48 - 90 - others;
         if (maxW < minW) { maxW = minW; }
-        return System.Math.Max(minW, System.Math.Min(maxW, want));
+        return Math.Max(minW, Math.Min(maxW, want));
     }
     // 分割线拖动：want = 起始列宽 + (起始鼠标X − 当前鼠标X)
     public static int ColDragWant(int startW, int startX, int x) { return startW + startX - x; }
@@ -311,7 +311,7 @@ public partial class MainForm : Form {
         if (vs.Count > 0 && p.Y >= hsAt && p.Y < hsAt + vs.Count * 44) {
             int r = (p.Y - hsAt) / 44; if (r >= 0 && r < vs.Count) { return r; }
         }
-        int feTop = hsTop + System.Math.Max(vs.Count * 44, 40) + 12 + 24 + 28;
+        int feTop = hsTop + Math.Max(vs.Count * 44, 40) + 12 + 24 + 28;
         int feAt = feTop - scrollFiles_;
         if (p.Y >= feAt && fvs.Count > 0) {
             int r = (p.Y - feAt) / 56; if (r >= 0 && r < fvs.Count) { return 1000 + r; }
@@ -322,16 +322,16 @@ public partial class MainForm : Form {
     private int SepHit(Point p) {
         int lx = bodyR_.Left + 16, cw = bodyR_.Width - 32;
         int hsTop = bodyR_.Top + 10 + 24 - scrollFiles_;
-        int hsRows = System.Math.Max(shares_.Count * 44, 40);
+        int hsRows = Math.Max(shares_.Count * 44, 40);
         int hsBottom = hsTop + 26 + hsRows;
         int[] fc = ColX(cw, colWFolder_);
         for (int i = 0; i < colWFolder_.Length; i++) {
-            if (System.Math.Abs(p.X - (lx + fc[i + 1])) <= 3 && p.Y >= hsTop && p.Y < hsBottom) { return i; }
+            if (Math.Abs(p.X - (lx + fc[i + 1])) <= 3 && p.Y >= hsTop && p.Y < hsBottom) { return i; }
         }
         int[] ec = ColX(cw, colWFile_);
         int fsTop = hsBottom + 12 + 24; // 文件区表头 top
         for (int i = 0; i < colWFile_.Length; i++) {
-            if (System.Math.Abs(p.X - (lx + ec[i + 1])) <= 3 && p.Y >= fsTop && p.Y < fsTop + 28 + files_.Count * 56) { return 100 + i; }
+            if (Math.Abs(p.X - (lx + ec[i + 1])) <= 3 && p.Y >= fsTop && p.Y < fsTop + 28 + files_.Count * 56) { return 100 + i; }
         }
         return -1;
     }

@@ -394,7 +394,7 @@ namespace Ls
                             // even when empty: 3 shares give 132, none give 40. Then 12 + 24 + 28
                             // pixels are added, and each row is 56 pixels tall.
                             int fileRowTop = bodyR_.Top + 10 + 24 + 26
-                                + System.Math.Max(shares_.Count * 44, 40) + 12 + 24 + 28 + fi * 56 - scrollFiles_;
+                                + Math.Max(shares_.Count * 44, 40) + 12 + 24 + 28 + fi * 56 - scrollFiles_;
                             if (FileRowRemove(fileRowTop).Contains(p)) node_.UnshareFile(m.Fid);
                         }
                         else if (p.X >= bodyR_.Right - 104)

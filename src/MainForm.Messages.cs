@@ -99,7 +99,7 @@ namespace Ls
             {
                 double dl; progress_.TryGetValue(PeerNode.ChatFileKey(c.FileId), out dl);
                 long off = node_.PartialOffset(PeerNode.ChatFileKey(c.FileId));
-                int pct = dl > 0 ? (int)System.Math.Round(dl * 100) : (c.ImgSize > 0 ? (int)(off * 100 / c.ImgSize) : 0);
+                int pct = dl > 0 ? (int)Math.Round(dl * 100) : (c.ImgSize > 0 ? (int)(off * 100 / c.ImgSize) : 0);
                 if (node_.IsChatDownloading(c.FileId)){ spd = SpeedText(ReadSpeed(dlSpeeds_, PeerNode.ChatFileKey(c.FileId))); st = "下载中 " + pct + "%" + spd + " · 点击暂停"; }
                 else if (chatPaused_.Contains(PeerNode.ChatFileKey(c.FileId))) st = "已暂停 " + pct + "% · 点击继续";
                 else if (dl >= 1) st = "已下载";
